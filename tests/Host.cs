@@ -1,0 +1,28 @@
+// Starts the plug-in once for all tests, as BepInEx does: a config file in a temporary folder, a
+// logger that keeps what it is told, Info.Location set, then Awake.
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace SolteDor.Tests;
+
+static class Host
+{
+    public static readonly List<LogEventArgs> Log = [];
+    public static readonly Plugin Plugin = Start();
+
+    static Plugin Start()
+    {
+        string dir = Directory.CreateTempSubdirectory("soltedor").FullName;
+        Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        plugin.Config = new ConfigFile(Path.Combine(dir, Plugin.Id + ".cfg"), true);
+        plugin.Logger = new ManualLogSource("SolteDor");
+        plugin.Logger.LogEvent += (_, e) => { lock (Log) { Log.Add(e); } };
+        plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
+        plugin.SendMessage("Awake");
+        return plugin;
+    }
+}

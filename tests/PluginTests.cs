@@ -1,0 +1,34 @@
+using System;
+using System.Reflection;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using Xunit;
+
+namespace SolteDor.Tests;
+
+public class PluginTests
+{
+    static int AddPiecesHandlers() =>
+        ((Delegate)typeof(PrefabManager).GetField(nameof(PrefabManager.OnVanillaPrefabsAvailable),
+            BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null))?.GetInvocationList().Length ?? 0;
+
+    [Fact]
+    public void AwakeBindsTheLongestEntryAddsTextAndBuildsPiecesOnce()
+    {
+        Plugin plugin = Host.Plugin;
+
+        ConfigEntryBase longest = plugin.Config["1 - Ropes and chains", "Ropes and chains: longest"];
+        Assert.Equal(false, longest.DefaultValue);
+        Assert.True(Assert.Single(longest.Description.Tags) is ConfigurationManagerAttributes { IsAdminOnly: true });
+
+        var english = LocalizationManager.Instance.GetLocalization().GetTranslations("English");
+        Assert.Equal("Rope", english["piece_soltedor_swag_rope"]);
+        Assert.Equal("Stone network", english["soltedor_way_title"]);
+
+        Assert.Equal(1, AddPiecesHandlers());
+        PrefabManager.RaiseVanillaPrefabsAvailable();
+        Assert.Equal(0, AddPiecesHandlers());
+        PrefabManager.RaiseVanillaPrefabsAvailable();
+        Assert.Empty(Host.Log.FindAll(e => e.Level == BepInEx.Logging.LogLevel.Error));
+    }
+}
