@@ -1,0 +1,30 @@
+// The host's part, as BepInEx and the game do it: create the plug-in with a config file in a
+// temporary folder, a logger that prints and Info.Location at the built DLL, call Awake, raise the
+// vanilla-prefabs event, run a few frames of Update, then print what the plug-in registered.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using Jotunn.Managers;
+using SolteDor;
+using UnityEngine;
+
+string dir = Directory.CreateTempSubdirectory("soltedor").FullName;
+Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+plugin.Config = new ConfigFile(Path.Combine(dir, Plugin.Id + ".cfg"), true);
+plugin.Logger = new ManualLogSource("SolteDor");
+plugin.Logger.LogEvent += (_, e) => Console.WriteLine(e);
+plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
+plugin.SendMessage("Awake");
+
+PrefabManager.RaiseVanillaPrefabsAvailable();
+for (int frame = 0; frame < 3; frame++) { plugin.SendMessage("Update"); }
+
+Console.WriteLine("Config entries:");
+foreach (var entry in plugin.Config) { Console.WriteLine($"  [{entry.Key.Section}] {entry.Key.Key} = {entry.Value.BoxedValue}"); }
+Console.WriteLine("English translations:");
+foreach (var text in LocalizationManager.Instance.GetLocalization().GetTranslations("English")) { Console.WriteLine($"  {text.Key} = {text.Value}"); }
+Console.WriteLine("Harmony patches:");
+foreach (var method in Harmony.GetAllPatchedMethods()) { Console.WriteLine($"  {method.DeclaringType?.Name}.{method.Name}"); }
