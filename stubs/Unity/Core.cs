@@ -1,18 +1,52 @@
-// Stand-in for Unity's engine core (UnityEngine): objects, game objects and their components.
-// Plain data only; no engine runs behind it. The host calls a component's messages (Awake, Update)
-// by name through SendMessage, as the engine does.
+// Stand-in for Unity's engine core (UnityEngine): objects, game objects, the transform hierarchy and
+// components. Plain data only; no engine runs behind it. The host calls a component's messages
+// (Awake, Update) by name through SendMessage, and runs due invokes through Time.Advance, as the
+// engine does.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine
 {
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
     public class Object
     {
         bool destroyed;
         public string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
 
-        public static void Destroy(Object o) { if (o is not null) { o.destroyed = true; } }
+        public static void Destroy(Object o)
+        {
+            if (o is null || o.destroyed) { return; }
+            o.destroyed = true;
+            o.OnDestroyed();
+        }
+        public static void Destroy(Object o, float delay) => Destroy(o);
+        public static void DestroyImmediate(Object o) => Destroy(o);
+        public static void DontDestroyOnLoad(Object o) { }
+
+        internal virtual void OnDestroyed() { }
+
+        /// <summary>A copy of the object; a game object is copied with its components and children.</summary>
+        public static T Instantiate<T>(T original) where T : Object => (T)original.Copy(null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Copy(parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform t = copy is GameObject go ? go.transform : (copy as Component)?.transform;
+            if (t != null) { t.position = position; t.rotation = rotation; }
+            return copy;
+        }
+
+        internal virtual Object Copy(Transform parent)
+        {
+            var o = (Object)MemberwiseClone();
+            o.name = name + "(Clone)";
+            return o;
+        }
 
         /// <summary>A destroyed object compares equal to null, as in the engine.</summary>
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -20,20 +54,39 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other && this == other;
         public override int GetHashCode() => base.GetHashCode();
+        public int GetInstanceID() => base.GetHashCode();
         public override string ToString() => name;
     }
 
     public class GameObject : Object
     {
-        readonly List<Component> components = new();
+        internal readonly List<Component> components = new();
+        bool active = true;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) { this.name = name; }
-
-        public T AddComponent<T>() where T : Component, new()
+        public GameObject(string name)
         {
-            var c = new T { gameObject = this, name = name };
+            this.name = name;
+            var t = new Transform { gameObject = this, name = name };
+            components.Add(t);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => active;
+        public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public void SetActive(bool value) => active = value;
+        public bool CompareTag(string t) => tag == t;
+
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type);
+            c.gameObject = this;
+            c.name = name;
             components.Add(c);
+            c.OnAdded();
             return c;
         }
 
@@ -42,13 +95,91 @@ namespace UnityEngine
             foreach (Component c in components) { if (c is T t && c) { return t; } }
             return null;
         }
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components) { if (type.IsInstanceOfType(c) && c) { return c; } }
+            return null;
+        }
+        public T[] GetComponents<T>() where T : class
+        {
+            var found = new List<T>();
+            foreach (Component c in components) { if (c is T t && c) { found.Add(t); } }
+            return found.ToArray();
+        }
+        public T GetComponentInChildren<T>() where T : class => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) where T : class
+        {
+            T[] all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : null;
+        }
+        public T[] GetComponentsInChildren<T>() where T : class => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
+        {
+            var found = new List<T>();
+            Collect(this, includeInactive, found);
+            return found.ToArray();
+        }
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> found) where T : class
+        {
+            if (!includeInactive && !go.activeSelf) { return; }
+            found.AddRange(go.GetComponents<T>());
+            foreach (Transform child in go.transform.children) { if (child) { Collect(child.gameObject, includeInactive, found); } }
+        }
+        public T GetComponentInParent<T>() where T : class
+        {
+            for (Transform t = transform; t != null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) { return c; } }
+            return null;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<BoxCollider>();
+            return go;
+        }
+
+        internal override void OnDestroyed()
+        {
+            foreach (Component c in components.ToArray()) { Destroy(c); }
+            foreach (Transform child in transform.children.ToArray()) { Destroy(child.gameObject); }
+            transform.SetParent(null);
+        }
+
+        internal override Object Copy(Transform parent)
+        {
+            var go = new GameObject(parent == null ? name + "(Clone)" : name) { layer = layer, tag = tag, active = active };
+            Transform t = go.transform, source = transform;
+            t.SetParent(parent, false);
+            t.localPosition = source.localPosition; t.localRotation = source.localRotation; t.localScale = source.localScale;
+            for (int i = 1; i < components.Count; i++)
+            {
+                if (!components[i]) { continue; }
+                var c = (Component)components[i].Copy(null);
+                c.gameObject = go;
+                go.components.Add(c);
+                c.OnAdded();
+            }
+            foreach (Transform child in source.children) { if (child) { child.gameObject.Copy(t); } }
+            return go;
+        }
     }
 
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+
+        internal virtual void OnAdded() { }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
 
         /// <summary>Calls the method of that name, public or not, on this component.</summary>
         public void SendMessage(string methodName)
@@ -59,6 +190,175 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    /// <summary>Position, rotation and scale relative to the parent, and the children beneath.</summary>
+    public class Transform : Component, IEnumerable
+    {
+        internal readonly List<Transform> children = new();
+        Transform m_parent;
+
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Transform parent { get => m_parent; set => SetParent(value); }
+        public Transform root => m_parent == null ? this : m_parent.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int i) => children[i];
+
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            Vector3 pos = position; Quaternion rot = rotation;
+            m_parent?.children.Remove(this);
+            m_parent = p;
+            p?.children.Add(this);
+            if (worldPositionStays) { position = pos; rotation = rot; }
+        }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? localPosition : m_parent.TransformPoint(localPosition);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
+            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
+            return m_parent == null ? local : m_parent.TransformPoint(local);
+        }
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Vector3 inParent = m_parent == null ? p : m_parent.InverseTransformPoint(p);
+            Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
+            return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Vector3 s = lossyScale;
+                return Matrix4x4.Scale(new Vector3(1 / s.x, 1 / s.y, 1 / s.z)) * Matrix4x4.Rotate(Quaternion.Inverse(rotation)) * Matrix4x4.Translate(-1 * position);
+            }
+        }
+
+        /// <summary>The direct child of that name, or a path of names split by '/'.</summary>
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (string part in path.Split('/'))
+            {
+                Transform next = null;
+                foreach (Transform c in t.children) { if (c && c.name == part) { next = c; break; } }
+                if (next == null) { return null; }
+                t = next;
+            }
+            return t;
+        }
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
+            Time.Schedule(this, methodName, time, repeatRate);
+        public void Invoke(string methodName, float time) => Time.Schedule(this, methodName, time, -1);
+        public void CancelInvoke() => Time.Cancel(this, null);
+        public void CancelInvoke(string methodName) => Time.Cancel(this, methodName);
+        public bool IsInvoking(string methodName) => Time.Has(this, methodName);
+    }
+
+    /// <summary>The clock; the host moves it on, which runs the invokes that fall due.</summary>
+    public static class Time
+    {
+        sealed class Call { public MonoBehaviour target; public string method; public float due, repeat; }
+        static readonly List<Call> calls = new();
+
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; } = 0.02f;
+        public static int frameCount { get; private set; }
+
+        /// <summary>The host's part: moves the clock on and runs every invoke that is due.</summary>
+        public static void Advance(float seconds)
+        {
+            time += seconds;
+            deltaTime = seconds;
+            frameCount++;
+            foreach (Call c in calls.ToArray())
+            {
+                if (!c.target) { calls.Remove(c); continue; }
+                while (c.due <= time && calls.Contains(c))
+                {
+                    if (c.repeat > 0) { c.due += c.repeat; } else { calls.Remove(c); }
+                    c.target.SendMessage(c.method);
+                    if (!c.target) { calls.Remove(c); }
+                }
+            }
+        }
+
+        internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>
+            calls.Add(new Call { target = target, method = method, due = time + delay, repeat = repeat });
+        internal static void Cancel(MonoBehaviour target, string method) =>
+            calls.RemoveAll(c => c.target == target && (method == null || c.method == method));
+        internal static bool Has(MonoBehaviour target, string method) =>
+            calls.Exists(c => c.target == target && c.method == method);
+    }
+
+    public static class Random
+    {
+        static readonly System.Random random = new();
+        public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
+        public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
+        public static float value => (float)random.NextDouble();
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+    }
+
+    /// <summary>Layers by name; the game's layer names are given their numbers in order.</summary>
+    public struct LayerMask
+    {
+        static readonly List<string> names = new() { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
+            "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid",
+            "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker",
+            "viewblock", "character_net", "character_noenv", "vehicle", "smoke" };
+        public int value;
+        public static int NameToLayer(string name) => names.IndexOf(name);
+        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) { mask |= 1 << l; } }
+            return mask;
+        }
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+    }
 }

@@ -95,6 +95,14 @@ namespace UnityEngine
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
+        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
+        {
+            Vector3 a = from.normalized, b = to.normalized, axis = Vector3.Cross(a, b);
+            float dot = Mathf.Clamp(Vector3.Dot(a, b), -1, 1);
+            if (axis.sqrMagnitude < 1e-10f) { return dot > 0 ? identity : AngleAxis(180, Vector3.Cross(a, Mathf.Abs(a.x) < 0.9f ? Vector3.right : Vector3.up)); }
+            return AngleAxis(MathF.Acos(dot) * Mathf.Rad2Deg, axis);
+        }
+
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

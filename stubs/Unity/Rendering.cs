@@ -1,16 +1,39 @@
-// Stand-in for Unity's rendering types (UnityEngine): meshes as plain vertex data; nothing is drawn.
+// Stand-in for Unity's rendering types (UnityEngine): meshes, materials and textures as plain data,
+// and the renderer components that hold them; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
 
 namespace UnityEngine
 {
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LineAlignment { View, TransformZ }
+
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = [];
         public Vector2[] uv { get; set; } = [];
         public int[] triangles { get; set; } = [];
         public Vector3[] normals { get; set; } = [];
+        public Color[] colors { get; set; } = [];
         public Bounds bounds { get; set; }
+        public int vertexCount => vertices.Length;
+
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
 
         public void RecalculateBounds()
         {
@@ -33,5 +56,279 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) { n[i] = n[i].normalized; }
             normals = n;
         }
+        public void RecalculateTangents() { }
+        public void Optimize() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, int> ids = new();
+        static readonly Dictionary<string, Shader> shaders = new();
+        public static Shader Find(string name) => shaders.TryGetValue(name, out var s) ? s : shaders[name] = new Shader { name = name };
+        public static int PropertyToID(string name) => ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
+    }
+
+    /// <summary>A shader and its named properties. A property exists once it has been set.</summary>
+    public class Material : Object
+    {
+        readonly Dictionary<int, object> values = new();
+
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            renderQueue = source.renderQueue;
+            foreach (var pair in source.values) { values[pair.Key] = pair.Value; }
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+
+        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => values.ContainsKey(id);
+        T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
+
+        public void SetColor(string name, Color c) => values[Shader.PropertyToID(name)] = c;
+        public void SetColor(int id, Color c) => values[id] = c;
+        public Color GetColor(string name) => Get<Color>(Shader.PropertyToID(name));
+        public Color GetColor(int id) => Get<Color>(id);
+        public void SetTexture(string name, Texture t) => values[Shader.PropertyToID(name)] = t;
+        public void SetTexture(int id, Texture t) => values[id] = t;
+        public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
+        public Texture GetTexture(int id) => Get<Texture>(id);
+        public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
+        public void SetFloat(int id, float f) => values[id] = f;
+        public float GetFloat(string name) => Get<float>(Shader.PropertyToID(name));
+        public float GetFloat(int id) => Get<float>(id);
+        public void SetInt(string name, int i) => values[Shader.PropertyToID(name)] = i;
+        public void SetInteger(string name, int i) => values[Shader.PropertyToID(name)] = i;
+        public int GetInt(string name) => Get<int>(Shader.PropertyToID(name));
+        public int GetInt(int id) => Get<int>(id);
+        public void SetTextureScale(string name, Vector2 s) => values[Shader.PropertyToID(name + "_ST")] = s;
+        public Vector2 GetTextureScale(string name) => Get<Vector2>(Shader.PropertyToID(name + "_ST"));
+        public void EnableKeyword(string k) => values[Shader.PropertyToID("keyword " + k)] = true;
+        public void DisableKeyword(string k) => values.Remove(Shader.PropertyToID("keyword " + k));
+        public bool IsKeywordEnabled(string k) => values.ContainsKey(Shader.PropertyToID("keyword " + k));
+    }
+
+    /// <summary>Per-renderer overrides of material properties.</summary>
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<int, object> values = new();
+        public void SetColor(string name, Color c) => values[Shader.PropertyToID(name)] = c;
+        public void SetColor(int id, Color c) => values[id] = c;
+        public void SetTexture(string name, Texture t) => values[Shader.PropertyToID(name)] = t;
+        public void SetTexture(int id, Texture t) => values[id] = t;
+        public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
+        public void SetFloat(int id, float f) => values[id] = f;
+        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is Color c ? c : default;
+        public void Clear() => values.Clear();
+        public bool isEmpty => values.Count == 0;
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
+    }
+
+    /// <summary>A texture's pixels, row by row from the bottom, as the engine keeps them.</summary>
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width; this.height = height; this.format = format;
+            pixels = new Color[width * height];
+        }
+
+        public TextureFormat format { get; }
+        public bool isReadable => true;
+        public static Texture2D whiteTexture { get; } = Filled(Color.white);
+        public static Texture2D blackTexture { get; } = Filled(Color.black);
+        static Texture2D Filled(Color c)
+        {
+            var t = new Texture2D(4, 4);
+            t.SetPixels(Array.ConvertAll(new Color[16], _ => c));
+            return t;
+        }
+
+        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * width - 0.5f, y = v * height - 0.5f;
+            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+            float fx = x - x0, fy = y - y0;
+            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
+        }
+        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != pixels.Length) { throw new ArgumentException("SetPixels: wrong number of pixels"); }
+            colors.CopyTo(pixels, 0);
+        }
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors.Length != pixels.Length) { throw new ArgumentException("SetPixels32: wrong number of pixels"); }
+            pixels = Array.ConvertAll(colors, c => (Color)c);
+        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+
+        internal void Load(int w, int h, Color32[] rows) { width = w; height = h; pixels = Array.ConvertAll(rows, c => (Color)c); }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        public static RenderTexture active { get; set; }
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Reads an 8-bit, non-interlaced PNG (grey, RGB, grey-alpha or RGBA) into the texture.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            try
+            {
+                if (data.Length < 8 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') { return false; }
+                int w = 0, h = 0, type = 0, depth = 0;
+                var idat = new MemoryStream();
+                for (int p = 8; p + 8 <= data.Length;)
+                {
+                    int len = data[p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3];
+                    string kind = System.Text.Encoding.ASCII.GetString(data, p + 4, 4);
+                    if (kind == "IHDR")
+                    {
+                        w = data[p + 8] << 24 | data[p + 9] << 16 | data[p + 10] << 8 | data[p + 11];
+                        h = data[p + 12] << 24 | data[p + 13] << 16 | data[p + 14] << 8 | data[p + 15];
+                        depth = data[p + 16]; type = data[p + 17];
+                    }
+                    else if (kind == "IDAT") { idat.Write(data, p + 8, len); }
+                    p += 12 + len;
+                }
+                int channels = type switch { 0 => 1, 2 => 3, 4 => 2, 6 => 4, _ => 0 };
+                if (depth != 8 || channels == 0) { return false; }
+                idat.Position = 0;
+                var raw = new MemoryStream();
+                using (var z = new ZLibStream(idat, CompressionMode.Decompress)) { z.CopyTo(raw); }
+                byte[] b = raw.ToArray();
+                int stride = w * channels;
+                var cur = new byte[stride]; var prev = new byte[stride];
+                var result = new Color32[w * h];
+                for (int y = 0; y < h; y++)
+                {
+                    int filter = b[y * (stride + 1)];
+                    for (int i = 0; i < stride; i++)
+                    {
+                        int x = b[y * (stride + 1) + 1 + i], a = i >= channels ? cur[i - channels] : 0, up = prev[i], c = i >= channels ? prev[i - channels] : 0;
+                        int pa = Math.Abs(up - c), pb = Math.Abs(a - c), pc = Math.Abs(a + up - 2 * c);
+                        int pred = filter switch { 1 => a, 2 => up, 3 => (a + up) / 2, 4 => pa <= pb && pa <= pc ? a : pb <= pc ? up : c, _ => 0 };
+                        cur[i] = (byte)(x + pred);
+                    }
+                    for (int px = 0; px < w; px++)
+                    {
+                        int o = px * channels;
+                        byte r = cur[o], g = channels >= 3 ? cur[o + 1] : r, bl = channels >= 3 ? cur[o + 2] : r;
+                        byte al = channels == 4 ? cur[o + 3] : channels == 2 ? cur[o + 1] : (byte)255;
+                        result[(h - 1 - y) * w + px] = new Color32(r, g, bl, al);
+                    }
+                    (cur, prev) = (prev, cur);
+                }
+                tex.Load(w, h, result);
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
+            new Sprite { texture = texture, rect = rect, name = texture.name };
+    }
+
+    public class Renderer : Component
+    {
+        Material[] materials = [];
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = [value]; }
+        public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public MaterialPropertyBlock PropertyBlock { get; private set; }
+        public void SetPropertyBlock(MaterialPropertyBlock block) => PropertyBlock = block;
+        public void GetPropertyBlock(MaterialPropertyBlock block) { }
+        public virtual Bounds bounds
+        {
+            get
+            {
+                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                return mesh == null ? new Bounds(transform.position, Vector3.zero) : Physics.WorldBounds(transform, mesh.bounds);
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    /// <summary>A line through points, kept as data.</summary>
+    public class LineRenderer : Renderer
+    {
+        Vector3[] points = [];
+        public bool useWorldSpace { get; set; } = true;
+        public float widthMultiplier { get; set; } = 1;
+        public LineTextureMode textureMode { get; set; }
+        public LineAlignment alignment { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public bool loop { get; set; }
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
+        public void SetPositions(Vector3[] p) { Array.Copy(p, points, Math.Min(p.Length, points.Length)); }
+        public void SetPosition(int i, Vector3 p) => points[i] = p;
+        public Vector3 GetPosition(int i) => points[i];
+    }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Renderer[] renderers;
+        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; this.renderers = renderers; }
+    }
+
+    public class LODGroup : Component
+    {
+        LOD[] lods = [];
+        public void SetLODs(LOD[] l) => lods = l;
+        public LOD[] GetLODs() => lods;
+        public int lodCount => lods.Length;
+        public void RecalculateBounds() { }
     }
 }

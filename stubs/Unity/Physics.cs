@@ -1,0 +1,243 @@
+// Stand-in for Unity's physics queries (UnityEngine): every live collider is an oriented box (a mesh
+// collider uses its mesh's bounds), and rays, spheres, boxes and casts are answered from those boxes
+// by plain geometry. Nothing moves on its own.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public class Collider : Component
+    {
+        internal static readonly List<Collider> all = new();
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        internal override void OnAdded() => all.Add(this);
+        internal override void OnDestroyed() => all.Remove(this);
+
+        /// <summary>The box in the collider's own space.</summary>
+        internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
+        public Bounds bounds => Physics.WorldBounds(transform, LocalBox);
+        internal bool Live(int mask, QueryTriggerInteraction q) =>
+            this && enabled && gameObject.activeInHierarchy && (mask & (1 << gameObject.layer)) != 0 && !(isTrigger && q == QueryTriggerInteraction.Ignore);
+
+        public Vector3 ClosestPoint(Vector3 p)
+        {
+            Bounds b = LocalBox;
+            Vector3 l = transform.InverseTransformPoint(p);
+            return transform.TransformPoint(Vector3.Max(b.min, Vector3.Min(b.max, l)));
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBox => new Bounds(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalBox => new Bounds(center, Vector3.one * radius * 2);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2;
+        internal override Bounds LocalBox => new Bounds(center, new Vector3(radius * 2, height, radius * 2));
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override Bounds LocalBox => sharedMesh == null ? default : sharedMesh.bounds;
+    }
+
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public Vector3 velocity { get; set; }
+        public float mass { get; set; } = 1;
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider?.transform;
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+
+        public static void SyncTransforms() { }
+
+        /// <summary>The world axis-aligned box around a local box under a transform.</summary>
+        public static Bounds WorldBounds(Transform t, Bounds local)
+        {
+            var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
+            foreach (Vector3 c in Corners(local)) { b.Encapsulate(t.TransformPoint(c)); }
+            return b;
+        }
+
+        static IEnumerable<Vector3> Corners(Bounds b)
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                yield return new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
+            }
+        }
+
+        static bool Ray(Collider c, Vector3 origin, Vector3 dir, float max, out RaycastHit hit)
+        {
+            hit = default;
+            Bounds b = c.LocalBox;
+            Vector3 o = c.transform.InverseTransformPoint(origin), d = c.transform.InverseTransformPoint(origin + dir) - o;
+            float enter = 0, exit = float.MaxValue;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(d[i]) < 1e-9f) { if (o[i] < b.min[i] || o[i] > b.max[i]) { return false; } continue; }
+                float t0 = (b.min[i] - o[i]) / d[i], t1 = (b.max[i] - o[i]) / d[i];
+                if (t0 > t1) { (t0, t1) = (t1, t0); }
+                if (t0 > enter) { enter = t0; axis = i; }
+                exit = MathF.Min(exit, t1);
+                if (enter > exit) { return false; }
+            }
+            Vector3 world = origin + dir * enter;
+            float dist = enter * dir.magnitude;
+            if (dist > max) { return false; }
+            Vector3 n = Vector3.zero;
+            if (axis >= 0) { n[axis] = -MathF.Sign(d[axis]); }
+            hit = new RaycastHit { point = world, distance = dist, collider = c, normal = axis >= 0 ? c.transform.TransformDirection(n).normalized : -1 * dir.normalized };
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) =>
+            Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, q);
+            hit = hits.Length > 0 ? hits[0] : default;
+            return hits.Length > 0;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) =>
+            Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask);
+
+        /// <summary>Every hit along the ray, nearest first.</summary>
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            foreach (Collider c in Collider.all.ToArray())
+            {
+                if (c.Live(layerMask, q) && Ray(c, origin, dir, maxDistance, out RaycastHit h)) { hits.Add(h); }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
+
+        static int Fill<T>(IList<T> found, T[] results)
+        {
+            int n = Math.Min(found.Count, results.Length);
+            for (int i = 0; i < n; i++) { results[i] = found[i]; }
+            return n;
+        }
+
+        static bool SphereTouches(Collider c, Vector3 p, float r) => (c.ClosestPoint(p) - p).sqrMagnitude <= r * r;
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Collider.all.FindAll(c => c.Live(layerMask, q) && SphereTouches(c, position, radius)).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Fill(OverlapSphere(position, radius, layerMask, q), results);
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            OverlapSphere(position, radius, layerMask, q).Length > 0;
+
+        /// <summary>Spheres along the segment, a quarter radius apart.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            int steps = Math.Max(1, (int)MathF.Ceiling((end - start).magnitude / (radius * 0.25f)));
+            for (int i = 0; i <= steps; i++) { if (CheckSphere(Vector3.Lerp(start, end, i / (float)steps), radius, layerMask, q)) { return true; } }
+            return false;
+        }
+
+        /// <summary>Separating-axis test of two oriented boxes, each given by its corners.</summary>
+        static bool BoxesTouch(Vector3[] a, Vector3[] b, Vector3[] axesA, Vector3[] axesB)
+        {
+            var axes = new List<Vector3>(axesA);
+            axes.AddRange(axesB);
+            foreach (Vector3 x in axesA) { foreach (Vector3 y in axesB) { Vector3 c = Vector3.Cross(x, y); if (c.sqrMagnitude > 1e-8f) { axes.Add(c.normalized); } } }
+            foreach (Vector3 axis in axes)
+            {
+                float amin = float.MaxValue, amax = float.MinValue, bmin = float.MaxValue, bmax = float.MinValue;
+                foreach (Vector3 p in a) { float d = Vector3.Dot(p, axis); amin = MathF.Min(amin, d); amax = MathF.Max(amax, d); }
+                foreach (Vector3 p in b) { float d = Vector3.Dot(p, axis); bmin = MathF.Min(bmin, d); bmax = MathF.Max(bmax, d); }
+                if (amax < bmin || bmax < amin) { return false; }
+            }
+            return true;
+        }
+
+        static bool BoxTouches(Collider c, Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            var mine = new List<Vector3>();
+            foreach (Vector3 p in Corners(new Bounds(Vector3.zero, halfExtents * 2))) { mine.Add(center + orientation * p); }
+            var theirs = new List<Vector3>();
+            foreach (Vector3 p in Corners(c.LocalBox)) { theirs.Add(c.transform.TransformPoint(p)); }
+            Quaternion r = c.transform.rotation;
+            return BoxesTouch(mine.ToArray(), theirs.ToArray(),
+                new[] { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward },
+                new[] { r * Vector3.right, r * Vector3.up, r * Vector3.forward });
+        }
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Collider.all.FindAll(c => c.Live(layerMask, q) && BoxTouches(c, center, halfExtents, orientation)).ToArray();
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
+
+        /// <summary>Moves the box along the direction in 2 cm steps; each collider is hit where it is first touched.</summary>
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            foreach (Collider c in Collider.all.ToArray())
+            {
+                if (!c.Live(layerMask, q)) { continue; }
+                for (float d = 0; d <= maxDistance; d += 0.02f)
+                {
+                    Vector3 at = center + dir * d;
+                    if (BoxTouches(c, at, halfExtents, orientation))
+                    {
+                        hits.Add(new RaycastHit { point = c.ClosestPoint(at), distance = d, collider = c, normal = -1 * dir });
+                        break;
+                    }
+                }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return Fill(hits, results);
+        }
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float d) => origin + direction * d;
+    }
+}
