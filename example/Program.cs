@@ -12,12 +12,14 @@ using SolteDor;
 using UnityEngine;
 
 string dir = Directory.CreateTempSubdirectory("soltedor").FullName;
-Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+var manager = new GameObject("BepInEx_Manager");
+manager.SetActive(false);
+Plugin plugin = manager.AddComponent<Plugin>();
 plugin.Config = new ConfigFile(Path.Combine(dir, Plugin.Id + ".cfg"), true);
 plugin.Logger = new ManualLogSource("SolteDor");
 plugin.Logger.LogEvent += (_, e) => Console.WriteLine(e);
 plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
-plugin.SendMessage("Awake");
+manager.SetActive(true);
 
 PrefabManager.RaiseVanillaPrefabsAvailable();
 for (int frame = 0; frame < 3; frame++) { plugin.SendMessage("Update"); }

@@ -17,12 +17,14 @@ static class Host
     static Plugin Start()
     {
         string dir = Directory.CreateTempSubdirectory("soltedor").FullName;
-        Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        var manager = new GameObject("BepInEx_Manager");
+        manager.SetActive(false);
+        Plugin plugin = manager.AddComponent<Plugin>();
         plugin.Config = new ConfigFile(Path.Combine(dir, Plugin.Id + ".cfg"), true);
         plugin.Logger = new ManualLogSource("SolteDor");
         plugin.Logger.LogEvent += (_, e) => { lock (Log) { Log.Add(e); } };
         plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
-        plugin.SendMessage("Awake");
+        manager.SetActive(true);
         return plugin;
     }
 }

@@ -14,7 +14,10 @@ namespace UnityEngine
 
     public class Object
     {
+        internal static readonly List<WeakReference<Object>> live = new();
         bool destroyed;
+
+        public Object() { live.Add(new WeakReference<Object>(this)); }
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
@@ -31,8 +34,13 @@ namespace UnityEngine
         internal virtual void OnDestroyed() { }
 
         /// <summary>A copy of the object; a game object is copied with its components and children.</summary>
-        public static T Instantiate<T>(T original) where T : Object => (T)original.Copy(null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Copy(parent);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            var copy = (T)original.Copy(parent);
+            if (copy is GameObject go) { MonoBehaviour.Wake(go); }
+            return copy;
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Instantiate(original);
@@ -76,7 +84,11 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => active = value;
+        public void SetActive(bool value)
+        {
+            active = value;
+            if (value) { MonoBehaviour.Wake(this); }
+        }
         public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
@@ -87,6 +99,7 @@ namespace UnityEngine
             c.name = name;
             components.Add(c);
             c.OnAdded();
+            if (c is MonoBehaviour m && activeInHierarchy) { m.Awake_(); }
             return c;
         }
 
@@ -283,6 +296,30 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        bool awake;
+
+        /// <summary>Runs Awake once, as the engine does when the object first becomes active.</summary>
+        internal void Awake_()
+        {
+            if (awake) { return; }
+            awake = true;
+            MethodInfo m = GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            m?.Invoke(this, null);
+        }
+
+        internal static void Wake(GameObject go)
+        {
+            if (!go.activeInHierarchy) { return; }
+            foreach (MonoBehaviour m in go.GetComponentsInChildren<MonoBehaviour>()) { m.Awake_(); }
+        }
+
+        internal override Object Copy(Transform parent)
+        {
+            var copy = (MonoBehaviour)base.Copy(parent);
+            copy.awake = false;
+            return copy;
+        }
+
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             Time.Schedule(this, methodName, time, repeatRate);
         public void Invoke(string methodName, float time) => Time.Schedule(this, methodName, time, -1);
@@ -325,6 +362,18 @@ namespace UnityEngine
             calls.RemoveAll(c => c.target == target && (method == null || c.method == method));
         internal static bool Has(MonoBehaviour target, string method) =>
             calls.Exists(c => c.target == target && c.method == method);
+    }
+
+    /// <summary>Every object that exists, found by type, as the engine's loaded assets are.</summary>
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var found = new List<T>();
+            Object.live.RemoveAll(w => !w.TryGetTarget(out _));
+            foreach (var w in Object.live) { if (w.TryGetTarget(out Object o) && o is T t && t) { found.Add(t); } }
+            return found.ToArray();
+        }
     }
 
     public static class Random
