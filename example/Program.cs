@@ -1,6 +1,6 @@
 // The host's part, as BepInEx and the game do it: create the plug-in with a config file in a
 // temporary folder, a logger that prints and Info.Location at the built DLL, call Awake, raise the
-// vanilla-prefabs event, run a few frames of Update, then print what the plug-in registered.
+// vanilla-prefabs event once its scene is loaded, run a few frames of Update, then print what the plug-in registered.
 using System;
 using System.IO;
 using BepInEx;
@@ -21,6 +21,9 @@ plugin.Logger.LogEvent += (_, e) => Console.WriteLine(e);
 plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
 manager.SetActive(true);
 
+// The game loads its scene, then tells the mods its prefabs are there.
+new GameObject("_NetScene").AddComponent<ZNetScene>();
+new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
 PrefabManager.RaiseVanillaPrefabsAvailable();
 for (int frame = 0; frame < 3; frame++) { plugin.SendMessage("Update"); }
 
@@ -28,5 +31,10 @@ Console.WriteLine("Config entries:");
 foreach (var entry in plugin.Config) { Console.WriteLine($"  [{entry.Key.Section}] {entry.Key.Key} = {entry.Value.BoxedValue}"); }
 Console.WriteLine("English translations:");
 foreach (var text in LocalizationManager.Instance.GetLocalization().GetTranslations("English")) { Console.WriteLine($"  {text.Key} = {text.Value}"); }
+Console.WriteLine("Hammer pieces:");
+foreach (var piece in PieceManager.Instance.GetPieces("Hammer"))
+{
+    Console.WriteLine($"  {piece.PiecePrefab.name}: {Localization.instance.Localize(piece.Piece.m_name)}, " + string.Join(", ", Array.ConvertAll(piece.Piece.m_resources, r => $"{r.m_resItem?.name} x{r.m_amount}")));
+}
 Console.WriteLine("Harmony patches:");
 foreach (var method in Harmony.GetAllPatchedMethods()) { Console.WriteLine($"  {method.DeclaringType?.Name}.{method.Name}"); }

@@ -1,11 +1,14 @@
 // Starts the plug-in once for all tests, as BepInEx does: a config file in a temporary folder, a
-// logger that keeps what it is told, Info.Location set, then Awake.
+// logger that keeps what it is told, Info.Location set, then Awake; then loads the game's scene and
+// raises the vanilla-prefabs event, as the game does. Tests share this world, so they run one by one.
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolteDor.Tests;
 
@@ -25,6 +28,9 @@ static class Host
         plugin.Logger.LogEvent += (_, e) => { lock (Log) { Log.Add(e); } };
         plugin.Info = new PluginInfo { Location = typeof(Plugin).Assembly.Location };
         manager.SetActive(true);
+        new GameObject("_NetScene").AddComponent<ZNetScene>();
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         return plugin;
     }
 }

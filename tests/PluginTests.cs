@@ -25,10 +25,10 @@ public class PluginTests
         Assert.Equal("Rope", english["piece_soltedor_swag_rope"]);
         Assert.Equal("Stone network", english["soltedor_way_title"]);
 
-        Assert.Equal(1, AddPiecesHandlers());
-        PrefabManager.RaiseVanillaPrefabsAvailable();
         Assert.Equal(0, AddPiecesHandlers());
+        int pieces = PieceManager.Instance.GetPieces("Hammer").Count;
         PrefabManager.RaiseVanillaPrefabsAvailable();
+        Assert.Equal(pieces, PieceManager.Instance.GetPieces("Hammer").Count);
         Assert.Empty(Host.Log.FindAll(e => e.Level == BepInEx.Logging.LogLevel.Error));
     }
 }

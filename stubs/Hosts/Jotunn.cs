@@ -1,7 +1,12 @@
 // Stand-in for Jötunn, the modding library the plug-in is built on: its id, the network
-// compatibility attribute, the vanilla-prefabs event and the text manager.
+// compatibility attribute, the vanilla-prefabs event, the text manager, custom pieces cloned from
+// the game's prefabs, prefab lookup and a flat-shaded icon renderer.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Jotunn.Configs;
+using Jotunn.Managers;
+using UnityEngine;
 
 namespace Jotunn
 {
@@ -28,8 +33,56 @@ namespace Jotunn.Utils
     }
 }
 
+namespace Jotunn.Configs
+{
+    public class RequirementConfig
+    {
+        public string Item;
+        public int Amount, AmountPerLevel;
+        public bool Recover;
+        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+        {
+            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
+        }
+    }
+
+    public class PieceConfig
+    {
+        public string Name, Description, PieceTable, Category, CraftingStation;
+        public RequirementConfig[] Requirements = [];
+    }
+}
+
 namespace Jotunn.Entities
 {
+    /// <summary>A piece cloned from a game prefab into an inactive holder, with the config's name, text and cost.</summary>
+    public class CustomPiece
+    {
+        static GameObject holder;
+        public GameObject PiecePrefab { get; }
+        public Piece Piece => PiecePrefab ? PiecePrefab.GetComponent<Piece>() : null;
+        public PieceConfig Config { get; }
+
+        public CustomPiece(string name, string baseName, PieceConfig config)
+        {
+            Config = config;
+            GameObject source = PrefabManager.Instance.GetPrefab(baseName);
+            if (!source) { return; }
+            if (!holder) { holder = new GameObject("PrefabContainer"); holder.SetActive(false); }
+            PiecePrefab = UnityEngine.Object.Instantiate(source, holder.transform);
+            PiecePrefab.name = name;
+            Piece piece = Piece;
+            if (!piece) { return; }
+            piece.m_name = config.Name;
+            piece.m_description = config.Description;
+            piece.m_resources = config.Requirements.Select(r => new Piece.Requirement
+            {
+                m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
+                m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover,
+            }).ToArray();
+        }
+    }
+
     /// <summary>One mod's texts: per language, the keys (without "$") and their text.</summary>
     public class CustomLocalization
     {
@@ -39,6 +92,7 @@ namespace Jotunn.Entities
         {
             if (!languages.TryGetValue(language, out var known)) { languages[language] = known = new(); }
             foreach (var pair in tokens) { known[pair.Key] = pair.Value; }
+            if (language == "English") { foreach (var pair in tokens) { Localization.instance.AddWord(pair.Key, pair.Value); } }
         }
 
         public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
@@ -55,6 +109,20 @@ namespace Jotunn.Managers
 {
     public class PrefabManager
     {
+        public static PrefabManager Instance { get; } = new();
+        internal readonly Dictionary<string, GameObject> prefabs = new();
+
+        /// <summary>A prefab added through Jötunn, else the game's own of that name.</summary>
+        public GameObject GetPrefab(string name) =>
+            prefabs.TryGetValue(name, out var prefab) && prefab ? prefab : ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+
+        public static class Cache
+        {
+            /// <summary>Any loaded object of the type with that name.</summary>
+            public static T GetPrefab<T>(string name) where T : UnityEngine.Object =>
+                Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == name);
+        }
+
         /// <summary>Raised once the game's own prefabs can be looked up.</summary>
         public static event Action OnVanillaPrefabsAvailable;
 
@@ -69,5 +137,84 @@ namespace Jotunn.Managers
 
         /// <summary>The calling mod's texts; every call returns the same one.</summary>
         public Jotunn.Entities.CustomLocalization GetLocalization() => localization;
+    }
+
+    public class PieceManager
+    {
+        public static PieceManager Instance { get; } = new();
+        readonly Dictionary<string, List<Jotunn.Entities.CustomPiece>> tables = new();
+
+        /// <summary>Puts the piece in its table's menu and makes its prefab known by name.</summary>
+        public void AddPiece(Jotunn.Entities.CustomPiece piece)
+        {
+            if (!tables.TryGetValue(piece.Config.PieceTable, out var table)) { tables[piece.Config.PieceTable] = table = new(); }
+            table.Add(piece);
+            PrefabManager.Instance.prefabs[piece.PiecePrefab.name] = piece.PiecePrefab;
+        }
+
+        /// <summary>The pieces in a table's menu, in the order they were added.</summary>
+        public IReadOnlyList<Jotunn.Entities.CustomPiece> GetPieces(string table) =>
+            tables.TryGetValue(table, out var list) ? list : [];
+    }
+
+    public static class GUIManager
+    {
+        /// <summary>This stand-in always draws, with RenderManager below.</summary>
+        public static bool IsHeadless() => false;
+    }
+
+    /// <summary>Draws a flat silhouette: each mesh's triangles, turned and scaled to fit, filled with the material's colour.</summary>
+    public class RenderManager
+    {
+        public static RenderManager Instance { get; } = new();
+
+        public class RenderRequest
+        {
+            public GameObject Target;
+            public Quaternion Rotation = Quaternion.identity;
+            public int Width = 128, Height = 128;
+            public bool UseCache = true;
+            public RenderRequest(GameObject target) { Target = target; }
+        }
+
+        public Sprite Render(RenderRequest request)
+        {
+            var triangles = new List<(Vector3 a, Vector3 b, Vector3 c, Color color)>();
+            Matrix4x4 toRoot = request.Target.transform.worldToLocalMatrix;
+            foreach (MeshRenderer renderer in request.Target.GetComponentsInChildren<MeshRenderer>())
+            {
+                Mesh mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
+                if (!mesh || !renderer.enabled) { continue; }
+                Matrix4x4 local = toRoot * renderer.transform.localToWorldMatrix;
+                Material material = renderer.sharedMaterial;
+                Color color = material && material.HasProperty("_Color") ? material.GetColor("_Color") : Color.white;
+                Vector3[] v = mesh.vertices.Select(p => request.Rotation * local.MultiplyPoint(p)).ToArray();
+                int[] t = mesh.triangles;
+                for (int i = 0; i + 2 < t.Length; i += 3) { triangles.Add((v[t[i]], v[t[i + 1]], v[t[i + 2]], new Color(color.r, color.g, color.b, 1f))); }
+            }
+            if (triangles.Count == 0) { return null; }
+            var points = triangles.SelectMany(t => new[] { t.a, t.b, t.c }).ToList();
+            float minX = points.Min(p => p.x), minY = points.Min(p => p.y);
+            float scale = Mathf.Min(request.Width / Mathf.Max(1e-4f, points.Max(p => p.x) - minX), request.Height / Mathf.Max(1e-4f, points.Max(p => p.y) - minY)) * 0.999f;
+            var pixels = new Color[request.Width * request.Height];
+            foreach (var (a, b, c, color) in triangles)
+            {
+                Vector2 p0 = new((a.x - minX) * scale, (a.y - minY) * scale), p1 = new((b.x - minX) * scale, (b.y - minY) * scale), p2 = new((c.x - minX) * scale, (c.y - minY) * scale);
+                float area = (p1.x - p0.x) * (p2.y - p0.y) - (p2.x - p0.x) * (p1.y - p0.y);
+                if (Mathf.Abs(area) < 1e-6f) { continue; }
+                for (int y = Mathf.FloorToInt(Mathf.Min(p0.y, Mathf.Min(p1.y, p2.y))); y <= Mathf.Min(request.Height - 1, Mathf.CeilToInt(Mathf.Max(p0.y, Mathf.Max(p1.y, p2.y)))); y++)
+                    for (int x = Mathf.FloorToInt(Mathf.Min(p0.x, Mathf.Min(p1.x, p2.x))); x <= Mathf.Min(request.Width - 1, Mathf.CeilToInt(Mathf.Max(p0.x, Mathf.Max(p1.x, p2.x)))); x++)
+                    {
+                        float px = x + 0.5f, py = y + 0.5f;
+                        float w0 = ((p1.x - px) * (p2.y - py) - (p2.x - px) * (p1.y - py)) / area;
+                        float w1 = ((p2.x - px) * (p0.y - py) - (p0.x - px) * (p2.y - py)) / area;
+                        if (x >= 0 && y >= 0 && w0 >= 0 && w1 >= 0 && w0 + w1 <= 1) { pixels[y * request.Width + x] = color; }
+                    }
+            }
+            var texture = new Texture2D(request.Width, request.Height, TextureFormat.RGBA32, false) { name = request.Target.name };
+            texture.SetPixels(pixels);
+            texture.Apply();
+            return Sprite.Create(texture, new Rect(0, 0, request.Width, request.Height), new Vector2(0.5f, 0.5f));
+        }
     }
 }

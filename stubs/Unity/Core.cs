@@ -43,9 +43,10 @@ namespace UnityEngine
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = Instantiate(original);
+            var copy = (T)original.Copy(null);
             Transform t = copy is GameObject go ? go.transform : (copy as Component)?.transform;
             if (t != null) { t.position = position; t.rotation = rotation; }
+            if (copy is GameObject placed) { MonoBehaviour.Wake(placed); }
             return copy;
         }
 
@@ -213,6 +214,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => m_parent; set => SetParent(value); }
+        public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parent) { if (t == other) { return true; } } return false; }
         public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
@@ -362,6 +364,17 @@ namespace UnityEngine
             calls.RemoveAll(c => c.target == target && (method == null || c.method == method));
         internal static bool Has(MonoBehaviour target, string method) =>
             calls.Exists(c => c.target == target && c.method == method);
+    }
+
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    /// <summary>An animation player's parameters; it has no clips to play here.</summary>
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, object> parameters = new();
+        public AnimatorCullingMode cullingMode { get; set; }
+        public void SetInteger(string name, int value) => parameters[name] = value;
+        public void Update(float deltaTime) { }
     }
 
     /// <summary>Every object that exists, found by type, as the engine's loaded assets are.</summary>

@@ -4,11 +4,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
@@ -20,20 +22,54 @@ namespace UnityEngine
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
 
+    public struct CombineInstance
+    {
+        public Mesh mesh;
+        public Matrix4x4 transform;
+    }
+
     public class Mesh : Object
     {
+        List<int[]> subMeshes = [[]];
         public Vector3[] vertices { get; set; } = [];
         public Vector2[] uv { get; set; } = [];
-        public int[] triangles { get; set; } = [];
+        /// <summary>Every submesh's triangles in turn; setting it leaves one submesh.</summary>
+        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set => subMeshes = [value]; }
         public Vector3[] normals { get; set; } = [];
         public Color[] colors { get; set; } = [];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set { while (subMeshes.Count < value) { subMeshes.Add([]); } subMeshes.RemoveRange(value, subMeshes.Count - value); }
+        }
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => subMeshes[submesh] = t.ToArray();
+        public int[] GetTriangles(int submesh) => subMeshes[submesh];
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+
+        /// <summary>The meshes, each moved by its matrix, joined into this one as a single submesh.</summary>
+        public void CombineMeshes(CombineInstance[] parts, bool mergeSubMeshes, bool useMatrices)
+        {
+            List<Vector3> v = [], n = [];
+            List<Vector2> u = [];
+            List<int> t = [];
+            foreach (CombineInstance part in parts)
+            {
+                Matrix4x4 m = useMatrices ? part.transform : Matrix4x4.identity;
+                int first = v.Count;
+                v.AddRange(part.mesh.vertices.Select(m.MultiplyPoint));
+                n.AddRange(part.mesh.normals.Length == part.mesh.vertexCount ? part.mesh.normals.Select(x => m.MultiplyVector(x).normalized) : new Vector3[part.mesh.vertexCount]);
+                u.AddRange(part.mesh.uv.Length == part.mesh.vertexCount ? part.mesh.uv : new Vector2[part.mesh.vertexCount]);
+                t.AddRange(part.mesh.triangles.Select(i => i + first));
+            }
+            vertices = v.ToArray(); normals = n.ToArray(); uv = u.ToArray(); triangles = t.ToArray();
+            RecalculateBounds();
+        }
 
         public void RecalculateBounds()
         {

@@ -1,0 +1,415 @@
+// Stand-in for the survival game the plug-in is loaded into: its network objects and saved
+// values, a scene of a few of its prefabs as plain data, pieces with wear and support, the build
+// hammer's ghost and placement, camera, input, texts, no-build places and wards. Only the members
+// the plug-in calls, doing the work with plain data and the Unity stand-in's physics.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public static class StringExtensionMethods
+{
+    /// <summary>A hash of the text that is the same on every machine and every run (FNV-1a).</summary>
+    public static int GetStableHashCode(this string text)
+    {
+        uint hash = 2166136261;
+        foreach (char c in text) { hash = (hash ^ c) * 16777619; }
+        return unchecked((int)hash);
+    }
+}
+
+public interface IPlaced
+{
+    void OnPlaced();
+}
+
+public enum GlobalKeys { NoBuildCost }
+
+/// <summary>A network object's saved values, by hashed key.</summary>
+public class ZDO
+{
+    readonly Dictionary<int, object> values = new();
+
+    T Get<T>(int key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
+    public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
+    public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
+    public string GetString(int key, string fallback = "") => Get(key, fallback);
+    public void Set(int key, Vector3 value) => values[key] = value;
+    public void Set(int key, float value) => values[key] = value;
+    public void Set(int key, string value) => values[key] = value;
+}
+
+public class ZNetView : MonoBehaviour
+{
+    /// <summary>Set while ghosts are made, so they get no saved values.</summary>
+    public static bool m_forceDisableInit;
+    ZDO zdo;
+
+    void Awake()
+    {
+        if (!m_forceDisableInit) { zdo = new ZDO(); }
+    }
+
+    public bool IsValid() => zdo != null;
+    public ZDO GetZDO() => zdo;
+    /// <summary>There is one machine here, so it owns every object.</summary>
+    public bool IsOwner() => zdo != null;
+}
+
+/// <summary>The game's prefabs and the area around the player that is loaded.</summary>
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    /// <summary>Zones of 64 m around the player's zone that are loaded.</summary>
+    public int m_activeArea = 2;
+    readonly Dictionary<string, GameObject> prefabs = new();
+    readonly List<Material> materials = new();
+
+    void Awake()
+    {
+        instance = this;
+        var holder = new GameObject("_prefabs");
+        holder.SetActive(false);
+        foreach (string name in new[] { "ironchest", "GrapplingHookWire", "cauldron_chain", "BlackMetalChest_mat", "wood" })
+        {
+            var m = new Material(Shader.Find("Custom/Piece")) { name = name };
+            m.SetColor("_Color", Color.white);
+            m.SetColor("_MetalColor", Color.white);
+            m.SetFloat("_Metallic", 0.5f);
+            m.SetTexture("_MainTex", Texture2D.whiteTexture);
+            materials.Add(m);
+        }
+        AddPiece(holder, "wood_pole", new Vector3(0.2f, 1f, 0.2f), WearNTear.MaterialType.Wood);
+        GameObject pole = AddPiece(holder, "wood_pole2", new Vector3(0.2f, 2f, 0.2f), WearNTear.MaterialType.Wood);
+        var model = new GameObject("New");
+        model.transform.SetParent(pole.transform, false);
+        model.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(0.2f, 2f, 0.2f));
+        model.AddComponent<MeshRenderer>().sharedMaterial = materials[4];
+        AddPiece(holder, "iron_grate", new Vector3(1f, 1f, 0.1f), WearNTear.MaterialType.Iron);
+        AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood);
+        AddPiece(holder, "stone_wall_4x2", new Vector3(4f, 2f, 1f), WearNTear.MaterialType.Stone);
+        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone" })
+        {
+            GameObject go = Add(holder, item);
+            var icon = new Texture2D(32, 32) { name = item };
+            go.AddComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + item.ToLowerInvariant(), m_icons = [Sprite.Create(icon, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f))] };
+        }
+    }
+
+    GameObject Add(GameObject holder, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        prefabs[name] = go;
+        return go;
+    }
+
+    GameObject AddPiece(GameObject holder, string name, Vector3 size, WearNTear.MaterialType material)
+    {
+        GameObject go = Add(holder, name);
+        go.layer = LayerMask.NameToLayer("piece");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>().m_name = "$piece_" + name;
+        go.AddComponent<WearNTear>().m_materialType = material;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = new Vector3(0f, size.y / 2f, 0f);
+        return go;
+    }
+
+    static Mesh Box(Vector3 size)
+    {
+        var v = new List<Vector3>();
+        for (int i = 0; i < 8; i++) { v.Add(new Vector3((i & 1) == 0 ? -size.x / 2 : size.x / 2, (i & 2) == 0 ? 0 : size.y, (i & 4) == 0 ? -size.z / 2 : size.z / 2)); }
+        var mesh = new Mesh { name = "box" };
+        mesh.SetVertices(v);
+        mesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    public GameObject GetPrefab(string name) => prefabs.TryGetValue(name, out GameObject go) ? go : null;
+
+    static Vector2Int Zone(Vector3 p) => new(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
+
+    /// <summary>Whether the point's zone lies beyond the active area around the player.</summary>
+    public bool OutsideActiveArea(Vector3 point)
+    {
+        if (!Player.m_localPlayer) { return false; }
+        Vector2Int a = Zone(point), b = Zone(Player.m_localPlayer.transform.position);
+        return Math.Max(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y)) > m_activeArea;
+    }
+
+    /// <summary>Zones in the active area are loaded at once here.</summary>
+    public bool IsAreaReady(Vector3 point) => !OutsideActiveArea(point);
+}
+
+public struct Vector2Int
+{
+    public int x, y;
+    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public readonly HashSet<GlobalKeys> m_globalKeys = new();
+    void Awake() => instance = this;
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+}
+
+public class Ship : MonoBehaviour
+{
+}
+
+public class HitData
+{
+}
+
+/// <summary>The game's item stand, whose figure takes poses from its animator.</summary>
+public class ArmorStand : MonoBehaviour
+{
+    public Animator m_poseAnimator;
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new();
+
+    public class ItemData
+    {
+        public SharedData m_shared = new();
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public Sprite[] m_icons = [];
+        }
+    }
+}
+
+public class Piece : MonoBehaviour
+{
+    public Sprite m_icon;
+    public string m_name = "", m_description = "";
+    public bool m_canRotate = true, m_clipEverything, m_noClipping, m_groundPiece, m_groundOnly;
+    public Requirement[] m_resources = [];
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1, m_amountPerLevel = 1;
+        public bool m_recover = true;
+    }
+
+    /// <summary>The snap points (children tagged snappoint) of every piece with a collider within radius of the point.</summary>
+    public static void GetSnapPoints(Vector3 point, float radius, List<Transform> points, List<Piece> pieces)
+    {
+        foreach (Collider c in Physics.OverlapSphere(point, radius, LayerMask.GetMask("piece", "piece_nonsolid")))
+        {
+            Piece piece = c.GetComponentInParent<Piece>();
+            if (!piece || pieces.Contains(piece)) { continue; }
+            pieces.Add(piece);
+            points.AddRange(piece.GetComponentsInChildren<Transform>(true).Where(t => t.gameObject.CompareTag("snappoint")));
+        }
+    }
+}
+
+/// <summary>A piece's health, its wear from lack of support and its removal.</summary>
+public class WearNTear : MonoBehaviour
+{
+    public enum MaterialType { Wood, Stone, Iron, HardWood }
+
+    static readonly int HealthKey = "health".GetStableHashCode();
+    public bool m_noSupportWear = true, m_supports = true, m_autoCreateFragments = true;
+    public GameObject m_new, m_worn, m_broken;
+    public GameObject[] m_fragmentRoots;
+    public MaterialType m_materialType;
+    public Vector3 m_comOffset;
+    public List<Collider> m_colliders;
+    public List<Bounds> m_bounds;
+    public float m_health = 100f;
+    ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview && m_nview.IsValid()) { InvokeRepeating("UpdateWear", 1f, 1f); }
+    }
+
+    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(HealthKey, m_health) : m_health;
+
+    /// <summary>Takes the damage off the saved health; at none left the piece is removed.</summary>
+    public bool ApplyDamage(float damage, HitData hitData = null)
+    {
+        if (!m_nview || !m_nview.IsValid() || damage <= 0f) { return false; }
+        float health = GetHealth() - damage;
+        m_nview.GetZDO().Set(HealthKey, health);
+        if (health <= 0f) { Remove(); }
+        return true;
+    }
+
+    /// <summary>A piece that wears without support loses a tenth of its health each update while nothing outside it touches it.</summary>
+    public void UpdateWear()
+    {
+        if (!m_nview || !m_nview.IsValid() || !m_noSupportWear) { return; }
+        bool supported = Physics.OverlapSphere(transform.position, 0.5f, LayerMask.GetMask("piece", "terrain", "static_solid", "Default"))
+            .Any(c => !c.transform.IsChildOf(transform));
+        if (!supported) { ApplyDamage(m_health / 10f); }
+    }
+
+    public void Remove(bool blockDrop = false)
+    {
+        if (m_nview && m_nview.IsValid()) { Destroy(gameObject); }
+    }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    void Awake() => instance = this;
+}
+
+/// <summary>Input as the host sets it: buttons held and the wheel's movement this frame.</summary>
+public static class ZInput
+{
+    public static readonly HashSet<string> s_held = new();
+    public static float s_scroll;
+    public static bool GetButton(string name) => s_held.Contains(name);
+    public static float GetMouseScrollWheel() => s_scroll;
+}
+
+public static class Hud
+{
+    /// <summary>This stand-in has no piece menu to open.</summary>
+    public static bool IsPieceSelectionVisible() => false;
+}
+
+public static class MessageHud
+{
+    public enum MessageType { TopLeft = 1, Center }
+}
+
+/// <summary>The texts by key; Localize replaces each $key that has one.</summary>
+public class Localization
+{
+    public static Localization instance { get; } = new();
+    readonly Dictionary<string, string> words = new();
+    public void AddWord(string key, string text) => words[key] = text;
+    public string Localize(string text) => Regex.Replace(text, @"\$(\w+)", m => words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Value);
+}
+
+/// <summary>A place of the world; one marked no-build allows no building within its radius.</summary>
+public class Location : MonoBehaviour
+{
+    static readonly List<Location> all = new();
+    public bool m_noBuild = true;
+    public float m_exteriorRadius = 20f;
+    void Awake() => all.Add(this);
+
+    public static bool IsInsideNoBuildLocation(Vector3 point) =>
+        all.Any(l => l && l.m_noBuild && Vector3.Distance(l.transform.position, point) < l.m_exteriorRadius);
+}
+
+/// <summary>A ward: within its radius only players it permits may build.</summary>
+public class PrivateArea : MonoBehaviour
+{
+    static readonly List<PrivateArea> all = new();
+    public float m_radius = 32f;
+    public bool m_enabled = true, m_permitsLocalPlayer;
+    void Awake() => all.Add(this);
+
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) =>
+        !all.Any(a => a && a.m_enabled && !a.m_permitsLocalPlayer && Vector3.Distance(a.transform.position, point) < a.m_radius + radius);
+}
+
+/// <summary>The builder: a chosen piece, its ghost at the camera's aim, and placing it.</summary>
+public class Player : MonoBehaviour
+{
+    public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, NoRayHits }
+
+    public static Player m_localPlayer;
+    public GameObject m_placementGhost, m_placementMarkerInstance;
+    public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    public int m_placeRayMask;
+    public float m_scrollAmountThreshold = 0.1f;
+    /// <summary>The last message shown to the player, with its keys replaced.</summary>
+    public string m_message = "";
+    public bool m_placementGhostValid;
+    Piece selected;
+
+    void Awake()
+    {
+        m_localPlayer = this;
+        m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+        m_placementMarkerInstance = new GameObject("placementmarker");
+        m_placementMarkerInstance.SetActive(false);
+    }
+
+    /// <summary>The host's part: the piece chosen from the hammer's menu, or null to put the hammer away.</summary>
+    public void SetSelectedPiece(Piece piece)
+    {
+        selected = piece;
+        if (m_placementGhost) { Destroy(m_placementGhost); }
+        m_placementGhost = null;
+    }
+
+    public Piece GetSelectedPiece() => selected;
+    public bool InPlaceMode() => selected != null;
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
+        m_message = Localization.instance.Localize(msg);
+
+    public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>Puts the ghost where the camera's ray meets something and judges the spot.</summary>
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (!selected) { return; }
+        if (!m_placementGhost)
+        {
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = Instantiate(selected.gameObject);
+            ZNetView.m_forceDisableInit = false;
+            m_placementGhost.name = selected.name;
+        }
+        Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
+        if (!cam || !Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 50f, m_placeRayMask))
+        {
+            m_placementGhost.SetActive(false);
+            m_placementMarkerInstance.SetActive(false);
+            m_placementStatus = PlacementStatus.NoRayHits;
+            return;
+        }
+        m_placementGhost.SetActive(true);
+        m_placementGhost.transform.position = hit.point;
+        m_placementGhost.transform.rotation = Quaternion.identity;
+        m_placementMarkerInstance.SetActive(true);
+        m_placementMarkerInstance.transform.position = hit.point;
+        m_placementStatus = Location.IsInsideNoBuildLocation(hit.point) ? PlacementStatus.NoBuildZone
+            : !PrivateArea.CheckAccess(hit.point, 0f, flashGuardStone) ? PlacementStatus.PrivateZone : PlacementStatus.Valid;
+        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    /// <summary>One frame of build mode: the ghost follows the aim.</summary>
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (InPlaceMode()) { UpdatePlacementGhost(false); }
+    }
+
+    /// <summary>Builds the piece where its ghost stands, when the spot is valid.</summary>
+    public bool TryPlacePiece(Piece piece)
+    {
+        UpdatePlacementGhost(true);
+        if (m_placementStatus != PlacementStatus.Valid || !m_placementGhost)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            return false;
+        }
+        GameObject placed = Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
+        foreach (IPlaced p in placed.GetComponentsInChildren<IPlaced>()) { p.OnPlaced(); }
+        return true;
+    }
+}
