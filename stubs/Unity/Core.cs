@@ -53,6 +53,7 @@ namespace UnityEngine
         internal virtual Object Copy(Transform parent)
         {
             var o = (Object)MemberwiseClone();
+            live.Add(new WeakReference<Object>(o));
             o.name = name + "(Clone)";
             return o;
         }

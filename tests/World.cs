@@ -1,0 +1,65 @@
+// A small world to build in, as the game would hold it: ground, posts, the camera the hammer aims
+// with and the local player, who places pieces the two-hit way through the game's own calls.
+using System.Linq;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace SolteDor.Tests;
+
+static class World
+{
+    public static readonly Player Player;
+
+    static World() => Player = Make();
+
+    static Player Make()
+    {
+        _ = Host.Plugin;
+        var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
+        BoxCollider box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(2000f, 1f, 2000f);
+        box.center = new Vector3(0f, -0.5f, 0f);
+        new GameObject("camera").AddComponent<GameCamera>();
+        return new GameObject("player").AddComponent<Player>();
+    }
+
+    /// <summary>A 0.3 m post on the piece layer whose top is at the point.</summary>
+    public static GameObject Post(Vector3 top, string layer = "piece")
+    {
+        var post = new GameObject("post") { layer = LayerMask.NameToLayer(layer) };
+        post.transform.position = top;
+        BoxCollider box = post.AddComponent<BoxCollider>();
+        box.size = new Vector3(0.3f, top.y, 0.3f);
+        box.center = new Vector3(0f, -top.y / 2f, 0f);
+        return post;
+    }
+
+    /// <summary>Points the camera down at the point from half a metre back and two up.</summary>
+    public static void Aim(Vector3 point)
+    {
+        Transform cam = GameCamera.instance.transform;
+        cam.position = point + new Vector3(0f, 2f, -0.5f);
+        cam.forward = point - cam.position;
+    }
+
+    public static Piece Select(string prefab)
+    {
+        Piece piece = PrefabManager.Instance.GetPrefab(prefab).GetComponent<Piece>();
+        Player.SetSelectedPiece(piece);
+        return piece;
+    }
+
+    /// <summary>Hits once at a and once at b; the piece built, or null when the second hit is refused.</summary>
+    public static T Place<T>(string prefab, Vector3 a, Vector3 b) where T : Object
+    {
+        Piece piece = Select(prefab);
+        Player.transform.position = a;
+        Aim(a);
+        Assert.False(Player.TryPlacePiece(piece));
+        T[] before = Resources.FindObjectsOfTypeAll<T>();
+        Aim(b);
+        Player.UpdatePlacement(true, 0.02f);
+        return Player.TryPlacePiece(piece) ? Resources.FindObjectsOfTypeAll<T>().Except(before).Single() : null;
+    }
+}
