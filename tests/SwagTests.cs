@@ -55,5 +55,148 @@ public class SwagTests
         Assert.Contains(swag.GetComponentsInChildren<Transform>(true), t => t.name == "$hud_snappoint_end2" && Vector3.Distance(t.position, b) < 0.01f);
         Assert.All(swag.GetComponentsInChildren<BoxCollider>(), c => Assert.Equal("piece_nonsolid", LayerMask.LayerToName(c.gameObject.layer)));
         Assert.False(SwagPlacing.Choosing);
+
+        GameObject loaded = ZNetScene.instance.Load(World.Player.GetSelectedPiece().gameObject, swag.GetComponent<ZNetView>().GetZDO(), swag.transform.position, swag.transform.rotation);
+        Swag again = loaded.GetComponent<Swag>();
+        Assert.Equal((swag.End, swag.Sag), (again.End, again.Sag));
+        Assert.Equal(swag.GetComponentsInChildren<BoxCollider>().Length, again.GetComponentsInChildren<BoxCollider>().Length);
+        Object.Destroy(loaded);
+    }
+
+    [Fact]
+    public void SecondHitIsRefusedPastTheLengthLimitsUnlessTheLongestEntryIsOnAndTheFirstEndStays()
+    {
+        Vector3 a = new(200f, 3f, 0f);
+        World.Post(a);
+        World.Post(a + new Vector3(0.3f, 0f, 0f));
+        World.Post(a + new Vector3(0f, 0f, 56f));
+        Assert.Null(World.Place<Swag>("SolteDor_SwagChainIron", a, a + new Vector3(0f, 0f, 56f)));
+        Assert.Equal("Too long: up to 48 m", World.Player.m_message);
+        Assert.Equal(Player.PlacementStatus.Invalid, World.Player.m_placementStatus);
+        Assert.True(SwagPlacing.Choosing);
+        World.Aim(a + new Vector3(0.3f, 0f, 0f));
+        Assert.False(World.Player.TryPlacePiece(World.Player.GetSelectedPiece()));
+        Assert.Equal("Too short", World.Player.m_message);
+
+        SwagPieces.Longest.Value = true;
+        try
+        {
+            World.Aim(a + new Vector3(0f, 0f, 56f));
+            Assert.True(World.Player.TryPlacePiece(World.Player.GetSelectedPiece()));
+        }
+        finally { SwagPieces.Longest.Value = false; }
+        Assert.Equal((48f, 64f, 32f, 12f, 1f), (SwagPieces.MaxFor(0), SwagPieces.LongestMax, SwagPieces.MaxFor(SwagPieces.Bridge), SwagPieces.MaxFor(SwagPieces.Lintel), SwagPieces.MinFor(SwagPieces.Lintel)));
+    }
+
+    [Fact]
+    public void BothEndsMustShareAShipTheFirstEndFollowsItAndIsDroppedWhenItGoes()
+    {
+        var ship = new GameObject("ship") { layer = LayerMask.NameToLayer("vehicle") };
+        ship.AddComponent<Ship>();
+        ship.transform.position = new Vector3(300f, 2f, 0f);
+        BoxCollider deck = ship.AddComponent<BoxCollider>();
+        deck.size = new Vector3(4f, 1f, 12f);
+        Vector3 onDeck = new(300f, 2.5f, 4f);
+        Vector3 land = World.Post(new Vector3(300f, 3f, 10f)).transform.position;
+
+        Assert.Null(World.Place<Swag>("SolteDor_SwagRope", onDeck, land));
+        Assert.Equal("Both ends on the same ship, or both off it", World.Player.m_message);
+        Assert.False(World.Player.m_placementGhostValid);
+
+        World.Aim(onDeck + new Vector3(0f, 0f, -6f));
+        ship.transform.position += new Vector3(0f, 0f, -1f);
+        World.Player.UpdatePlacement(true, 0.02f);
+        Assert.True(Vector3.Distance(onDeck + new Vector3(0f, 0f, -1f), World.Player.m_placementGhost.transform.position) < 0.01f);
+
+        Object.Destroy(ship);
+        World.Player.UpdatePlacement(true, 0.02f);
+        Assert.False(SwagPlacing.Choosing);
+        Assert.Equal("First end dropped", World.Player.m_message);
+    }
+
+    [Fact]
+    public void TheGhostIsJudgedFromTheFirstEndInsideAWard()
+    {
+        Vector3 a = new(400f, 3f, 0f), b = new(400f, 3f, 6f);
+        World.Post(a);
+        World.Post(b);
+        Piece piece = World.Select("SolteDor_SwagRope");
+        World.Player.transform.position = a;
+        World.Aim(a);
+        World.Player.TryPlacePiece(piece);
+        var ward = new GameObject("ward").AddComponent<PrivateArea>();
+        ward.transform.position = a;
+        ward.m_radius = 3f;
+        try
+        {
+            World.Aim(b);
+            World.Player.UpdatePlacement(true, 0.02f);
+            Assert.Equal(Player.PlacementStatus.PrivateZone, World.Player.m_placementStatus);
+            Assert.True(Vector3.Distance(a, World.Player.m_placementGhost.transform.position) < 0.01f);
+        }
+        finally { Object.Destroy(ward); SwagPlacing.Cancel(World.Player, false); }
+    }
+
+    [Fact]
+    public void ARopeFallsOnTheSecondCheckInARowThatFindsAnEndHoldingNothingUnlessItsShipIsNotLoaded()
+    {
+        Vector3 a = new(500f, 3f, 0f), b = new(500f, 3f, 8f);
+        World.Post(a);
+        GameObject far = World.Post(b);
+        Swag swag = World.Place<Swag>("SolteDor_SwagRope", a, b);
+        for (int s = 0; s < 30; s++) { Time.Advance(1f); }
+        Assert.True(swag);
+        Object.Destroy(far);
+        Time.Advance(3f);
+        Assert.True(swag);
+        Time.Advance(3f);
+        Assert.False(swag);
+
+        far = World.Post(b);
+        Swag onShip = World.Place<Swag>("SolteDor_SwagRope", a, b);
+        onShip.GetComponent<ZNetView>().GetZDO().Set("ShipBuild_ParentUUID".GetStableHashCode(), "ship-1");
+        Object.Destroy(far);
+        for (int s = 0; s < 30; s++) { Time.Advance(1f); }
+        Assert.True(onShip);
+    }
+
+    [Fact]
+    public void SteadyPiecesTakeOnlyDamageThatComesWithAHitAndNoSupportWear()
+    {
+        Vector3 a = new(600f, 3f, 0f), b = new(600f, 3f, 8f);
+        World.Post(a);
+        World.Post(b);
+        WearNTear wear = World.Place<Swag>("SolteDor_SwagChainBronze", a, b).GetComponent<WearNTear>();
+        Assert.False(wear.ApplyDamage(30f));
+        Assert.Equal(100f, wear.GetHealth());
+        Assert.True(wear.ApplyDamage(30f, new HitData()));
+        Assert.Equal(70f, wear.GetHealth());
+        wear.m_noSupportWear = true;
+        wear.UpdateWear();
+        Assert.False(wear.m_noSupportWear);
+        Assert.Equal(70f, wear.GetHealth());
+    }
+
+    [Fact]
+    public void TheBridgeKeepsToAShallowSagAndGetsDeckAndRailColliders()
+    {
+        Vector3 a = new(700f, 3f, 0f), b = new(700f, 3f, 10f);
+        World.Post(a);
+        World.Post(b);
+        Piece piece = World.Select("SolteDor_RopeBridge");
+        World.Player.transform.position = a;
+        World.Aim(a);
+        World.Player.TryPlacePiece(piece);
+        World.Aim(b);
+        ZInput.s_scroll = -100f;
+        World.Player.UpdatePlacement(true, 0.02f);
+        ZInput.s_scroll = 0f;
+        Assert.True(World.Player.TryPlacePiece(piece));
+        Swag bridge = Resources.FindObjectsOfTypeAll<Swag>().Single(s => s.Placed && s.m_kind == SwagPieces.Bridge);
+        Assert.Equal(SwagPieces.BridgeSagMax, bridge.Sag);
+        BoxCollider[] boxes = bridge.GetComponentsInChildren<BoxCollider>();
+        Assert.Equal(2 * boxes.Count(c => c.name == "deck_collider"), boxes.Count(c => c.name == "rail_collider"));
+        Assert.All(boxes, c => Assert.Equal(bridge.gameObject.layer, c.gameObject.layer));
+        Assert.Contains(bridge.GetComponentsInChildren<MeshRenderer>(), r => r.sharedMaterial == SwagPieces.PlankWood);
     }
 }

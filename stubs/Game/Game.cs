@@ -45,11 +45,14 @@ public class ZNetView : MonoBehaviour
 {
     /// <summary>Set while ghosts are made, so they get no saved values.</summary>
     public static bool m_forceDisableInit;
+    /// <summary>Set while a saved object is loaded, so its view takes the saved values.</summary>
+    public static ZDO m_initZDO;
     ZDO zdo;
 
     void Awake()
     {
-        if (!m_forceDisableInit) { zdo = new ZDO(); }
+        zdo = m_initZDO ?? (m_forceDisableInit ? null : new ZDO());
+        m_initZDO = null;
     }
 
     public bool IsValid() => zdo != null;
@@ -128,6 +131,13 @@ public class ZNetScene : MonoBehaviour
         mesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
         mesh.RecalculateBounds();
         return mesh;
+    }
+
+    /// <summary>Creates the object of a saved ZDO from its prefab, as when its area loads again.</summary>
+    public GameObject Load(GameObject prefab, ZDO zdo, Vector3 position, Quaternion rotation)
+    {
+        ZNetView.m_initZDO = zdo;
+        return Instantiate(prefab, position, rotation);
     }
 
     public GameObject GetPrefab(string name) => prefabs.TryGetValue(name, out GameObject go) ? go : null;
