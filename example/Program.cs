@@ -25,7 +25,7 @@ manager.SetActive(true);
 new GameObject("_NetScene").AddComponent<ZNetScene>();
 new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
 PrefabManager.RaiseVanillaPrefabsAvailable();
-for (int frame = 0; frame < 3; frame++) { plugin.SendMessage("Update"); }
+for (int frame = 0; frame < 3; frame++) { Time.Advance(0.02f); }
 
 Console.WriteLine("Config entries:");
 foreach (var entry in plugin.Config) { Console.WriteLine($"  [{entry.Key.Section}] {entry.Key.Key} = {entry.Value.BoxedValue}"); }

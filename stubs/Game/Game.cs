@@ -27,6 +27,11 @@ public interface IPlaced
 
 public enum GlobalKeys { NoBuildCost }
 
+public static class ZDOVars
+{
+    public static readonly int s_state = "state".GetStableHashCode();
+}
+
 /// <summary>A network object's saved values, by hashed key.</summary>
 public class ZDO
 {
@@ -36,6 +41,8 @@ public class ZDO
     public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
     public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
     public string GetString(int key, string fallback = "") => Get(key, fallback);
+    public int GetInt(int key, int fallback = 0) => Get(key, fallback);
+    public void Set(int key, int value) => values[key] = value;
     public void Set(int key, Vector3 value) => values[key] = value;
     public void Set(int key, float value) => values[key] = value;
     public void Set(int key, string value) => values[key] = value;
@@ -53,6 +60,16 @@ public class ZNetView : MonoBehaviour
     {
         zdo = m_initZDO ?? (m_forceDisableInit ? null : new ZDO());
         m_initZDO = null;
+    }
+
+    readonly Dictionary<string, Delegate> rpcs = new();
+
+    public void Register<T>(string name, Action<long, T> handler) => rpcs[name] = handler;
+
+    /// <summary>There is one peer here, so a call reaches this object's own handler at once.</summary>
+    public void InvokeRPC(string name, params object[] parameters)
+    {
+        if (rpcs.TryGetValue(name, out Delegate handler)) { handler.DynamicInvoke([0L, .. parameters]); }
     }
 
     public bool IsValid() => zdo != null;
@@ -75,7 +92,7 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         var holder = new GameObject("_prefabs");
         holder.SetActive(false);
-        foreach (string name in new[] { "ironchest", "GrapplingHookWire", "cauldron_chain", "BlackMetalChest_mat", "wood" })
+        foreach (string name in new[] { "ironchest", "GrapplingHookWire", "cauldron_chain", "BlackMetalChest_mat", "wood", "stone" })
         {
             var m = new Material(Shader.Find("Custom/Piece")) { name = name };
             m.SetColor("_Color", Color.white);
@@ -93,7 +110,14 @@ public class ZNetScene : MonoBehaviour
         AddPiece(holder, "iron_grate", new Vector3(1f, 1f, 0.1f), WearNTear.MaterialType.Iron);
         AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood);
         AddPiece(holder, "stone_wall_4x2", new Vector3(4f, 2f, 1f), WearNTear.MaterialType.Stone);
-        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone" })
+        GameObject block = AddPiece(holder, "stone_wall_1x1", Vector3.one, WearNTear.MaterialType.Stone);
+        var stone = new GameObject("New");
+        stone.transform.SetParent(block.transform, false);
+        stone.AddComponent<MeshFilter>().sharedMesh = Box(Vector3.one);
+        stone.AddComponent<MeshRenderer>().sharedMaterial = materials[5];
+        Add(holder, "sfx_metalgate_open");
+        Add(holder, "sfx_metalgate_close");
+        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood" })
         {
             GameObject go = Add(holder, item);
             var icon = new Texture2D(32, 32) { name = item };
@@ -205,6 +229,7 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public string m_name = "", m_description = "";
     public bool m_canRotate = true, m_clipEverything, m_noClipping, m_groundPiece, m_groundOnly;
+    public int m_comfort;
     public Requirement[] m_resources = [];
 
     public class Requirement
@@ -234,7 +259,7 @@ public class WearNTear : MonoBehaviour
 
     static readonly int HealthKey = "health".GetStableHashCode();
     public bool m_noSupportWear = true, m_supports = true, m_autoCreateFragments = true;
-    public GameObject m_new, m_worn, m_broken;
+    public GameObject m_new, m_worn, m_broken, m_wet;
     public GameObject[] m_fragmentRoots;
     public MaterialType m_materialType;
     public Vector3 m_comOffset;
@@ -335,8 +360,29 @@ public class PrivateArea : MonoBehaviour
         !all.Any(a => a && a.m_enabled && !a.m_permitsLocalPlayer && Vector3.Distance(a.transform.position, point) < a.m_radius + radius);
 }
 
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public class Humanoid : MonoBehaviour
+{
+    /// <summary>The last message shown to this character, with its keys replaced.</summary>
+    public string m_message = "";
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
+        m_message = Localization.instance.Localize(msg);
+}
+
 /// <summary>The builder: a chosen piece, its ghost at the camera's aim, and placing it.</summary>
-public class Player : MonoBehaviour
+public class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, NoRayHits }
 
@@ -345,8 +391,6 @@ public class Player : MonoBehaviour
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public int m_placeRayMask;
     public float m_scrollAmountThreshold = 0.1f;
-    /// <summary>The last message shown to the player, with its keys replaced.</summary>
-    public string m_message = "";
     public bool m_placementGhostValid;
     Piece selected;
 
@@ -368,9 +412,6 @@ public class Player : MonoBehaviour
 
     public Piece GetSelectedPiece() => selected;
     public bool InPlaceMode() => selected != null;
-
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
-        m_message = Localization.instance.Localize(msg);
 
     public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
 

@@ -293,7 +293,13 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        bool on = true;
+        public bool enabled
+        {
+            get => on;
+            set { if (on != value) { on = value; EnabledChanged(); } }
+        }
+        internal virtual void EnabledChanged() { }
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
@@ -306,8 +312,28 @@ namespace UnityEngine
         {
             if (awake) { return; }
             awake = true;
-            MethodInfo m = GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            Call("Awake");
+            if (enabled) { Call("OnEnable"); }
+        }
+
+        /// <summary>Runs the engine message of that name if the behaviour has one.</summary>
+        internal void Call(string message)
+        {
+            MethodInfo m = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             m?.Invoke(this, null);
+        }
+
+        internal bool Running => awake && enabled && gameObject.activeInHierarchy;
+
+        internal override void EnabledChanged()
+        {
+            if (awake && gameObject.activeInHierarchy) { Call(enabled ? "OnEnable" : "OnDisable"); }
+        }
+
+        internal override void OnDestroyed()
+        {
+            if (Running) { Call("OnDisable"); }
+            if (awake) { Call("OnDestroy"); }
         }
 
         internal static void Wake(GameObject go)
@@ -341,7 +367,7 @@ namespace UnityEngine
         public static float deltaTime { get; private set; } = 0.02f;
         public static int frameCount { get; private set; }
 
-        /// <summary>The host's part: moves the clock on and runs every invoke that is due.</summary>
+        /// <summary>The host's part: moves the clock on, runs every invoke that is due, then one frame of Update.</summary>
         public static void Advance(float seconds)
         {
             time += seconds;
@@ -357,6 +383,8 @@ namespace UnityEngine
                     if (!c.target) { calls.Remove(c); }
                 }
             }
+            // Then the frame: Update on every running behaviour.
+            foreach (MonoBehaviour m in Resources.FindObjectsOfTypeAll<MonoBehaviour>()) { if (m && m.Running) { m.Call("Update"); } }
         }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>

@@ -25,6 +25,7 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh;
+        public int subMeshIndex;
         public Matrix4x4 transform;
     }
 
@@ -52,12 +53,12 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => subMeshes[submesh];
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
 
-        /// <summary>The meshes, each moved by its matrix, joined into this one as a single submesh.</summary>
+        /// <summary>The parts' submeshes, each moved by its matrix, joined into this one as one submesh or one per part.</summary>
         public void CombineMeshes(CombineInstance[] parts, bool mergeSubMeshes, bool useMatrices)
         {
             List<Vector3> v = [], n = [];
             List<Vector2> u = [];
-            List<int> t = [];
+            List<int[]> t = [];
             foreach (CombineInstance part in parts)
             {
                 Matrix4x4 m = useMatrices ? part.transform : Matrix4x4.identity;
@@ -65,9 +66,10 @@ namespace UnityEngine
                 v.AddRange(part.mesh.vertices.Select(m.MultiplyPoint));
                 n.AddRange(part.mesh.normals.Length == part.mesh.vertexCount ? part.mesh.normals.Select(x => m.MultiplyVector(x).normalized) : new Vector3[part.mesh.vertexCount]);
                 u.AddRange(part.mesh.uv.Length == part.mesh.vertexCount ? part.mesh.uv : new Vector2[part.mesh.vertexCount]);
-                t.AddRange(part.mesh.triangles.Select(i => i + first));
+                t.Add(part.mesh.GetTriangles(part.subMeshIndex).Select(i => i + first).ToArray());
             }
-            vertices = v.ToArray(); normals = n.ToArray(); uv = u.ToArray(); triangles = t.ToArray();
+            vertices = v.ToArray(); normals = n.ToArray(); uv = u.ToArray();
+            subMeshes = mergeSubMeshes ? [t.SelectMany(x => x).ToArray()] : t;
             RecalculateBounds();
         }
 
