@@ -161,7 +161,7 @@ public class SwagTests
     }
 
     [Fact]
-    public void SteadyPiecesTakeOnlyDamageThatComesWithAHitAndNoSupportWear()
+    public void SteadyPiecesAndShipSteadyOnesOnAShipTakeOnlyDamageThatComesWithAHitAndNoSupportWear()
     {
         Vector3 a = new(600f, 3f, 0f), b = new(600f, 3f, 8f);
         World.Post(a);
@@ -175,6 +175,12 @@ public class SwagTests
         wear.UpdateWear();
         Assert.False(wear.m_noSupportWear);
         Assert.Equal(70f, wear.GetHealth());
+
+        WearNTear pillar = Object.Instantiate(PrefabManager.Instance.GetPrefab(PortcullisPiece.PillarName), a + Vector3.right * 3f, Quaternion.identity).GetComponent<WearNTear>();
+        Assert.True(pillar.ApplyDamage(10f));
+        pillar.transform.SetParent(new GameObject("ship").AddComponent<Ship>().transform, true);
+        Assert.False(pillar.ApplyDamage(10f));
+        Assert.Equal(90f, pillar.GetHealth());
     }
 
     [Fact]

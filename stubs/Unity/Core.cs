@@ -18,7 +18,8 @@ namespace UnityEngine
         bool destroyed;
 
         public Object() { live.Add(new WeakReference<Object>(this)); }
-        public string name { get; set; } = "";
+        string objectName = "";
+        public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
 
         public static void Destroy(Object o)
@@ -98,7 +99,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             c.OnAdded();
             if (c is MonoBehaviour m && activeInHierarchy) { m.Awake_(); }
@@ -162,21 +162,51 @@ namespace UnityEngine
             transform.SetParent(null);
         }
 
+        /// <summary>
+        /// Copies the tree; references among its objects in the copied fields then point at their
+        /// copies, as the engine's Instantiate does.
+        /// </summary>
         internal override Object Copy(Transform parent)
+        {
+            var copies = new Dictionary<Object, Object>();
+            GameObject go = CopyTree(parent, copies);
+            foreach (Object copy in copies.Values)
+            {
+                if (copy is not Component c || c is Transform) { continue; }
+                foreach (FieldInfo f in Component.Serialized(c.GetType()))
+                {
+                    if (f.DeclaringType.Namespace == "UnityEngine") { continue; }
+                    object value = f.GetValue(c);
+                    if (value is Object o && copies.TryGetValue(o, out Object mapped)) { f.SetValue(c, mapped); }
+                    else if (value is Array source && typeof(Object).IsAssignableFrom(source.GetType().GetElementType()))
+                    {
+                        var array = (IList)source.Clone();
+                        for (int i = 0; i < array.Count; i++) { if (array[i] is Object e && copies.TryGetValue(e, out Object m)) { array[i] = m; } }
+                        f.SetValue(c, array);
+                    }
+                }
+            }
+            return go;
+        }
+
+        GameObject CopyTree(Transform parent, Dictionary<Object, Object> copies)
         {
             var go = new GameObject(parent == null ? name + "(Clone)" : name) { layer = layer, tag = tag, active = active };
             Transform t = go.transform, source = transform;
+            copies[this] = go;
+            copies[source] = t;
             t.SetParent(parent, false);
             t.localPosition = source.localPosition; t.localRotation = source.localRotation; t.localScale = source.localScale;
             for (int i = 1; i < components.Count; i++)
             {
                 if (!components[i]) { continue; }
                 var c = (Component)components[i].Copy(null);
+                copies[components[i]] = c;
                 c.gameObject = go;
                 go.components.Add(c);
                 c.OnAdded();
             }
-            foreach (Transform child in source.children) { if (child) { child.gameObject.Copy(t); } }
+            foreach (Transform child in source.children) { if (child) { child.gameObject.CopyTree(t, copies); } }
             return go;
         }
     }
@@ -185,6 +215,30 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        /// <summary>A component is named as its game object.</summary>
+        public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) { gameObject.name = value; } else { base.name = value; } } }
+
+        /// <summary>
+        /// A new component of the same type with the fields the engine keeps: its own state, and
+        /// the script's public and [SerializeField] fields. Other fields start as the type sets them.
+        /// </summary>
+        internal override Object Copy(Transform parent)
+        {
+            var c = (Component)Activator.CreateInstance(GetType(), true);
+            foreach (FieldInfo f in Serialized(GetType())) { f.SetValue(c, f.GetValue(this)); }
+            return c;
+        }
+
+        internal static IEnumerable<FieldInfo> Serialized(Type type)
+        {
+            for (Type t = type; t != typeof(Object); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!f.IsNotSerialized && (f.IsPublic || t.Namespace == "UnityEngine" || f.IsDefined(typeof(SerializeField)))) { yield return f; }
+                }
+            }
+        }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         internal virtual void OnAdded() { }
@@ -291,6 +345,9 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SerializeField : Attribute { }
+
     public class Behaviour : Component
     {
         bool on = true;
@@ -306,12 +363,14 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         bool awake;
+        internal static readonly List<MonoBehaviour> woken = new();
 
         /// <summary>Runs Awake once, as the engine does when the object first becomes active.</summary>
         internal void Awake_()
         {
             if (awake) { return; }
             awake = true;
+            woken.Add(this);
             Call("Awake");
             if (enabled) { Call("OnEnable"); }
         }
@@ -384,7 +443,8 @@ namespace UnityEngine
                 }
             }
             // Then the frame: Update on every running behaviour.
-            foreach (MonoBehaviour m in Resources.FindObjectsOfTypeAll<MonoBehaviour>()) { if (m && m.Running) { m.Call("Update"); } }
+            MonoBehaviour.woken.RemoveAll(m => !m);
+            foreach (MonoBehaviour m in MonoBehaviour.woken.ToArray()) { if (m && m.Running) { m.Call("Update"); } }
         }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>

@@ -35,7 +35,7 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = [];
         public Vector2[] uv { get; set; } = [];
         /// <summary>Every submesh's triangles in turn; setting it leaves one submesh.</summary>
-        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set => subMeshes = [value]; }
+        public int[] triangles { get => subMeshes.Count == 1 ? subMeshes[0] : subMeshes.SelectMany(t => t).ToArray(); set => subMeshes = [value]; }
         public Vector3[] normals { get; set; } = [];
         public Color[] colors { get; set; } = [];
         public Bounds bounds { get; set; }
@@ -85,9 +85,10 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            int[] t = triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
             {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
+                int a = t[i], b = t[i + 1], c = t[i + 2];
                 Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
                 n[a] += face; n[b] += face; n[c] += face;
             }
