@@ -143,7 +143,7 @@ namespace SolteDor
                 {
                     int flagCount;
                     Mesh mesh = HangPieces.BuntingMesh(points, style, out flagCount);
-                    MeshRenderer flags = HangPieces.MeshPart(m_visual, "flags", mesh, null, Vector3.zero, Quaternion.identity, Vector3.one);
+                    MeshRenderer flags = (MeshRenderer)HangPieces.MeshPart(m_visual, "flags", mesh, null, Vector3.zero, Quaternion.identity, Vector3.one);
                     flags.sharedMaterials = materials;
                     shown = flags;
                     if (placed)

@@ -42,7 +42,7 @@ public class ZDO
     public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
     public string GetString(int key, string fallback = "") => Get(key, fallback);
     public int GetInt(int key, int fallback = 0) => Get(key, fallback);
-    public void Set(int key, int value) => values[key] = value;
+    public void Set(int key, int value, bool okForNotOwner = false) => values[key] = value;
     public void Set(int key, Vector3 value) => values[key] = value;
     public void Set(int key, float value) => values[key] = value;
     public void Set(int key, string value) => values[key] = value;
@@ -92,41 +92,94 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         var holder = new GameObject("_prefabs");
         holder.SetActive(false);
-        foreach (string name in new[] { "ironchest", "GrapplingHookWire", "cauldron_chain", "BlackMetalChest_mat", "wood", "stone" })
+        foreach (string name in new[] { "ironchest", "GrapplingHookWire", "cauldron_chain", "BlackMetalChest_mat", "wood", "stone", "DvergrTownLantern_mat" })
         {
-            var m = new Material(Shader.Find("Custom/Piece")) { name = name };
-            m.SetColor("_Color", Color.white);
-            m.SetColor("_MetalColor", Color.white);
-            m.SetFloat("_Metallic", 0.5f);
-            m.SetTexture("_MainTex", Texture2D.whiteTexture);
-            materials.Add(m);
+            Mat(name, Color.white);
         }
-        AddPiece(holder, "wood_pole", new Vector3(0.2f, 1f, 0.2f), WearNTear.MaterialType.Wood);
-        GameObject pole = AddPiece(holder, "wood_pole2", new Vector3(0.2f, 2f, 0.2f), WearNTear.MaterialType.Wood);
-        var model = new GameObject("New");
-        model.transform.SetParent(pole.transform, false);
-        model.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(0.2f, 2f, 0.2f));
-        model.AddComponent<MeshRenderer>().sharedMaterial = materials[4];
-        AddPiece(holder, "iron_grate", new Vector3(1f, 1f, 0.1f), WearNTear.MaterialType.Iron);
-        AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood);
-        AddPiece(holder, "stone_wall_4x2", new Vector3(4f, 2f, 1f), WearNTear.MaterialType.Stone);
-        GameObject block = AddPiece(holder, "stone_wall_1x1", Vector3.one, WearNTear.MaterialType.Stone);
-        var stone = new GameObject("New");
-        stone.transform.SetParent(block.transform, false);
-        stone.AddComponent<MeshFilter>().sharedMesh = Box(Vector3.one);
-        stone.AddComponent<MeshRenderer>().sharedMaterial = materials[5];
-        Add(holder, "sfx_metalgate_open");
-        Add(holder, "sfx_metalgate_close");
-        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood" })
+        foreach (string name in new[] { "forge", "piece_workbench", "piece_stonecutter" }) { Add(holder, name).AddComponent<CraftingStation>(); }
+        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood", "Resin", "Lantern_DN", "Thistle", "Dandelion", "Raspberry", "Lantern" })
         {
             GameObject go = Add(holder, item);
             var icon = new Texture2D(32, 32) { name = item };
             go.AddComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + item.ToLowerInvariant(), m_icons = [Sprite.Create(icon, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f))] };
         }
+        AddPiece(holder, "wood_pole", new Vector3(0.2f, 1f, 0.2f), WearNTear.MaterialType.Wood);
+        Model(AddPiece(holder, "wood_pole2", new Vector3(0.2f, 2f, 0.2f), WearNTear.MaterialType.Wood), "New", materials[4], new Vector3(0.2f, 2f, 0.2f));
+        AddPiece(holder, "iron_grate", new Vector3(1f, 1f, 0.1f), WearNTear.MaterialType.Iron);
+        AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood);
+        AddPiece(holder, "stone_wall_4x2", new Vector3(4f, 2f, 1f), WearNTear.MaterialType.Stone);
+        Model(AddPiece(holder, "stone_wall_1x1", Vector3.one, WearNTear.MaterialType.Stone), "New", materials[5], Vector3.one);
+        Add(holder, "sfx_metalgate_open");
+        Add(holder, "sfx_metalgate_close");
+
+        // Banners whose cloth is a plain texture of its own colour; lanterns with their lights; a
+        // ceiling brazier; plants.
+        for (int n = 1; n <= 11; n++)
+        {
+            var cloth = new Texture2D(16, 16) { name = "banner" + n };
+            cloth.SetPixels(Array.ConvertAll(new Color[256], _ => Color.HSVToRGB(n / 11f, 0.6f, 0.7f)));
+            Model(AddPiece(holder, "piece_banner" + n.ToString("00"), new Vector3(1f, 2f, 0.1f), WearNTear.MaterialType.Wood), "default", Mat("Banner" + n + "_mat", Color.white, cloth), new Vector3(1f, 2f, 0.05f));
+        }
+        Model(prefabs["Lantern"], "default", materials[6], new Vector3(0.2f, 0.3f, 0.2f));
+        GameObject dvergr = AddPiece(holder, "piece_dvergr_lantern", new Vector3(0.3f, 0.5f, 0.3f), WearNTear.MaterialType.Iron);
+        Model(dvergr, "New/Point Light", null, Vector3.zero).AddComponent<Light>();
+        Model(dvergr, "New/flare", null, Vector3.zero);
+        GameObject hooded = Cost(AddPiece(holder, "piece_hoodedlantern", new Vector3(0.3f, 0.5f, 0.3f), WearNTear.MaterialType.Iron), "forge", ("Bronze", 1), ("Resin", 1));
+        Model(hooded, "default", materials[6], new Vector3(0.3f, 0.5f, 0.3f)).AddComponent<BoxCollider>();
+        Model(hooded, "default/Point Light", null, Vector3.zero).AddComponent<Light>();
+        Model(hooded, "default/Spot Light", null, Vector3.zero).AddComponent<Light>().type = LightType.Spot;
+        Model(prefabs["Lantern_DN"], "attach_back/default", materials[6], new Vector3(0.2f, 0.3f, 0.2f));
+        Model(prefabs["Lantern_DN"], "attach_back/default/SFX", null, Vector3.zero);
+        GameObject dnLight = Model(prefabs["Lantern_DN"], "attach_back/default/Point Light", null, Vector3.zero);
+        dnLight.AddComponent<Light>();
+        dnLight.SetActive(false);
+        Model(prefabs["Lantern_DN"], "attach_back/default/flare", null, Vector3.zero).SetActive(false);
+        GameObject brazier = Cost(AddPiece(holder, "piece_brazierceiling01", new Vector3(0.8f, 1.2f, 0.8f), WearNTear.MaterialType.Iron), "forge", ("Bronze", 2), ("Chain", 1));
+        Model(brazier, "chains", materials[2], new Vector3(0.05f, 1.2f, 0.05f)).transform.localPosition = new Vector3(0f, -1.2f, 0f);
+        Model(Add(holder, "Thistle"), "model", Mat("thistle", new Color(0.6f, 0.2f, 0.7f)), new Vector3(0.1f, 0.5f, 0.1f));
+        Model(Add(holder, "Pickable_Dandelion"), "model", Mat("dandelion", new Color(0.9f, 0.8f, 0.1f)), new Vector3(0.1f, 0.3f, 0.1f));
+    }
+
+    Material Mat(string name, Color color, Texture2D texture = null)
+    {
+        var m = new Material(Shader.Find("Custom/Piece")) { name = name };
+        m.SetColor("_Color", color);
+        m.SetColor("_MetalColor", Color.white);
+        m.SetFloat("_Metallic", 0.5f);
+        m.SetTexture("_MainTex", texture ?? Texture2D.whiteTexture);
+        materials.Add(m);
+        return m;
+    }
+
+    /// <summary>The child at the path, made as needed; given a material, a box of that size drawn with it.</summary>
+    static GameObject Model(GameObject root, string path, Material material, Vector3 size)
+    {
+        Transform at = root.transform;
+        foreach (string part in path.Split('/'))
+        {
+            Transform next = at.Find(part);
+            if (!next) { next = new GameObject(part).transform; next.SetParent(at, false); }
+            at = next;
+        }
+        if (material)
+        {
+            at.gameObject.AddComponent<MeshFilter>().sharedMesh = Box(size);
+            at.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+        return at.gameObject;
+    }
+
+    GameObject Cost(GameObject piece, string station, params (string item, int amount)[] cost)
+    {
+        Piece p = piece.GetComponent<Piece>();
+        p.m_craftingStation = prefabs[station].GetComponent<CraftingStation>();
+        p.m_resources = cost.Select(c => new Piece.Requirement { m_resItem = prefabs[c.item].GetComponent<ItemDrop>(), m_amount = c.amount }).ToArray();
+        return piece;
     }
 
     GameObject Add(GameObject holder, string name)
     {
+        if (prefabs.TryGetValue(name, out GameObject known)) { return known; }
         var go = new GameObject(name);
         go.transform.SetParent(holder.transform, false);
         prefabs[name] = go;
@@ -194,6 +247,17 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
 }
 
+/// <summary>Switches a light, and its shadows, off beyond their distances from the camera.</summary>
+public class LightLod : MonoBehaviour
+{
+    public bool m_lightLod = true, m_shadowLod = true;
+    public float m_lightDistance = 40f, m_shadowDistance = 20f;
+}
+
+public class CraftingStation : MonoBehaviour
+{
+}
+
 public class Ship : MonoBehaviour
 {
 }
@@ -229,7 +293,9 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public string m_name = "", m_description = "";
     public bool m_canRotate = true, m_clipEverything, m_noClipping, m_groundPiece, m_groundOnly;
+    public bool m_inCeilingOnly, m_notOnFloor, m_notOnWood, m_notOnTiltingSurface;
     public int m_comfort;
+    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = [];
 
     public class Requirement
@@ -258,7 +324,7 @@ public class WearNTear : MonoBehaviour
     public enum MaterialType { Wood, Stone, Iron, HardWood }
 
     static readonly int HealthKey = "health".GetStableHashCode();
-    public bool m_noSupportWear = true, m_supports = true, m_autoCreateFragments = true;
+    public bool m_noSupportWear = true, m_noRoofWear = true, m_supports = true, m_autoCreateFragments = true;
     public GameObject m_new, m_worn, m_broken, m_wet;
     public GameObject[] m_fragmentRoots;
     public MaterialType m_materialType;

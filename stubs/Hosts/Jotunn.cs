@@ -55,6 +55,13 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Entities
 {
+    /// <summary>A prefab of the mod's own that is not in a piece menu.</summary>
+    public class CustomPrefab
+    {
+        public GameObject Prefab { get; }
+        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
+    }
+
     /// <summary>A piece cloned from a game prefab into an inactive holder, with the config's name, text and cost.</summary>
     public class CustomPiece
     {
@@ -75,6 +82,7 @@ namespace Jotunn.Entities
             if (!piece) { return; }
             piece.m_name = config.Name;
             piece.m_description = config.Description;
+            piece.m_craftingStation = PrefabManager.Instance.GetPrefab(config.CraftingStation ?? "")?.GetComponent<CraftingStation>();
             piece.m_resources = config.Requirements.Select(r => new Piece.Requirement
             {
                 m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
@@ -111,6 +119,8 @@ namespace Jotunn.Managers
     {
         public static PrefabManager Instance { get; } = new();
         internal readonly Dictionary<string, GameObject> prefabs = new();
+
+        public void AddPrefab(Jotunn.Entities.CustomPrefab prefab) => prefabs[prefab.Prefab.name] = prefab.Prefab;
 
         /// <summary>A prefab added through Jötunn, else the game's own of that name.</summary>
         public GameObject GetPrefab(string name) =>

@@ -36,6 +36,15 @@ namespace UnityEngine
 
         /// <summary>A copy of the object; a game object is copied with its components and children.</summary>
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            T copy = Instantiate(original, parent);
+            if (worldPositionStays && copy is GameObject go && original is GameObject source)
+            {
+                go.transform.position = source.transform.position; go.transform.rotation = source.transform.rotation;
+            }
+            return copy;
+        }
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var copy = (T)original.Copy(parent);
@@ -249,6 +258,15 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) where T : class
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T found = t.gameObject.GetComponent<T>();
+                if (found != null && (includeInactive || t.gameObject.activeInHierarchy)) { return found; }
+            }
+            return null;
+        }
 
         /// <summary>Calls the method of that name, public or not, on this component.</summary>
         public void SendMessage(string methodName)

@@ -22,6 +22,17 @@ namespace UnityEngine
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
 
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public float range { get; set; } = 10f;
+        public float intensity { get; set; } = 1f;
+        public LightShadows shadows { get; set; }
+    }
+
     public struct CombineInstance
     {
         public Mesh mesh;
@@ -184,6 +195,7 @@ namespace UnityEngine
         Color[] pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width; this.height = height; this.format = format;
@@ -223,6 +235,15 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) { throw new ArgumentException("SetPixels32: wrong number of pixels"); }
             pixels = Array.ConvertAll(colors, c => (Color)c);
         }
+        /// <summary>Copies a block of the active render texture's pixels in at (x, y).</summary>
+        public void ReadPixels(Rect source, int x, int y, bool recalculateMipMaps)
+        {
+            Color[] from = RenderTexture.active.pixels;
+            for (int row = 0; row < (int)source.height; row++)
+                for (int col = 0; col < (int)source.width; col++)
+                    SetPixel(x + col, y + row, from[((int)source.y + row) * RenderTexture.active.width + (int)source.x + col]);
+        }
+        public void Compress(bool highQuality) { }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -230,16 +251,43 @@ namespace UnityEngine
         internal void Load(int w, int h, Color32[] rows) { width = w; height = h; pixels = Array.ConvertAll(rows, c => (Color)c); }
     }
 
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        internal Color[] pixels;
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
+            new RenderTexture(width, height, depth, format);
+        public static void ReleaseTemporary(RenderTexture texture) => Destroy(texture);
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Copies the texture into the render texture, scaled by sampling.</summary>
+        public static void Blit(Texture source, RenderTexture target)
+        {
+            var from = (Texture2D)source;
+            for (int y = 0; y < target.height; y++)
+                for (int x = 0; x < target.width; x++)
+                    target.pixels[y * target.width + x] = from.GetPixelBilinear((x + 0.5f) / target.width, (y + 0.5f) / target.height);
+        }
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color c)
+        {
+            Color32 b = c;
+            return $"{b.r:X2}{b.g:X2}{b.b:X2}";
+        }
     }
 
     public static class ImageConversion
     {
         /// <summary>Reads an 8-bit, non-interlaced PNG (grey, RGB, grey-alpha or RGBA) into the texture.</summary>
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             try
             {
