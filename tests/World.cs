@@ -18,7 +18,7 @@ static class World
         _ = Host.Plugin;
         var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
         BoxCollider box = ground.AddComponent<BoxCollider>();
-        box.size = new Vector3(2000f, 1f, 2000f);
+        box.size = new Vector3(5000f, 1f, 5000f);
         box.center = new Vector3(0f, -0.5f, 0f);
         new GameObject("camera").AddComponent<GameCamera>();
         return new GameObject("player").AddComponent<Player>();

@@ -32,10 +32,20 @@ public static class ZDOVars
     public static readonly int s_state = "state".GetStableHashCode();
 }
 
+/// <summary>A network object's id: the peer that made it and its number there.</summary>
+public struct ZDOID
+{
+    public long UserID;
+    public uint ID;
+}
+
 /// <summary>A network object's saved values, by hashed key.</summary>
 public class ZDO
 {
+    static uint made;
     readonly Dictionary<int, object> values = new();
+    /// <summary>Made on this one peer, numbered in order.</summary>
+    public ZDOID m_uid = new() { UserID = 1, ID = ++made };
 
     T Get<T>(int key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
     public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
@@ -106,7 +116,10 @@ public class ZNetScene : MonoBehaviour
         AddPiece(holder, "wood_pole", new Vector3(0.2f, 1f, 0.2f), WearNTear.MaterialType.Wood);
         Model(AddPiece(holder, "wood_pole2", new Vector3(0.2f, 2f, 0.2f), WearNTear.MaterialType.Wood), "New", materials[4], new Vector3(0.2f, 2f, 0.2f));
         AddPiece(holder, "iron_grate", new Vector3(1f, 1f, 0.1f), WearNTear.MaterialType.Iron);
-        AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood);
+        Model(AddPiece(holder, "wood_floor", new Vector3(2f, 0.1f, 2f), WearNTear.MaterialType.Wood), "New/_Combined Mesh [high]", materials[4], new Vector3(2f, 0.1f, 2f));
+        GameObject ladder = AddPiece(holder, "wood_stepladder", new Vector3(1f, 2f, 1f), WearNTear.MaterialType.Wood);
+        Model(ladder, "New", materials[4], new Vector3(0.8f, 2f, 0.1f));
+        foreach (float y in new[] { 0f, 2f }) { Model(ladder, "$hud_snappoint_" + y, null, Vector3.zero).tag = "snappoint"; }
         AddPiece(holder, "stone_wall_4x2", new Vector3(4f, 2f, 1f), WearNTear.MaterialType.Stone);
         Model(AddPiece(holder, "stone_wall_1x1", Vector3.one, WearNTear.MaterialType.Stone), "New", materials[5], Vector3.one);
         Add(holder, "sfx_metalgate_open");
@@ -332,7 +345,7 @@ public class WearNTear : MonoBehaviour
     public List<Collider> m_colliders;
     public List<Bounds> m_bounds;
     public float m_health = 100f;
-    ZNetView m_nview;
+    [NonSerialized] public ZNetView m_nview;
 
     void Awake()
     {
@@ -363,7 +376,13 @@ public class WearNTear : MonoBehaviour
 
     public void Remove(bool blockDrop = false)
     {
-        if (m_nview && m_nview.IsValid()) { Destroy(gameObject); }
+        if (m_nview && m_nview.IsValid()) { Destroy(blockDrop); }
+    }
+
+    /// <summary>The piece is gone from the world.</summary>
+    void Destroy(bool blockDrop)
+    {
+        Object.Destroy(gameObject);
     }
 }
 
@@ -481,7 +500,7 @@ public class Player : Humanoid
 
     public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
 
-    /// <summary>Puts the ghost where the camera's ray meets something and judges the spot.</summary>
+    /// <summary>Puts the ghost where the camera's ray meets something and judges the spot: not on a piece that gives no support, nor in a no-build place or a ward.</summary>
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (!selected) { return; }
@@ -491,6 +510,8 @@ public class Player : Humanoid
             m_placementGhost = Instantiate(selected.gameObject);
             ZNetView.m_forceDisableInit = false;
             m_placementGhost.name = selected.name;
+            // On the ghost layer, which the placement ray does not hit.
+            foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true)) { t.gameObject.layer = LayerMask.NameToLayer("ghost"); }
         }
         Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
         if (!cam || !Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 50f, m_placeRayMask))
@@ -505,7 +526,9 @@ public class Player : Humanoid
         m_placementGhost.transform.rotation = Quaternion.identity;
         m_placementMarkerInstance.SetActive(true);
         m_placementMarkerInstance.transform.position = hit.point;
-        m_placementStatus = Location.IsInsideNoBuildLocation(hit.point) ? PlacementStatus.NoBuildZone
+        WearNTear under = hit.collider.GetComponentInParent<WearNTear>();
+        m_placementStatus = under && !under.m_supports ? PlacementStatus.Invalid
+            : Location.IsInsideNoBuildLocation(hit.point) ? PlacementStatus.NoBuildZone
             : !PrivateArea.CheckAccess(hit.point, 0f, flashGuardStone) ? PlacementStatus.PrivateZone : PlacementStatus.Valid;
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }

@@ -300,6 +300,8 @@ namespace UnityEngine
             m_parent = p;
             p?.children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
+            if (gameObject == null) { return; }
+            foreach (MonoBehaviour m in gameObject.GetComponentsInChildren<MonoBehaviour>(true)) { if (m.awake) { m.Call("OnTransformParentChanged"); } }
         }
 
         public Vector3 position
@@ -380,7 +382,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        bool awake;
+        internal bool awake, started;
         internal static readonly List<MonoBehaviour> woken = new();
 
         /// <summary>Runs Awake once, as the engine does when the object first becomes active.</summary>
@@ -422,7 +424,7 @@ namespace UnityEngine
         internal override Object Copy(Transform parent)
         {
             var copy = (MonoBehaviour)base.Copy(parent);
-            copy.awake = false;
+            copy.awake = copy.started = false;
             return copy;
         }
 
@@ -460,9 +462,14 @@ namespace UnityEngine
                     if (!c.target) { calls.Remove(c); }
                 }
             }
-            // Then the frame: Update on every running behaviour.
+            // Then the frame: Start once, then Update, on every running behaviour.
             MonoBehaviour.woken.RemoveAll(m => !m);
-            foreach (MonoBehaviour m in MonoBehaviour.woken.ToArray()) { if (m && m.Running) { m.Call("Update"); } }
+            foreach (MonoBehaviour m in MonoBehaviour.woken.ToArray())
+            {
+                if (!m || !m.Running) { continue; }
+                if (!m.started) { m.started = true; m.Call("Start"); }
+                m.Call("Update");
+            }
         }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>
