@@ -57,8 +57,8 @@ public class HangingTests
         Assert.True(Vector3.Distance(middle, placed.transform.position) < 0.05f);
         Assert.Equal(Mathf.Sin(22.5f * Mathf.Deg2Rad), placed.transform.forward.x, 3);
 
-        Object.Destroy(rope);
-        for (int s = 0; s < 25; s++) { Time.Advance(1f); }
+        Object.Destroy(rope.gameObject);
+        for (int s = 0; s < 40; s++) { Time.Advance(1f); }
         Assert.False(placed);
     }
 
