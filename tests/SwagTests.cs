@@ -34,10 +34,7 @@ public class SwagTests
         Vector3 a = new(100f, 3f, 0f), b = new(108f, 4f, 6f);
         World.Post(a);
         World.Post(b);
-        Piece piece = World.Select("SolteDor_SwagRope");
-        World.Aim(a);
-        World.Player.transform.position = a;
-        Assert.False(World.Player.TryPlacePiece(piece));
+        Piece piece = World.FirstEnd("SolteDor_SwagRope", a);
         Assert.Equal("First end set. Wheel: sag. Click the second end.", World.Player.m_message);
         World.Aim(b);
         ZInput.s_scroll = 100f;
@@ -120,10 +117,7 @@ public class SwagTests
         Vector3 a = new(400f, 3f, 0f), b = new(400f, 3f, 6f);
         World.Post(a);
         World.Post(b);
-        Piece piece = World.Select("SolteDor_SwagRope");
-        World.Player.transform.position = a;
-        World.Aim(a);
-        World.Player.TryPlacePiece(piece);
+        World.FirstEnd("SolteDor_SwagRope", a);
         var ward = new GameObject("ward").AddComponent<PrivateArea>();
         ward.transform.position = a;
         ward.m_radius = 3f;
@@ -189,10 +183,7 @@ public class SwagTests
         Vector3 a = new(700f, 3f, 0f), b = new(700f, 3f, 10f);
         World.Post(a);
         World.Post(b);
-        Piece piece = World.Select("SolteDor_RopeBridge");
-        World.Player.transform.position = a;
-        World.Aim(a);
-        World.Player.TryPlacePiece(piece);
+        Piece piece = World.FirstEnd("SolteDor_RopeBridge", a);
         World.Aim(b);
         ZInput.s_scroll = -100f;
         World.Player.UpdatePlacement(true, 0.02f);

@@ -51,12 +51,19 @@ static class World
     }
 
     /// <summary>Hits once at a and once at b; the piece built, or null when the second hit is refused.</summary>
-    public static T Place<T>(string prefab, Vector3 a, Vector3 b) where T : Object
+    /// <summary>Chooses the piece and hits once at a, which only sets the first end.</summary>
+    public static Piece FirstEnd(string prefab, Vector3 a)
     {
         Piece piece = Select(prefab);
         Player.transform.position = a;
         Aim(a);
         Assert.False(Player.TryPlacePiece(piece));
+        return piece;
+    }
+
+    public static T Place<T>(string prefab, Vector3 a, Vector3 b) where T : Object
+    {
+        Piece piece = FirstEnd(prefab, a);
         T[] before = Resources.FindObjectsOfTypeAll<T>();
         Aim(b);
         Player.UpdatePlacement(true, 0.02f);
