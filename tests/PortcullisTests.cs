@@ -7,9 +7,6 @@ namespace SolteDor.Tests;
 
 public class PortcullisTests
 {
-    static GameObject Build(string name, Vector3 at, float turn = 0f) =>
-        World.Player ? Object.Instantiate(PrefabManager.Instance.GetPrefab(name), at, Quaternion.Euler(0f, turn, 0f)) : null;
-
     static void Same(Quaternion expected, Quaternion actual) =>
         Assert.True(Vector3.Distance(expected * Vector3.forward, actual * Vector3.forward) + Vector3.Distance(expected * Vector3.up, actual * Vector3.up) < 1e-3f);
 
@@ -45,10 +42,10 @@ public class PortcullisTests
     public void UsingAGateRaisesAndDropsTheWholeRowButNotInsideAWard()
     {
         Vector3 at = new(0f, 0f, 900f);
-        Valgrind a = Build(PortcullisPiece.Name, at).GetComponent<Valgrind>();
-        Valgrind b = Build(PortcullisPiece.Name, at + new Vector3(2f, 0f, 0f), 180f).GetComponent<Valgrind>();
-        Valgrind c = Build(PortcullisPiece.Name, at + new Vector3(2f, 4f, 0f)).GetComponent<Valgrind>();
-        Valgrind apart = Build(PortcullisPiece.Name, at + new Vector3(7f, 0f, 0f)).GetComponent<Valgrind>();
+        Valgrind a = World.Build(PortcullisPiece.Name, at).GetComponent<Valgrind>();
+        Valgrind b = World.Build(PortcullisPiece.Name, at + new Vector3(2f, 0f, 0f), 180f).GetComponent<Valgrind>();
+        Valgrind c = World.Build(PortcullisPiece.Name, at + new Vector3(2f, 4f, 0f)).GetComponent<Valgrind>();
+        Valgrind apart = World.Build(PortcullisPiece.Name, at + new Vector3(7f, 0f, 0f)).GetComponent<Valgrind>();
         int sounds = Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "sfx_metalgate_open(Clone)");
 
         Assert.True(a.Interact(World.Player, false, false));
@@ -75,12 +72,12 @@ public class PortcullisTests
     public void ThePillarsLeverDrivesTheNearestGateAndFollowsItWithItsHandle()
     {
         Vector3 at = new(0f, 0f, 950f);
-        GameObject lone = Build(PortcullisPiece.PillarName, at + new Vector3(-20f, 0f, 0f));
+        GameObject lone = World.Build(PortcullisPiece.PillarName, at + new Vector3(-20f, 0f, 0f));
         Assert.True(lone.GetComponent<ValgrindLever>().Interact(World.Player, false, false));
         Assert.Equal("No portcullis next to this pillar", World.Player.m_message);
 
-        GameObject pillar = Build(PortcullisPiece.PillarName, at);
-        Valgrind gate = Build(PortcullisPiece.Name, at + new Vector3(1.5f, 0f, 0f)).GetComponent<Valgrind>();
+        GameObject pillar = World.Build(PortcullisPiece.PillarName, at);
+        Valgrind gate = World.Build(PortcullisPiece.Name, at + new Vector3(1.5f, 0f, 0f)).GetComponent<Valgrind>();
         Run(1.1f);
         pillar.GetComponent<ValgrindLever>().Interact(World.Player, false, false);
         Assert.True(gate.Up);
@@ -93,7 +90,7 @@ public class PortcullisTests
     public void AGateGhostSnapsIntoTheNearestSlotBesideAPillar()
     {
         Vector3 at = new(30f, 0f, 1000f);
-        Build(PortcullisPiece.PillarName, at, 90f);
+        World.Build(PortcullisPiece.PillarName, at, 90f);
         World.Select(PortcullisPiece.Name);
         World.Aim(at + new Vector3(0.3f, 0f, -3.9f));
         World.Player.UpdatePlacementGhost(false);
@@ -106,9 +103,9 @@ public class PortcullisTests
     public void TheLintelLiesLevelFromPillarTopToPillarTopWithinItsLengthRule()
     {
         Vector3 a = new(60f, 0f, 1000f), b = new(66f, 0f, 1000f);
-        Build(PortcullisPiece.PillarName, a);
-        Build(PortcullisPiece.PillarName, b);
-        Build(PortcullisPiece.PillarName, a + new Vector3(0f, 0f, 14f));
+        World.Build(PortcullisPiece.PillarName, a);
+        World.Build(PortcullisPiece.PillarName, b);
+        World.Build(PortcullisPiece.PillarName, a + new Vector3(0f, 0f, 14f));
         Swag lintel = World.Place<Swag>(PortcullisPiece.SpanName, a + new Vector3(0.2f, 4f, 0.1f), b + new Vector3(-0.2f, 4f, 0f));
         Assert.Equal(a + Vector3.up * 4f, lintel.transform.position);
         Assert.Equal((new Vector3(0f, 0f, 6f), 0f), (lintel.End, lintel.Sag));

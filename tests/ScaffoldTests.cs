@@ -7,13 +7,10 @@ namespace SolteDor.Tests;
 
 public class ScaffoldTests
 {
-    static GameObject Build(string name, Vector3 at) =>
-        World.Player ? Object.Instantiate(PrefabManager.Instance.GetPrefab(name), at, Quaternion.identity) : null;
-
     [Fact]
     public void CreateBuildsTheFrameFromTheStepladderWithCornerSnapPointsShiftedByOrigin()
     {
-        GameObject prefab = Build(ScaffoldPiece.Name, Vector3.zero) ? PrefabManager.Instance.GetPrefab(ScaffoldPiece.Name) : null;
+        GameObject prefab = World.Build(ScaffoldPiece.Name, Vector3.zero) ? PrefabManager.Instance.GetPrefab(ScaffoldPiece.Name) : null;
         Vector3[] snaps = prefab.GetComponentsInChildren<Transform>(true).Where(t => t.gameObject.CompareTag("snappoint")).Select(t => t.localPosition).ToArray();
         Assert.Equal(8, snaps.Length);
         Assert.Equal(new[] { -1.5f, 0.5f }, snaps.Select(p => p.x).Distinct().OrderBy(x => x));

@@ -24,6 +24,10 @@ static class World
         return new GameObject("player").AddComponent<Player>();
     }
 
+    /// <summary>A piece as the game places it: a copy of its prefab, turned about y.</summary>
+    public static GameObject Build(string name, Vector3 at, float turn = 0f) =>
+        Object.Instantiate(PrefabManager.Instance.GetPrefab(name), at, Quaternion.Euler(0f, turn, 0f));
+
     /// <summary>A 0.3 m post on the piece layer whose top is at the point.</summary>
     public static GameObject Post(Vector3 top, string layer = "piece")
     {
