@@ -20,4 +20,15 @@ public class ScaffoldTests
         Assert.NotNull(prefab.GetComponent<Steady>());
         Assert.Equal("SolteDor_Scaffold_icon", prefab.GetComponent<Piece>().m_icon.name);
     }
+
+    [Fact]
+    public void AFrameFallsWhenTheFloorUnderItGoesAndNoLegReachesTheGround()
+    {
+        GameObject floor = World.Build("wood_floor", new Vector3(20f, 39.9f, 0f));
+        GameObject frame = World.Build(ScaffoldPiece.Name, new Vector3(20.5f, 40f, 0f));
+        Time.Advance(0.1f);
+        floor.GetComponent<WearNTear>().Remove();
+        for (int i = 0; i < 10; i++) { Time.Advance(0.1f); }
+        Assert.True(frame == null);
+    }
 }

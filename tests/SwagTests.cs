@@ -106,6 +106,7 @@ public class SwagTests
         Assert.True(Vector3.Distance(onDeck + new Vector3(0f, 0f, -1f), World.Player.m_placementGhost.transform.position) < 0.01f);
 
         Object.Destroy(ship);
+        Time.Advance(0.02f);
         World.Player.UpdatePlacement(true, 0.02f);
         Assert.False(SwagPlacing.Choosing);
         Assert.Equal("First end dropped", World.Player.m_message);

@@ -54,7 +54,6 @@ static class World
         return piece;
     }
 
-    /// <summary>Hits once at a and once at b; the piece built, or null when the second hit is refused.</summary>
     /// <summary>Chooses the piece and hits once at a, which only sets the first end.</summary>
     public static Piece FirstEnd(string prefab, Vector3 a)
     {
@@ -65,6 +64,7 @@ static class World
         return piece;
     }
 
+    /// <summary>Hits once at a and once at b; the piece built, or null when the second hit is refused.</summary>
     public static T Place<T>(string prefab, Vector3 a, Vector3 b) where T : Object
     {
         Piece piece = FirstEnd(prefab, a);

@@ -22,14 +22,31 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
 
+        static readonly List<Object> doomed = new();
+
+        /// <summary>Destroys the object at the end of the frame, as the engine does.</summary>
         public static void Destroy(Object o)
+        {
+            if (o is not null && !o.destroyed && !doomed.Contains(o)) { doomed.Add(o); }
+        }
+        public static void Destroy(Object o, float delay) => Destroy(o);
+        public static void DestroyImmediate(Object o)
         {
             if (o is null || o.destroyed) { return; }
             o.destroyed = true;
             o.OnDestroyed();
         }
-        public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
+
+        /// <summary>The frame's end: what Destroy marked goes now.</summary>
+        internal static void EndFrame()
+        {
+            while (doomed.Count > 0)
+            {
+                Object o = doomed[0];
+                doomed.RemoveAt(0);
+                DestroyImmediate(o);
+            }
+        }
         public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void OnDestroyed() { }
@@ -166,8 +183,8 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
-            foreach (Component c in components.ToArray()) { Destroy(c); }
-            foreach (Transform child in transform.children.ToArray()) { Destroy(child.gameObject); }
+            foreach (Component c in components.ToArray()) { DestroyImmediate(c); }
+            foreach (Transform child in transform.children.ToArray()) { DestroyImmediate(child.gameObject); }
             transform.SetParent(null);
         }
 
@@ -449,6 +466,7 @@ namespace UnityEngine
         /// <summary>The host's part: moves the clock on, runs every invoke that is due, then one frame of Update.</summary>
         public static void Advance(float seconds)
         {
+            Object.EndFrame();
             time += seconds;
             deltaTime = seconds;
             frameCount++;
@@ -470,6 +488,7 @@ namespace UnityEngine
                 if (!m.started) { m.started = true; m.Call("Start"); }
                 m.Call("Update");
             }
+            Object.EndFrame();
         }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>
