@@ -31,4 +31,34 @@ public class ScaffoldTests
         for (int i = 0; i < 10; i++) { Time.Advance(0.1f); }
         Assert.True(frame == null);
     }
+
+    [Fact]
+    public void TheThirdLevelGrowsLongLegsToTheGroundAndKeepsItsStep()
+    {
+        GameObject bottom = World.Build(ScaffoldPiece.Name, new Vector3(40.5f, 0f, 0f));
+        GameObject middle = World.Build(ScaffoldPiece.Name, new Vector3(40.5f, 2f, 0f));
+        GameObject top = World.Build(ScaffoldPiece.Name, new Vector3(42.5f, 4f, 0f));
+        Time.Advance(0.1f);
+        Time.Advance(2.5f);
+        Assert.Equal(3, top.GetComponent<ZNetView>().GetZDO().GetInt("SolteDor_scaffoldStep".GetStableHashCode()));
+        Transform leg = top.transform.Find("frame/long_leg_0");
+        Assert.True(leg.gameObject.activeSelf);
+        Assert.Equal(4f, leg.GetComponent<BoxCollider>().size.y, 1);
+
+        middle.GetComponent<WearNTear>().Remove();
+        bottom.GetComponent<WearNTear>().Remove();
+        for (int i = 0; i < 10; i++) { Time.Advance(0.1f); }
+        Assert.True(top && leg.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void APieceBuiltUnderAFrameGivesItsPostsFooting()
+    {
+        GameObject frame = World.Build(ScaffoldPiece.Name, new Vector3(60.5f, 40f, 0f));
+        Time.Advance(0.1f);
+        Assert.False(frame.transform.Find("frame/post_0").gameObject.activeSelf);
+        World.Build("wood_floor", new Vector3(60f, 39.9f, 0f));
+        Time.Advance(0.5f);
+        Assert.True(frame.transform.Find("frame/post_0").gameObject.activeSelf);
+    }
 }
