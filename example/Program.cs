@@ -25,6 +25,7 @@ manager.SetActive(true);
 new GameObject("_NetScene").AddComponent<ZNetScene>();
 new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
 PrefabManager.RaiseVanillaPrefabsAvailable();
+PieceManager.Instance.RegisterInPieceTables();
 for (int frame = 0; frame < 3; frame++) { Time.Advance(0.02f); }
 
 Console.WriteLine("Config entries:");

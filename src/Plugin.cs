@@ -105,10 +105,8 @@ public class Plugin : BaseUnityPlugin
         PrefabManager.OnVanillaPrefabsAvailable -= AddPieces;
         // Each family is built in its own try block, in this fixed order. An exception is logged
         // with the family's name, and the families after it are still built.
-#if MANNEQUINS
         try { MannequinPieces.Create(); }
         catch (Exception e) { Log.LogError($"Mannequins not added: {e}"); }
-#endif
 
 #if SWAG
         try { SwagPieces.Create(); }

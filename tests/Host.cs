@@ -31,6 +31,7 @@ static class Host
         new GameObject("_NetScene").AddComponent<ZNetScene>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
+        Jotunn.Managers.PieceManager.Instance.RegisterInPieceTables();
         return plugin;
     }
 }

@@ -27,7 +27,7 @@ public interface IPlaced
 
 public enum GlobalKeys { NoBuildCost }
 
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_state = "state".GetStableHashCode();
 }
@@ -47,15 +47,19 @@ public class ZDO
     /// <summary>Made on this one peer, numbered in order.</summary>
     public ZDOID m_uid = new() { UserID = 1, ID = ++made };
 
+    /// <summary>Raised by every change of a value.</summary>
+    public uint DataRevision { get; private set; }
     T Get<T>(int key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
     public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
     public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
     public string GetString(int key, string fallback = "") => Get(key, fallback);
     public int GetInt(int key, int fallback = 0) => Get(key, fallback);
-    public void Set(int key, int value, bool okForNotOwner = false) => values[key] = value;
-    public void Set(int key, Vector3 value) => values[key] = value;
-    public void Set(int key, float value) => values[key] = value;
-    public void Set(int key, string value) => values[key] = value;
+    public void Set(int key, int value, bool okForNotOwner = false) { values[key] = value; DataRevision++; }
+    public void Set(int key, Vector3 value) { values[key] = value; DataRevision++; }
+    public void Set(int key, float value) { values[key] = value; DataRevision++; }
+    public void Set(int key, string value) { values[key] = value; DataRevision++; }
+    public void Set(int key, bool value) => Set(key, value ? 1 : 0);
+    public bool GetBool(int key, bool fallback = false) => GetInt(key, fallback ? 1 : 0) != 0;
 }
 
 public class ZNetView : MonoBehaviour
@@ -76,7 +80,10 @@ public class ZNetView : MonoBehaviour
 
     public void Register<T>(string name, Action<long, T> handler) => rpcs[name] = handler;
 
+    public const long Everybody = 0L;
+
     /// <summary>There is one peer here, so a call reaches this object's own handler at once.</summary>
+    public void InvokeRPC(long target, string name, params object[] parameters) => InvokeRPC(name, parameters);
     public void InvokeRPC(string name, params object[] parameters)
     {
         if (rpcs.TryGetValue(name, out Delegate handler)) { handler.DynamicInvoke([0L, .. parameters]); }
@@ -89,7 +96,7 @@ public class ZNetView : MonoBehaviour
 }
 
 /// <summary>The game's prefabs and the area around the player that is loaded.</summary>
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     /// <summary>Zones of 64 m around the player's zone that are loaded.</summary>
@@ -107,7 +114,7 @@ public class ZNetScene : MonoBehaviour
             Mat(name, Color.white);
         }
         foreach (string name in new[] { "forge", "piece_workbench", "piece_stonecutter" }) { Add(holder, name).AddComponent<CraftingStation>(); }
-        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood", "Resin", "Lantern_DN", "Thistle", "Dandelion", "Raspberry", "Lantern" })
+        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood", "Resin", "Lantern_DN", "Thistle", "Dandelion", "Raspberry", "Lantern", "BronzeNails", "Tar" })
         {
             GameObject go = Add(holder, item);
             var icon = new Texture2D(32, 32) { name = item };
@@ -151,6 +158,7 @@ public class ZNetScene : MonoBehaviour
         Model(brazier, "chains", materials[2], new Vector3(0.05f, 1.2f, 0.05f)).transform.localPosition = new Vector3(0f, -1.2f, 0f);
         Model(Add(holder, "Thistle"), "model", Mat("thistle", new Color(0.6f, 0.2f, 0.7f)), new Vector3(0.1f, 0.5f, 0.1f));
         Model(Add(holder, "Pickable_Dandelion"), "model", Mat("dandelion", new Color(0.9f, 0.8f, 0.1f)), new Vector3(0.1f, 0.3f, 0.1f));
+        Figures(holder);
     }
 
     Material Mat(string name, Color color, Texture2D texture = null)
@@ -231,6 +239,7 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => prefabs.TryGetValue(name, out GameObject go) ? go : null;
+    public GameObject GetPrefab(int hash) => prefabs.Values.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
 
     static Vector2Int Zone(Vector3 p) => new(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
 
@@ -279,12 +288,6 @@ public class HitData
 {
 }
 
-/// <summary>The game's item stand, whose figure takes poses from its animator.</summary>
-public class ArmorStand : MonoBehaviour
-{
-    public Animator m_poseAnimator;
-}
-
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
@@ -297,6 +300,7 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public Sprite[] m_icons = [];
+            public Material m_armorMaterial;
         }
     }
 }
@@ -308,6 +312,9 @@ public class Piece : MonoBehaviour
     public bool m_canRotate = true, m_clipEverything, m_noClipping, m_groundPiece, m_groundOnly;
     public bool m_inCeilingOnly, m_notOnFloor, m_notOnWood, m_notOnTiltingSurface;
     public int m_comfort;
+    /// <summary>The build menu's tags the piece is listed under, one bit per tag.</summary>
+    public int m_usage = 1;
+    public bool m_repairPiece, m_removePiece;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = [];
 
@@ -401,11 +408,6 @@ public static class ZInput
     public static float GetMouseScrollWheel() => s_scroll;
 }
 
-public static class Hud
-{
-    /// <summary>This stand-in has no piece menu to open.</summary>
-    public static bool IsPieceSelectionVisible() => false;
-}
 
 public static class MessageHud
 {
@@ -470,6 +472,7 @@ public class Humanoid : MonoBehaviour
 public class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, NoRayHits }
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
     public static Player m_localPlayer;
     public GameObject m_placementGhost, m_placementMarkerInstance;
@@ -477,6 +480,7 @@ public class Player : Humanoid
     public int m_placeRayMask;
     public float m_scrollAmountThreshold = 0.1f;
     public bool m_placementGhostValid;
+    public Dictionary<string, string> m_customData = new();
     Piece selected;
 
     void Awake()
@@ -499,6 +503,22 @@ public class Player : Humanoid
     public bool InPlaceMode() => selected != null;
 
     public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>This stand-in keeps no inventory: every cost counts as met.</summary>
+    public bool HaveRequirements(Piece piece, RequirementMode mode) => true;
+
+    /// <summary>What the camera's ray meets first: the point, and the piece and ground it belongs to.</summary>
+    public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
+        bool hit = Physics.Raycast(cam ? cam.position : Vector3.zero, cam ? cam.forward : Vector3.down, out RaycastHit at, 50f, m_placeRayMask) && cam;
+        point = at.point;
+        normal = at.normal;
+        piece = hit ? at.collider.GetComponentInParent<Piece>() : null;
+        heightmap = hit ? at.collider.GetComponentInParent<Heightmap>() : null;
+        waterSurface = null;
+        return hit;
+    }
 
     /// <summary>Puts the ghost where the camera's ray meets something and judges the spot: not on a piece that gives no support, nor in a no-build place or a ward.</summary>
     public void UpdatePlacementGhost(bool flashGuardStone)

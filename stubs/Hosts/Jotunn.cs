@@ -162,6 +162,19 @@ namespace Jotunn.Managers
             PrefabManager.Instance.prefabs[piece.PiecePrefab.name] = piece.PiecePrefab;
         }
 
+        public static event Action OnPiecesRegistered;
+
+        /// <summary>The host's part, once the game's tools exist: each table's pieces go into its PieceTable, then the event is raised.</summary>
+        public void RegisterInPieceTables()
+        {
+            foreach (var pair in tables)
+            {
+                PieceTable table = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t.name == pair.Key) ?? new GameObject(pair.Key).AddComponent<PieceTable>();
+                foreach (var piece in pair.Value) { if (!table.m_pieces.Contains(piece.PiecePrefab)) { table.m_pieces.Add(piece.PiecePrefab); } }
+            }
+            OnPiecesRegistered?.Invoke();
+        }
+
         /// <summary>The pieces in a table's menu, in the order they were added.</summary>
         public IReadOnlyList<Jotunn.Entities.CustomPiece> GetPieces(string table) =>
             tables.TryGetValue(table, out var list) ? list : [];

@@ -101,11 +101,15 @@ namespace UnityEngine
         bool active = true;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name)
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        /// <summary>A game object with these components; a RectTransform among them takes the Transform's place.</summary>
+        public GameObject(string name, params Type[] types)
         {
             this.name = name;
-            var t = new Transform { gameObject = this, name = name };
+            Transform t = Array.IndexOf(types, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
+            t.gameObject = this;
             components.Add(t);
+            foreach (Type type in types) { if (type != typeof(RectTransform)) { AddComponent(type); } }
         }
 
         public Transform transform => (Transform)components[0];
@@ -154,6 +158,7 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : null;
         }
         public T[] GetComponentsInChildren<T>() where T : class => GetComponentsInChildren<T>(false);
+        public void GetComponentsInChildren<T>(List<T> results) where T : class { results.Clear(); results.AddRange(GetComponentsInChildren<T>(false)); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
         {
             var found = new List<T>();
@@ -217,8 +222,10 @@ namespace UnityEngine
 
         GameObject CopyTree(Transform parent, Dictionary<Object, Object> copies)
         {
-            var go = new GameObject(parent == null ? name + "(Clone)" : name) { layer = layer, tag = tag, active = active };
-            Transform t = go.transform, source = transform;
+            Transform source = transform;
+            var go = new GameObject(parent == null ? name + "(Clone)" : name, source is RectTransform ? [typeof(RectTransform)] : Type.EmptyTypes) { layer = layer, tag = tag, active = active };
+            Transform t = go.transform;
+            (source as RectTransform)?.CopyTo((RectTransform)t);
             copies[this] = go;
             copies[source] = t;
             t.SetParent(parent, false);
@@ -272,6 +279,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
@@ -310,13 +318,14 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
+        internal virtual void OnParentChanged() { }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation;
             m_parent?.children.Remove(this);
             m_parent = p;
             p?.children.Add(this);
-            if (worldPositionStays) { position = pos; rotation = rot; }
+            if (worldPositionStays) { position = pos; rotation = rot; } else { OnParentChanged(); }
             if (gameObject == null) { return; }
             foreach (MonoBehaviour m in gameObject.GetComponentsInChildren<MonoBehaviour>(true)) { if (m.awake) { m.Call("OnTransformParentChanged"); } }
         }
@@ -354,6 +363,8 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
+        public void SetAsFirstSibling() { if (m_parent != null) { m_parent.children.Remove(this); m_parent.children.Insert(0, this); } }
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Matrix4x4 worldToLocalMatrix
@@ -504,10 +515,34 @@ namespace UnityEngine
     /// <summary>An animation player's parameters; it has no clips to play here.</summary>
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, object> parameters = new();
+        [NonSerialized] readonly Dictionary<string, object> parameters = new();
         public AnimatorCullingMode cullingMode { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public bool fireEvents { get; set; } = true;
+        /// <summary>One base layer, in its default state: there are no clips here to enter others.</summary>
+        public int layerCount => 1;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default;
         public void SetInteger(string name, int value) => parameters[name] = value;
+        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
+        public void SetBool(string name, bool value) => parameters[name] = value;
+        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
+        /// <summary>A trigger is a bool that stays set until a transition would use it.</summary>
+        public void SetTrigger(string name) => parameters[name] = true;
         public void Update(float deltaTime) { }
+        public static int StringToHash(string name)
+        {
+            int hash = 17;
+            foreach (char c in name) { hash = unchecked(hash * 31 + c); }
+            return hash;
+        }
+    }
+
+    public class RuntimeAnimatorController : Object { }
+
+    public struct AnimatorStateInfo
+    {
+        public int tagHash;
+        public float normalizedTime;
     }
 
     /// <summary>Every object that exists, found by type, as the engine's loaded assets are.</summary>

@@ -307,6 +307,8 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMin => x;
         public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
     }
 
     public static class Mathf

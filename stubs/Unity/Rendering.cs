@@ -353,13 +353,27 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] materials = [];
+        Material[] slots = [];
+        /// <summary>The copies this renderer made for itself by reading material or materials.</summary>
+        [NonSerialized] readonly HashSet<Material> own = new();
         public bool enabled { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = [value]; }
-        public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material sharedMaterial { get => slots.Length > 0 ? slots[0] : null; set => slots = [value]; }
+        public Material[] sharedMaterials { get => (Material[])slots.Clone(); set => slots = (Material[])value.Clone(); }
+        /// <summary>The first material, copied for this renderer alone the first time it is read.</summary>
+        public Material material { get => slots.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
+        public Material[] materials
+        {
+            get { for (int i = 0; i < slots.Length; i++) { Own(i); } return (Material[])slots.Clone(); }
+            set => sharedMaterials = value;
+        }
+        Material Own(int i)
+        {
+            if (slots[i] != null && !own.Contains(slots[i])) { slots[i] = new Material(slots[i]) { name = slots[i].name + " (Instance)" }; own.Add(slots[i]); }
+            return slots[i];
+        }
         public MaterialPropertyBlock PropertyBlock { get; private set; }
         public void SetPropertyBlock(MaterialPropertyBlock block) => PropertyBlock = block;
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
