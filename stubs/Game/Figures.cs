@@ -132,7 +132,7 @@ public partial class ZNetScene
         GameObject player = Add(holder, "Player");
         Model(player, "Visual", null, Vector3.zero).AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "player" };
         // Worn armour: its texture's alpha is where the cloth covers the body.
-        foreach ((string name, string slot, int from, int to) in new[] { ("ArmorLeatherChest", "_ChestTex", 4, 8), ("ArmorLeatherLegs", "_LegsTex", 0, 4) })
+        foreach ((string name, string slot, int from, int to) in new[] { ("ArmorLeatherChest", "_ChestTex", 5, 8), ("ArmorLeatherLegs", "_LegsTex", 0, 3) })
         {
             var armor = new Material(Shader.Find("Custom/Piece")) { name = name };
             armor.SetTexture(slot, Tex(name, 8, (x, y) => new Color(0.5f, 0.3f, 0.2f, y >= from && y < to ? 1f : 0f)));

@@ -171,6 +171,7 @@ namespace Jotunn.Managers
             {
                 PieceTable table = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t.name == pair.Key) ?? new GameObject(pair.Key).AddComponent<PieceTable>();
                 foreach (var piece in pair.Value) { if (!table.m_pieces.Contains(piece.PiecePrefab)) { table.m_pieces.Add(piece.PiecePrefab); } }
+                table.UpdateAvailable();
             }
             OnPiecesRegistered?.Invoke();
         }
@@ -204,9 +205,9 @@ namespace Jotunn.Managers
         {
             var triangles = new List<(Vector3 a, Vector3 b, Vector3 c, Color color)>();
             Matrix4x4 toRoot = request.Target.transform.worldToLocalMatrix;
-            foreach (MeshRenderer renderer in request.Target.GetComponentsInChildren<MeshRenderer>())
+            foreach (Renderer renderer in request.Target.GetComponentsInChildren<Renderer>())
             {
-                Mesh mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
+                Mesh mesh = renderer is SkinnedMeshRenderer skinned ? skinned.sharedMesh : renderer.GetComponent<MeshFilter>()?.sharedMesh;
                 if (!mesh || !renderer.enabled) { continue; }
                 Matrix4x4 local = toRoot * renderer.transform.localToWorldMatrix;
                 Material material = renderer.sharedMaterial;
