@@ -24,6 +24,9 @@ manager.SetActive(true);
 // The game loads its scene, then tells the mods its prefabs are there.
 new GameObject("_NetScene").AddComponent<ZNetScene>();
 new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+new GameObject("_ZNet").AddComponent<ZNet>();
+new GameObject("_Game").AddComponent<Game>();
+new GameObject("_Menu").AddComponent<Menu>();
 PrefabManager.RaiseVanillaPrefabsAvailable();
 PieceManager.Instance.RegisterInPieceTables();
 for (int frame = 0; frame < 3; frame++) { Time.Advance(0.02f); }

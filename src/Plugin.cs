@@ -60,16 +60,12 @@ public class Plugin : BaseUnityPlugin
         // IsAdminOnly marks the entry for Jötunn, which keeps it to server admins and hands the
         // server's value to clients. The default, false, keeps the 48 m limit. The entry is kept
         // on SwagPieces, the class that owns the ropes and chains.
-#if SWAG
         SwagPieces.Longest =
-#endif
             Config.Bind("1 - Ropes and chains", "Ropes and chains: longest", false,
                 new ConfigDescription("Ropes and chains reach up to 64 m instead of 48 m. 64 m is the longest that still shows for every player at either end, whatever their simulation distance " +
                     "(the game only creates a rope while the area of its first end is loaded around the player).", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
         // The stone network binds its own entries into the same configuration file.
-#if WAYSTONES
         Waystones.Bind(Config);
-#endif
 
         // Info.Location is the plugin DLL, so assets are read from an assets folder beside it.
         // This is set before AddPieces can run, because builders such as PortcullisPiece load
@@ -91,9 +87,7 @@ public class Plugin : BaseUnityPlugin
     {
         // Runs every frame for the plugin's whole life, whether or not any stone of the network
         // has been built.
-#if WAYSTONES
         WayWindow.Tick();
-#endif
     }
 
     internal static void Debug(string message) { }
@@ -108,30 +102,20 @@ public class Plugin : BaseUnityPlugin
         try { MannequinPieces.Create(); }
         catch (Exception e) { Log.LogError($"Mannequins not added: {e}"); }
 
-#if SWAG
         try { SwagPieces.Create(); }
         catch (Exception e) { Log.LogError($"Ropes and chains not added: {e}"); }
-#endif
 
-#if SCAFFOLD
         try { ScaffoldPiece.Create(); }
         catch (Exception e) { Log.LogError($"Scaffold not added: {e}"); }
-#endif
 
-#if HANG
         try { HangPieces.Create(); }
         catch (Exception e) { Log.LogError($"Hangings not added: {e}"); }
-#endif
 
-#if PORTCULLIS
         try { PortcullisPiece.Create(); }
         catch (Exception e) { Log.LogError($"Portcullis not added: {e}"); }
-#endif
 
-#if WAYSTONES
         try { Waystones.Create(); }
         catch (Exception e) { Log.LogError($"Stones not added: {e}"); }
-#endif
     }
 
     private static void AddTranslations()
@@ -250,8 +234,6 @@ public class Plugin : BaseUnityPlugin
         english = "English";
         // HangPieces supplies the keys for its look buttons as a ready dictionary, added here as a
         // second English batch.
-#if HANG
         piece.AddTranslation(ref english, HangPieces.LookTranslations());
-#endif
     }
 }

@@ -30,6 +30,9 @@ static class Host
         manager.SetActive(true);
         new GameObject("_NetScene").AddComponent<ZNetScene>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_ZNet").AddComponent<ZNet>();
+        new GameObject("_Game").AddComponent<Game>();
+        new GameObject("_Menu").AddComponent<Menu>();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.PieceManager.Instance.RegisterInPieceTables();
         return plugin;

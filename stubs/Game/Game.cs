@@ -25,7 +25,7 @@ public interface IPlaced
     void OnPlaced();
 }
 
-public enum GlobalKeys { NoBuildCost }
+public enum GlobalKeys { NoBuildCost, NoPortals, NoBossPortals, activeBosses }
 
 public static partial class ZDOVars
 {
@@ -46,6 +46,20 @@ public class ZDO
     readonly Dictionary<int, object> values = new();
     /// <summary>Made on this one peer, numbered in order.</summary>
     public ZDOID m_uid = new() { UserID = 1, ID = ++made };
+    int prefab;
+    Vector3 position;
+    Quaternion rotation = Quaternion.identity;
+
+    public int GetPrefab() => prefab;
+    public Vector3 GetPosition() => position;
+    public Quaternion GetRotation() => rotation;
+    /// <summary>The object's prefab and where it stands, kept when its view wakes.</summary>
+    internal void Place(string name, Transform t)
+    {
+        prefab = (name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name).GetStableHashCode();
+        position = t.position;
+        rotation = t.rotation;
+    }
 
     /// <summary>Raised by every change of a value.</summary>
     public uint DataRevision { get; private set; }
@@ -74,6 +88,15 @@ public class ZNetView : MonoBehaviour
     {
         zdo = m_initZDO ?? (m_forceDisableInit ? null : new ZDO());
         m_initZDO = null;
+        if (zdo == null) { return; }
+        zdo.Place(name, transform);
+        ZDOMan.instance.Add(zdo);
+    }
+
+    /// <summary>The object is gone, and its ZDO with it.</summary>
+    void OnDestroy()
+    {
+        if (zdo != null) { ZDOMan.instance.Remove(zdo); }
     }
 
     readonly Dictionary<string, Delegate> rpcs = new();
@@ -114,7 +137,7 @@ public partial class ZNetScene : MonoBehaviour
             Mat(name, Color.white);
         }
         foreach (string name in new[] { "forge", "piece_workbench", "piece_stonecutter" }) { Add(holder, name).AddComponent<CraftingStation>(); }
-        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood", "Resin", "Lantern_DN", "Thistle", "Dandelion", "Raspberry", "Lantern", "BronzeNails", "Tar" })
+        foreach (string item in new[] { "Chain", "LeatherScraps", "Iron", "Bronze", "BlackMetal", "Wood", "Stone", "FineWood", "Resin", "Lantern_DN", "Thistle", "Dandelion", "Raspberry", "Lantern", "BronzeNails", "Tar", "GreydwarfEye", "SurtlingCore" })
         {
             GameObject go = Add(holder, item);
             var icon = new Texture2D(32, 32) { name = item };
@@ -159,6 +182,15 @@ public partial class ZNetScene : MonoBehaviour
         Model(Add(holder, "Thistle"), "model", Mat("thistle", new Color(0.6f, 0.2f, 0.7f)), new Vector3(0.1f, 0.5f, 0.1f));
         Model(Add(holder, "Pickable_Dandelion"), "model", Mat("dandelion", new Color(0.9f, 0.8f, 0.1f)), new Vector3(0.1f, 0.3f, 0.1f));
         Figures(holder);
+        Model(AddPiece(holder, "stone_pillar", new Vector3(1f, 2f, 1f), WearNTear.MaterialType.Stone), "New", materials[5], new Vector3(1f, 2f, 1f));
+        // The portal's burst: eight sparks in a ring, a tinted material, a light.
+        GameObject burst = Add(holder, "fx_portal_stone_connected");
+        ParticleSystem sparks = burst.AddComponent<ParticleSystem>();
+        sparks.m_particles = Enumerable.Range(0, 8).Select(i => new ParticleSystem.Particle { position = Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward, startColor = new Color32(255, 128, 51, 200) }).ToArray();
+        Material spark = Mat("portal_spark", Color.white);
+        spark.SetColor("_TintColor", new Color(1f, 0.5f, 0.2f, 1f));
+        burst.AddComponent<ParticleSystemRenderer>().sharedMaterial = spark;
+        burst.AddComponent<Light>().range = 4f;
     }
 
     Material Mat(string name, Color color, Texture2D texture = null)
@@ -261,7 +293,7 @@ public struct Vector2Int
     public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public readonly HashSet<GlobalKeys> m_globalKeys = new();
@@ -301,6 +333,7 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public Sprite[] m_icons = [];
             public Material m_armorMaterial;
+            public bool m_teleportable = true;
         }
     }
 }
@@ -396,6 +429,8 @@ public class WearNTear : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+    /// <summary>How far behind the player the camera sits; the wheel moves it.</summary>
+    public float m_distance = 4f;
     void Awake() => instance = this;
 }
 
@@ -405,6 +440,10 @@ public static class ZInput
     public static readonly HashSet<string> s_held = new();
     public static float s_scroll;
     public static bool GetButton(string name) => s_held.Contains(name);
+    /// <summary>Buttons and keys (by KeyCode name) pressed this frame.</summary>
+    public static readonly HashSet<string> s_down = new();
+    public static bool GetButtonDown(string name) => s_down.Contains(name);
+    public static bool GetKeyDown(KeyCode key) => s_down.Contains(key.ToString());
     public static float GetMouseScrollWheel() => s_scroll;
 }
 
@@ -480,12 +519,35 @@ public class Player : Humanoid
     public int m_placeRayMask;
     public float m_scrollAmountThreshold = 0.1f;
     public bool m_placementGhostValid;
+    public int m_placeRotation;
     public Dictionary<string, string> m_customData = new();
+    public List<ItemDrop.ItemData> m_inventory = new();
+    public Rigidbody m_body;
+    public float m_maxAirAltitude;
+    public bool m_dead, m_attached;
+    public Vector3 m_lookDir = Vector3.forward;
+
+    public bool IsDead() => m_dead;
+    public bool IsAttached() => m_attached;
+    /// <summary>There are no cutscenes here.</summary>
+    public bool InCutscene() => false;
+    /// <summary>Teleporting here is done at once, so it is never under way.</summary>
+    public bool IsTeleporting() => false;
+    /// <summary>Whether portals let the player through with what is carried, or with anything when allowed.</summary>
+    public bool IsTeleportable(bool anything) => anything || m_inventory.TrueForAll(i => i.m_shared.m_teleportable);
+    public void SetLookDir(Vector3 dir, float transitionTime) { m_lookDir = dir; transform.rotation = Quaternion.LookRotation(dir); }
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
     Piece selected;
 
     void Awake()
     {
         m_localPlayer = this;
+        m_body = gameObject.AddComponent<Rigidbody>();
         m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
         m_placementMarkerInstance = new GameObject("placementmarker");
         m_placementMarkerInstance.SetActive(false);
@@ -543,7 +605,7 @@ public class Player : Humanoid
         }
         m_placementGhost.SetActive(true);
         m_placementGhost.transform.position = hit.point;
-        m_placementGhost.transform.rotation = Quaternion.identity;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f);
         m_placementMarkerInstance.SetActive(true);
         m_placementMarkerInstance.transform.position = hit.point;
         WearNTear under = hit.collider.GetComponentInParent<WearNTear>();
@@ -556,8 +618,15 @@ public class Player : Humanoid
     /// <summary>One frame of build mode: the ghost follows the aim.</summary>
     public void UpdatePlacement(bool takeInput, float dt)
     {
-        if (InPlaceMode()) { UpdatePlacementGhost(false); }
+        if (!InPlaceMode()) { return; }
+        float scroll = takeInput ? ZInput.GetMouseScrollWheel() : 0f;
+        if (scroll != 0f && CanRotatePiece(selected)) { m_placeRotation += Math.Sign(scroll); }
+        else if (scroll != 0f && GameCamera.instance) { GameCamera.instance.m_distance = Mathf.Clamp(GameCamera.instance.m_distance - scroll, 1f, 6f); }
+        UpdatePlacementGhost(false);
     }
+
+    /// <summary>Whether the wheel turns the piece; where it may not, the wheel zooms the camera.</summary>
+    bool CanRotatePiece(Piece piece) => piece && piece.m_canRotate;
 
     /// <summary>Builds the piece where its ghost stands, when the spot is valid.</summary>
     public bool TryPlacePiece(Piece piece)

@@ -44,7 +44,20 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public abstract class AcceptableValueBase { }
+    public abstract class AcceptableValueBase
+    {
+        public abstract object Clamp(object value);
+    }
+
+    /// <summary>Values kept between a least and a greatest.</summary>
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public T MinValue { get; }
+        public T MaxValue { get; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        public override object Clamp(object value) =>
+            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+    }
 
     public class ConfigDescription
     {
@@ -89,7 +102,12 @@ namespace BepInEx.Configuration
         public T Value
         {
             get => value;
-            set { this.value = value; file.Save(); SettingChanged?.Invoke(this, EventArgs.Empty); }
+            set
+            {
+                this.value = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
+                file.Save();
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
         public override object BoxedValue { get => value; set => Value = (T)value; }
     }

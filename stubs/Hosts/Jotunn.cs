@@ -7,6 +7,7 @@ using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Jotunn
 {
@@ -181,10 +182,69 @@ namespace Jotunn.Managers
             tables.TryGetValue(table, out var list) ? list : [];
     }
 
-    public static class GUIManager
+    /// <summary>Jötunn's UI helpers: a front canvas, and wooden panels, texts and buttons on it, as plain UI data.</summary>
+    public class GUIManager
     {
+        public static GUIManager Instance { get; } = new();
+        static GameObject front;
+        static int blocks;
+
         /// <summary>This stand-in always draws, with RenderManager below.</summary>
         public static bool IsHeadless() => false;
+
+        /// <summary>The canvas in front of the game's own UI, 1920 by 1080.</summary>
+        public static GameObject CustomGUIFront
+        {
+            get
+            {
+                if (!front)
+                {
+                    front = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
+                    ((RectTransform)front.transform).sizeDelta = new Vector2(1920f, 1080f);
+                }
+                return front;
+            }
+        }
+
+        /// <summary>Whether some window keeps the game's input from the player.</summary>
+        public static bool InputBlocked => blocks > 0;
+        public static void BlockInput(bool block) => blocks = Math.Max(0, blocks + (block ? 1 : -1));
+
+        public Font AveriaSerif { get; } = new() { name = "AveriaSerifLibre-Regular" };
+        public Font AveriaSerifBold { get; } = new() { name = "AveriaSerifLibre-Bold" };
+        public Color ValheimOrange { get; } = new(1f, 0.631f, 0.235f, 1f);
+        public Color ValheimBeige { get; } = new(0.988f, 0.929f, 0.8f, 1f);
+
+        static GameObject Element(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, params Type[] types)
+        {
+            var go = new GameObject(name, [typeof(RectTransform), .. types]);
+            var rect = (RectTransform)go.transform;
+            rect.SetParent(parent, false);
+            rect.anchorMin = anchorMin;
+            rect.anchorMax = anchorMax;
+            rect.anchoredPosition = position;
+            rect.sizeDelta = new Vector2(width, height);
+            return go;
+        }
+
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable) =>
+            Element("Woodpanel", parent, anchorMin, anchorMax, position, width, height, typeof(Image));
+
+        public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color,
+            bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)
+        {
+            GameObject go = Element("Text", parent, anchorMin, anchorMax, position, width, height, typeof(Text));
+            Text t = go.GetComponent<Text>();
+            t.text = text; t.font = font; t.fontSize = fontSize; t.color = color;
+            return go;
+        }
+
+        public GameObject CreateButton(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
+        {
+            GameObject go = Element(text, parent, anchorMin, anchorMax, position, width, height, typeof(Image), typeof(Button));
+            CreateText(text, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerifBold, 16, ValheimOrange, true, Color.black, 0f, 0f, false);
+            return go;
+        }
     }
 
     /// <summary>Draws a flat silhouette: each mesh's triangles, turned and scaled to fit, filled with the material's colour.</summary>

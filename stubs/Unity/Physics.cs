@@ -65,6 +65,8 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
         public float mass { get; set; } = 1;
     }
 

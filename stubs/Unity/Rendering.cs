@@ -31,6 +31,7 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
         public LightShadows shadows { get; set; }
+        public Color color { get; set; } = Color.white;
     }
 
     public struct CombineInstance
@@ -43,14 +44,17 @@ namespace UnityEngine
     public class Mesh : Object
     {
         List<int[]> subMeshes = [[]];
-        public Vector3[] vertices { get; set; } = [];
+        Vector3[] points = [];
+        /// <summary>A copy of the vertices, as the engine hands out.</summary>
+        public Vector3[] vertices { get => (Vector3[])points.Clone(); set => points = (Vector3[])value.Clone(); }
         public Vector2[] uv { get; set; } = [];
         /// <summary>Every submesh's triangles in turn; setting it leaves one submesh.</summary>
         public int[] triangles { get => subMeshes.Count == 1 ? subMeshes[0] : subMeshes.SelectMany(t => t).ToArray(); set => subMeshes = [value]; }
         public Vector3[] normals { get; set; } = [];
         public Color[] colors { get; set; } = [];
+        public Color32[] colors32 { get => Array.ConvertAll(colors, c => (Color32)c); set => colors = Array.ConvertAll(value, c => (Color)c); }
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
+        public int vertexCount => points.Length;
         public Rendering.IndexFormat indexFormat { get; set; }
         public int subMeshCount
         {
@@ -86,21 +90,21 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) { b.Encapsulate(v); }
+            if (points.Length == 0) { bounds = default; return; }
+            var b = new Bounds(points[0], Vector3.zero);
+            foreach (Vector3 v in points) { b.Encapsulate(v); }
             bounds = b;
         }
 
         /// <summary>Each vertex gets the normalised sum of the faces' normals around it.</summary>
         public void RecalculateNormals()
         {
-            var n = new Vector3[vertices.Length];
+            var n = new Vector3[points.Length];
             int[] t = triangles;
             for (int i = 0; i + 2 < t.Length; i += 3)
             {
                 int a = t[i], b = t[i + 1], c = t[i + 2];
-                Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
+                Vector3 face = Vector3.Cross(points[b] - points[a], points[c] - points[a]);
                 n[a] += face; n[b] += face; n[c] += face;
             }
             for (int i = 0; i < n.Length; i++) { n[i] = n[i].normalized; }
@@ -432,4 +436,51 @@ namespace UnityEngine
         public int lodCount => lods.Length;
         public void RecalculateBounds() { }
     }
+}
+
+namespace UnityEngine
+{
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+
+    /// <summary>Particles as plain data: they stand where they were put and nothing emits more.</summary>
+    public class ParticleSystem : Component
+    {
+        public Particle[] m_particles = [];
+        [SerializeField] ParticleSystemScalingMode scaling = ParticleSystemScalingMode.Local;
+        [SerializeField] ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
+
+        public struct Particle
+        {
+            public Vector3 position { get; set; }
+            public Color32 startColor { get; set; }
+        }
+
+        /// <summary>A handle on the system's main settings; writing through it changes the system.</summary>
+        public struct MainModule
+        {
+            readonly ParticleSystem system;
+            internal MainModule(ParticleSystem s) { system = s; }
+            public ParticleSystemScalingMode scalingMode { get => system.scaling; set => system.scaling = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => system.space; set => system.space = value; }
+        }
+
+        public MainModule main => new(this);
+        public int particleCount => m_particles.Length;
+
+        public int GetParticles(Particle[] particles, int size)
+        {
+            int n = Math.Min(size, Math.Min(particles.Length, m_particles.Length));
+            Array.Copy(m_particles, particles, n);
+            return n;
+        }
+
+        public void SetParticles(Particle[] particles, int size)
+        {
+            m_particles = new Particle[size];
+            Array.Copy(particles, m_particles, size);
+        }
+    }
+
+    public class ParticleSystemRenderer : Renderer { }
 }

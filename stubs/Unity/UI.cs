@@ -67,6 +67,11 @@ namespace UnityEngine
         internal void CopyTo(RectTransform t) { t.min = min; t.max = max; t.pivotAt = pivotAt; t.offset = offset; t.size = size; }
     }
 
+    public enum KeyCode { None, Escape, Return, Space, Tab }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class Font : Object { }
+
     /// <summary>The root of a UI; layout here is kept current as values change.</summary>
     public class Canvas : Behaviour
     {
@@ -134,6 +139,9 @@ namespace UnityEngine.UI
     public class Text : Graphic
     {
         public string text = "";
+        public Font font;
+        public int fontSize = 14;
+        public TextAnchor alignment;
     }
 
     public struct ColorBlock
@@ -146,6 +154,7 @@ namespace UnityEngine.UI
     {
         public static Selectable current;
         public ColorBlock colors;
+        public bool interactable = true;
         public void Select() => current = this;
     }
 
@@ -153,6 +162,9 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new();
+
+        /// <summary>The host's part: a click, which a button that is not interactable ignores.</summary>
+        public void Press() { if (interactable && isActiveAndEnabled) { onClick.Invoke(); } }
     }
 
     public class Slider : Selectable
