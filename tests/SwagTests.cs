@@ -43,6 +43,7 @@ public class SwagTests
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = 0f;
         Assert.Equal("Sag 6%  10.0 m", World.Player.m_message);
+        Assert.Equal(4f, GameCamera.instance.m_distance);
         Assert.True(World.Player.TryPlacePiece(piece));
 
         Swag swag = Resources.FindObjectsOfTypeAll<Swag>().Single(s => s.Placed && Vector3.Distance(s.transform.position, a) < 0.01f);

@@ -491,7 +491,7 @@ namespace UnityEngine
                     if (!c.target) { calls.Remove(c); }
                 }
             }
-            // Then the frame: Start once, then Update, on every running behaviour.
+            // Then the frame: Start once, then Update, on every running behaviour; then LateUpdate.
             MonoBehaviour.woken.RemoveAll(m => !m);
             foreach (MonoBehaviour m in MonoBehaviour.woken.ToArray())
             {
@@ -499,6 +499,7 @@ namespace UnityEngine
                 if (!m.started) { m.started = true; m.Call("Start"); }
                 m.Call("Update");
             }
+            foreach (MonoBehaviour m in MonoBehaviour.woken.ToArray()) { if (m && m.Running && m.started) { m.Call("LateUpdate"); } }
             Object.EndFrame();
         }
 

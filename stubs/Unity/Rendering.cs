@@ -119,7 +119,11 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> ids = new();
         static readonly Dictionary<string, Shader> shaders = new();
-        public static Shader Find(string name) => shaders.TryGetValue(name, out var s) ? s : shaders[name] = new Shader { name = name };
+        /// <summary>The properties of the game's shaders that code asks about before setting them.</summary>
+        static readonly Dictionary<string, string[]> known = new() { ["Legacy Shaders/Particles/Additive"] = ["_TintColor", "_MainTex", "_InvFade"] };
+        internal string[] properties = [];
+        public static Shader Find(string name) => shaders.TryGetValue(name, out var s) ? s
+            : shaders[name] = new Shader { name = name, properties = known.TryGetValue(name, out string[] p) ? p : [] };
         public static int PropertyToID(string name) => ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
     }
 
@@ -128,7 +132,11 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> values = new();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            foreach (string p in shader.properties) { values[Shader.PropertyToID(p)] = p == "_MainTex" ? Texture2D.whiteTexture : p == "_InvFade" ? 1f : new Color(0.5f, 0.5f, 0.5f, 0.5f); }
+        }
         public Material(Material source)
         {
             shader = source.shader;
