@@ -82,6 +82,23 @@ public class MannequinTests
     }
 
     [Fact]
+    public void AMannequinPlacedNewKeepsThePickedColourAndHiddenBaseInItsZdo()
+    {
+        Piece piece = World.Select("SolteDor_MannequinFemale_Pose_Forge");
+        MannequinColor.H = 0.3f; MannequinColor.S = 0.6f; MannequinColor.V = 0.5f;
+        MannequinColor.ShowBase = false;
+        World.Aim(new Vector3(0f, 0f, 2300f));
+        World.Player.UpdatePlacement(true, 0.02f);
+        ArmorStand[] before = Resources.FindObjectsOfTypeAll<ArmorStand>();
+        Assert.True(World.Player.TryPlacePiece(piece));
+        MannequinColor.ShowBase = true;
+        ZDO zdo = Resources.FindObjectsOfTypeAll<ArmorStand>().Except(before).Single().GetComponent<ZNetView>().GetZDO();
+        Assert.Equal(MannequinColor.ToVector(MannequinColor.Current), zdo.GetVec3("SolteDor_woodColor".GetStableHashCode(), Vector3.zero));
+        Assert.True(zdo.GetBool("SolteDor_noBase".GetStableHashCode()));
+        World.Player.SetSelectedPiece(null);
+    }
+
+    [Fact]
     public void TheBodyMaskIsTheLargerOfChestAndLegsAlphaSharedPerPairAndTheBaseCanBeHidden()
     {
         GameObject a = World.Build("SolteDor_MannequinMale_Pose_APose", new Vector3(0f, 0f, 2200f));
@@ -157,5 +174,15 @@ public class MannequinTests
         Time.Advance(0.02f);
         Assert.False(card.gameObject.activeSelf);
         Object.Destroy(canvas);
+
+        var away = new GameObject("other player");
+        away.SetActive(false);
+        Player other = away.AddComponent<Player>();
+        other.m_customData["SolteDor.MannequinWood"] = "h=0.5;s=;v=2;base=0";
+        MannequinColor.EnsureLoaded(other);
+        Color.RGBToHSV(WoodTint.NaturalColor, out _, out float s, out _);
+        Assert.Equal((0.5f, s, 1f, false), (MannequinColor.H, MannequinColor.S, MannequinColor.V, MannequinColor.ShowBase));
+        MannequinColor.EnsureLoaded(World.Player);
+        Assert.Equal(0.25f, MannequinColor.H);
     }
 }
