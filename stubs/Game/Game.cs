@@ -63,15 +63,16 @@ public class ZDO
 
     /// <summary>Raised by every change of a value.</summary>
     public uint DataRevision { get; private set; }
+    void Put(int key, object value) { values[key] = value; DataRevision++; }
     T Get<T>(int key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
     public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
     public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
     public string GetString(int key, string fallback = "") => Get(key, fallback);
     public int GetInt(int key, int fallback = 0) => Get(key, fallback);
-    public void Set(int key, int value, bool okForNotOwner = false) { values[key] = value; DataRevision++; }
-    public void Set(int key, Vector3 value) { values[key] = value; DataRevision++; }
-    public void Set(int key, float value) { values[key] = value; DataRevision++; }
-    public void Set(int key, string value) { values[key] = value; DataRevision++; }
+    public void Set(int key, int value, bool okForNotOwner = false) => Put(key, value);
+    public void Set(int key, Vector3 value) => Put(key, value);
+    public void Set(int key, float value) => Put(key, value);
+    public void Set(int key, string value) => Put(key, value);
     public void Set(int key, bool value) => Set(key, value ? 1 : 0);
     public bool GetBool(int key, bool fallback = false) => GetInt(key, fallback ? 1 : 0) != 0;
 }
@@ -273,24 +274,16 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => prefabs.TryGetValue(name, out GameObject go) ? go : null;
     public GameObject GetPrefab(int hash) => prefabs.Values.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
 
-    static Vector2Int Zone(Vector3 p) => new(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
-
     /// <summary>Whether the point's zone lies beyond the active area around the player.</summary>
     public bool OutsideActiveArea(Vector3 point)
     {
         if (!Player.m_localPlayer) { return false; }
-        Vector2Int a = Zone(point), b = Zone(Player.m_localPlayer.transform.position);
+        Vector2s a = ZoneSystem.GetZone(point), b = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
         return Math.Max(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y)) > m_activeArea;
     }
 
     /// <summary>Zones in the active area are loaded at once here.</summary>
     public bool IsAreaReady(Vector3 point) => !OutsideActiveArea(point);
-}
-
-public struct Vector2Int
-{
-    public int x, y;
-    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 }
 
 public partial class ZoneSystem : MonoBehaviour

@@ -44,7 +44,6 @@ public class ZNet : MonoBehaviour
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
-    public const long Everybody = 0L;
     readonly Dictionary<string, Delegate> handlers = new();
 
     public long GetServerPeerID() => 1L;

@@ -444,10 +444,7 @@ namespace UnityEngine
         public int lodCount => lods.Length;
         public void RecalculateBounds() { }
     }
-}
 
-namespace UnityEngine
-{
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
 
