@@ -37,13 +37,14 @@ public class SwagTests
         Piece piece = World.FirstEnd("SolteDor_SwagRope", a);
         Assert.Equal("First end set. Wheel: sag. Click the second end.", World.Player.m_message);
         World.Aim(b);
+        float zoom = GameCamera.instance.m_distance;
         ZInput.s_scroll = 100f;
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = -0.35f;
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = 0f;
         Assert.Equal("Sag 6%  10.0 m", World.Player.m_message);
-        Assert.Equal(4f, GameCamera.instance.m_distance);
+        Assert.Equal(zoom, GameCamera.instance.m_distance);
         Assert.True(World.Player.TryPlacePiece(piece));
 
         Swag swag = Resources.FindObjectsOfTypeAll<Swag>().Single(s => s.Placed && Vector3.Distance(s.transform.position, a) < 0.01f);
