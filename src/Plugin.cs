@@ -60,8 +60,7 @@ public class Plugin : BaseUnityPlugin
         // IsAdminOnly marks the entry for Jötunn, which keeps it to server admins and hands the
         // server's value to clients. The default, false, keeps the 48 m limit. The entry is kept
         // on SwagPieces, the class that owns the ropes and chains.
-        SwagPieces.Longest =
-            Config.Bind("1 - Ropes and chains", "Ropes and chains: longest", false,
+        SwagPieces.Longest = Config.Bind("1 - Ropes and chains", "Ropes and chains: longest", false,
                 new ConfigDescription("Ropes and chains reach up to 64 m instead of 48 m. 64 m is the longest that still shows for every player at either end, whatever their simulation distance " +
                     "(the game only creates a rope while the area of its first end is loaded around the player).", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
         // The stone network binds its own entries into the same configuration file.

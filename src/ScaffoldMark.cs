@@ -499,13 +499,27 @@ namespace SolteDor
                 {
                     Vector3 d = other.Spot(j) - at;
                     d.y = 0f;
-                    if (d.magnitude < Beside)
+                    // A guard post counts only where the neighbour shows its own guard post.
+                    if (d.magnitude < Beside && (!guard || other.GuardPostShown(j)))
                     {
                         return true;
                     }
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The guard post at spot i, as Reshape shows it: a guard rail ending there shows (on a top
+        /// frame with no frame a level up beside it, on a side with no frame beside it), no
+        /// same-level neighbour takes the post over, and no frame a level up has a post there.
+        /// </summary>
+        private bool GuardPostShown(int i)
+        {
+            bool guard = !HasFrameOnTop() && !FrameBeside(2f, 0f, 2f) && !FrameBeside(0f, -2f, 2f) && !FrameBeside(0f, 2f, 2f);
+            bool onA = guard && !FrameBeside(2f, 0f, 0f), onC = guard && !FrameBeside(0f, -2f, 0f), onF = guard && !FrameBeside(0f, 2f, 0f);
+            bool[] guardBySpot = { onA || onF, onC || onA, onC, onF };
+            return guardBySpot[i] && !Yields(i, true) && !PostAbove(i);
         }
 
         private void Reshape()

@@ -24,8 +24,8 @@ namespace SolteDor
         /// </summary>
         private static readonly int ShipParentKey = "ShipBuild_ParentUUID".GetStableHashCode();
         /// <summary>
-        /// One buffer shared by every swag's end check. Held only asks whether the count is above
-        /// zero, so eight slots are enough.
+        /// One buffer shared by every swag's end check. Held only asks whether one hit is not the
+        /// swag's own, so eight slots are enough.
         /// </summary>
         private static readonly Collider[] s_hits = new Collider[8];
 
@@ -1517,10 +1517,12 @@ namespace SolteDor
             }
         }
 
-        private static bool Held(Vector3 point)
+        private bool Held(Vector3 point)
         {
-            // A sphere of radius 0.15 on the hold-mask layers, ignoring triggers.
-            if (Physics.OverlapSphereNonAlloc(point, PostAbove, s_hits, s_holdMask, QueryTriggerInteraction.Ignore) > 0) return true;
+            // A sphere of radius 0.15 on the hold-mask layers, ignoring triggers and the swag's own
+            // colliders (a bridge's deck starts at both anchors).
+            var count = Physics.OverlapSphereNonAlloc(point, PostAbove, s_hits, s_holdMask, QueryTriggerInteraction.Ignore);
+            for (var i = 0; i < count; i++) if (!s_hits[i].transform.IsChildOf(transform)) return true;
             // Nothing near, but the area still loading is not yet an answer.
             return !ZNetScene.instance.IsAreaReady(point);
         }

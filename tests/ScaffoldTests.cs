@@ -10,7 +10,8 @@ public class ScaffoldTests
     [Fact]
     public void CreateBuildsTheFrameFromTheStepladderWithCornerSnapPointsShiftedByOrigin()
     {
-        GameObject prefab = World.Build(ScaffoldPiece.Name, Vector3.zero) ? PrefabManager.Instance.GetPrefab(ScaffoldPiece.Name) : null;
+        _ = World.Player;
+        GameObject prefab = PrefabManager.Instance.GetPrefab(ScaffoldPiece.Name);
         Vector3[] snaps = prefab.GetComponentsInChildren<Transform>(true).Where(t => t.gameObject.CompareTag("snappoint")).Select(t => t.localPosition).ToArray();
         Assert.Equal(8, snaps.Length);
         Assert.Equal(new[] { -1.5f, 0.5f }, snaps.Select(p => p.x).Distinct().OrderBy(x => x));
@@ -60,5 +61,30 @@ public class ScaffoldTests
         World.Build("wood_floor", new Vector3(60f, 39.9f, 0f));
         Time.Advance(0.5f);
         Assert.True(frame.transform.Find("frame/post_0").gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void FramesSideBySideShowAGuardPostAtEveryShownGuardRailEnd()
+    {
+        GameObject[] frames =
+        {
+            World.Build(ScaffoldPiece.Name, new Vector3(80.5f, 0f, 0f)), World.Build(ScaffoldPiece.Name, new Vector3(82.5f, 0f, 0f)),
+            World.Build(ScaffoldPiece.Name, new Vector3(80.5f, 0f, 2f)), World.Build(ScaffoldPiece.Name, new Vector3(79.5f, 0f, -2f), 180f),
+        };
+        Time.Advance(0.1f);
+        Vector3[] posts = frames.SelectMany(f => Enumerable.Range(0, 4).Select(i => f.transform.Find("frame/guard_post_" + i)))
+            .Where(t => t.gameObject.activeSelf).Select(t => t.position).ToArray();
+        (string rail, int a, int b)[] ends = { ("guard_side", 0, 1), ("guard_back", 1, 2), ("guard_front", 0, 3) };
+        foreach (GameObject f in frames)
+        {
+            foreach (var (rail, a, b) in ends.Where(e => f.transform.Find("frame/" + e.rail).gameObject.activeSelf))
+            {
+                foreach (int i in new[] { a, b })
+                {
+                    Vector3 end = f.transform.Find("frame/guard_post_" + i).position;
+                    Assert.Contains(posts, p => Vector3.Distance(p, end) < 0.25f);
+                }
+            }
+        }
     }
 }

@@ -181,11 +181,11 @@ public class SwagTests
     }
 
     [Fact]
-    public void TheBridgeKeepsToAShallowSagAndGetsDeckAndRailColliders()
+    public void TheBridgeKeepsToAShallowSagGetsDeckAndRailCollidersAndFallsWhenAPostGoes()
     {
         Vector3 a = new(700f, 3f, 0f), b = new(700f, 3f, 10f);
         World.Post(a);
-        World.Post(b);
+        GameObject far = World.Post(b);
         Piece piece = World.FirstEnd("SolteDor_RopeBridge", a);
         World.Aim(b);
         ZInput.s_scroll = -100f;
@@ -198,5 +198,9 @@ public class SwagTests
         Assert.Equal(2 * boxes.Count(c => c.name == "deck_collider"), boxes.Count(c => c.name == "rail_collider"));
         Assert.All(boxes, c => Assert.Equal(bridge.gameObject.layer, c.gameObject.layer));
         Assert.Contains(bridge.GetComponentsInChildren<MeshRenderer>(), r => r.sharedMaterial == SwagPieces.PlankWood);
+
+        Object.Destroy(far);
+        for (int s = 0; s < 30; s++) { Time.Advance(1f); }
+        Assert.False(bridge);
     }
 }
