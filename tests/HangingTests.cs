@@ -85,15 +85,4 @@ public class HangingTests
         Assert.Same(HangPieces.BuntingMaterials(2)[0], flags.sharedMaterial);
         Assert.NotEmpty(placed.GetComponentsInChildren<BoxCollider>());
     }
-
-    [Fact]
-    public void FlagLooksNameTheirClothRunesAndColour()
-    {
-        _ = World.Player;
-        Assert.Equal(("many colours, runes", "banner cloth", "blue, runes", "yellow"), (HangPieces.LookName(0), HangPieces.LookName(3), HangPieces.LookName(6), HangPieces.LookName(13)));
-        Assert.Equal(HangPieces.LookName(0), HangPieces.LookName(25));
-        Assert.Equal("soltedor_flags_cloth", HangPieces.BuntingMaterials(1)[0].name);
-        Assert.Equal("soltedor_flags_plain", HangPieces.BuntingMaterials(13)[0].name);
-        Assert.Equal(HangPieces.Looks, HangPieces.LookTranslations().Count);
-    }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.Reflection;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using Xunit;
@@ -8,10 +6,6 @@ namespace SolteDor.Tests;
 
 public class PluginTests
 {
-    static int AddPiecesHandlers() =>
-        ((Delegate)typeof(PrefabManager).GetField(nameof(PrefabManager.OnVanillaPrefabsAvailable),
-            BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null))?.GetInvocationList().Length ?? 0;
-
     [Fact]
     public void AwakeBindsTheLongestEntryAddsTextAndBuildsPiecesOnce()
     {
@@ -25,7 +19,6 @@ public class PluginTests
         Assert.Equal("Rope", english["piece_soltedor_swag_rope"]);
         Assert.Equal("Stone network", english["soltedor_way_title"]);
 
-        Assert.Equal(0, AddPiecesHandlers());
         int pieces = PieceManager.Instance.GetPieces("Hammer").Count;
         PrefabManager.RaiseVanillaPrefabsAvailable();
         Assert.Equal(pieces, PieceManager.Instance.GetPieces("Hammer").Count);

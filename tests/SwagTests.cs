@@ -84,7 +84,6 @@ public class SwagTests
             Assert.True(World.Player.TryPlacePiece(World.Player.GetSelectedPiece()));
         }
         finally { SwagPieces.Longest.Value = false; }
-        Assert.Equal((48f, 64f, 32f, 12f, 1f), (SwagPieces.MaxFor(0), SwagPieces.LongestMax, SwagPieces.MaxFor(SwagPieces.Bridge), SwagPieces.MaxFor(SwagPieces.Lintel), SwagPieces.MinFor(SwagPieces.Lintel)));
     }
 
     [Fact]

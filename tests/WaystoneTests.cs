@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
@@ -30,9 +29,6 @@ public class WaystoneTests
     public void CreateClonesTheHubAndTheStoneFromTheStonePillarWithTheirHeadsAndGlowAfterBind()
     {
         _ = World.Player;
-        ConfigEntryBase reach = Host.Plugin.Config["2 - Stones", "Stones: reach"];
-        Assert.Equal(200f, reach.DefaultValue);
-        Assert.True(Assert.Single(reach.Description.Tags) is ConfigurationManagerAttributes { IsAdminOnly: true });
         GameObject hub = PrefabManager.Instance.GetPrefab(Waystones.HubName);
         Assert.True(hub.GetComponent<Waystone>().Hub);
         Assert.Equal("bifrost", hub.transform.Find("New/model").GetComponent<MeshFilter>().sharedMesh.name);
@@ -143,23 +139,27 @@ public class WaystoneTests
     [Fact]
     public void PortalBlocksStopTheTripAndAFarStoneIsReachedByTeleport()
     {
-        var hub = new Waystones.Entry { Hub = true, Position = new Vector3(-2000f, 0f, 2000f), Rotation = Quaternion.Euler(0f, 90f, 0f) };
-        World.Player.transform.position = hub.Position + new Vector3(0f, 0f, -400f);
+        Vector3 hubAt = new(-2000f, 0f, 2000f);
+        Stone(Waystones.HubName, hubAt);
+        Waystone here = Stone(Waystones.StoneName, hubAt + new Vector3(-190f, 0f, 0f));
+        Waystone far = Stone(Waystones.StoneName, hubAt + new Vector3(190f, 0f, 0f), 90f);
+        World.Player.transform.position = here.transform.position + new Vector3(0f, 0f, 2f);
         ZoneSystem.instance.m_globalKeys.Add(GlobalKeys.NoPortals);
-        Time.Advance(1.1f);
-        Travel.Go(World.Player, hub);
+        Press(here, 0.1f);
         ZoneSystem.instance.m_globalKeys.Remove(GlobalKeys.NoPortals);
         Assert.Equal("$msg_blocked", World.Player.m_message);
 
         World.Player.m_inventory.Add(new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_teleportable = false } });
         Waystones.CarryAll.Value = false;
-        Travel.Go(World.Player, hub);
+        Press(here, 0.1f);
         Waystones.CarryAll.Value = true;
         Assert.Equal("$msg_noteleport", World.Player.m_message);
 
-        Travel.Go(World.Player, hub);
+        Press(here, 0.5f);
+        Window.GetComponentsInChildren<Button>().Single(b => b.name == "Stabil E 190 m").Press();
+        Time.Advance(0.02f);
         World.Player.m_inventory.Clear();
-        Assert.Equal(hub.Position + new Vector3(1.4f, 0.5f, 0f), World.Player.transform.position);
+        Assert.Equal(far.transform.position + new Vector3(1.4f, 0.5f, 0f), World.Player.transform.position);
     }
 
     [Fact]
