@@ -1,6 +1,7 @@
-// The host's part, as BepInEx and the game do it: create the plug-in with a config file in a
-// temporary folder, a logger that prints and Info.Location at the built DLL, call Awake, raise the
-// vanilla-prefabs event once its scene is loaded, run a few frames of Update, then print what the plug-in registered.
+// The host's part, as BepInEx and the game do it: create the plug-in on an inactive object with a
+// config file in a temporary folder, a logger that prints and Info.Location at the built DLL,
+// activate the object (Unity runs Awake), raise the vanilla-prefabs event once its scene is loaded,
+// run a few frames of Update, then print what the plug-in registered.
 using System;
 using System.IO;
 using BepInEx;

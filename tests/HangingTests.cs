@@ -42,7 +42,7 @@ public class HangingTests
         Swag rope = Rope(a, b);
         Piece lantern = World.Select("SolteDor_HangLantern");
         World.Aim(new Vector3(0f, 0f, 1104f));
-        Assert.False(World.Player.TryPlacePiece(lantern));
+        Assert.False(World.Hit());
         Assert.Equal("Aim at a rope or chain", World.Player.m_message);
         Assert.Equal(Player.PlacementStatus.Invalid, World.Player.m_placementStatus);
 
@@ -52,7 +52,7 @@ public class HangingTests
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = 0f;
         Hanging[] before = Resources.FindObjectsOfTypeAll<Hanging>();
-        Assert.True(World.Player.TryPlacePiece(lantern));
+        Assert.True(World.Hit());
         Hanging placed = Resources.FindObjectsOfTypeAll<Hanging>().Except(before).Single();
         Assert.True(Vector3.Distance(middle, placed.transform.position) < 0.05f);
         Assert.Equal(Mathf.Sin(22.5f * Mathf.Deg2Rad), placed.transform.forward.x, 3);
@@ -75,7 +75,7 @@ public class HangingTests
         ZInput.s_scroll = 0f;
         Assert.Equal("Flags: many colours", World.Player.m_message);
         Hanging[] before = Resources.FindObjectsOfTypeAll<Hanging>();
-        Assert.True(World.Player.TryPlacePiece(bunting));
+        Assert.True(World.Hit());
         Hanging placed = Resources.FindObjectsOfTypeAll<Hanging>().Except(before).Single();
         Assert.Equal(rope.transform.position, placed.transform.position);
         Assert.Equal(2, placed.GetComponent<ZNetView>().GetZDO().GetInt(Hanging.StyleKey));

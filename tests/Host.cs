@@ -33,6 +33,9 @@ static class Host
         new GameObject("_ZNet").AddComponent<ZNet>();
         new GameObject("_Game").AddComponent<Game>();
         new GameObject("_Menu").AddComponent<Menu>();
+        var hud = new GameObject("hud", typeof(RectTransform), typeof(Canvas));
+        ((RectTransform)hud.transform).sizeDelta = new Vector2(1920f, 1080f);
+        hud.AddComponent<Hud>();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.PieceManager.Instance.RegisterInPieceTables();
         return plugin;

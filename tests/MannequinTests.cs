@@ -46,7 +46,7 @@ public class MannequinTests
         Assert.False(Pose(sitting).enabled);
 
         ZDO zdo = sitting.GetComponent<ZNetView>().GetZDO();
-        GameObject loaded = ZNetScene.instance.Load(prefab, zdo, sitting.transform.position, Quaternion.identity);
+        GameObject loaded = ZNetScene.instance.Load(zdo);
         Time.Advance(0.1f);
         Assert.True(Pose(loaded).GetBool("emote_sit"));
         loaded.GetComponent<ArmorStand>().SetPose(3, true);
@@ -55,13 +55,14 @@ public class MannequinTests
     }
 
     [Fact]
-    public void TheMannequinGhostAimedAtAPlacedOnePreviewsAndSendsTheColourInsteadOfBuilding()
+    public void TheMannequinGhostAimedAtAPlacedOnePreviewsAndSendsTheColourWithoutItsCostInsteadOfBuilding()
     {
         Vector3 at = new(0f, 0f, 2100f);
         GameObject placed = World.Build("SolteDor_MannequinMale_Pose_Upright", at);
         GameObject twin = World.Build("SolteDor_MannequinMale_Pose_Upright", at + new Vector3(6f, 0f, 0f));
         Time.Advance(0.1f);
-        Piece piece = World.Select("SolteDor_MannequinMale_Pose_Upright");
+        World.Select("SolteDor_MannequinMale_Pose_Upright");
+        World.Player.m_inventory.Clear();
         MannequinColor.H = 0.6f; MannequinColor.S = 0.5f; MannequinColor.V = 0.4f;
         World.Aim(at + new Vector3(0f, 1.5f, 0f));
         World.Player.UpdatePlacement(true, 0.02f);
@@ -70,9 +71,12 @@ public class MannequinTests
         Assert.True(World.Player.m_placementGhost.GetComponentsInChildren<Renderer>().All(r => r.forceRenderingOff));
 
         int stands = Resources.FindObjectsOfTypeAll<ArmorStand>().Length;
-        Assert.False(World.Player.TryPlacePiece(piece));
+        Assert.False(World.Hit());
         Assert.Equal(stands, Resources.FindObjectsOfTypeAll<ArmorStand>().Length);
         twin.GetComponent<MannequinTint>().Send(MannequinColor.Current);
+        World.Aim(at + new Vector3(3f, 0f, 0f));
+        Assert.False(World.Hit());
+        Assert.Equal("$msg_missingrequirement", World.Player.m_message);
         World.Player.SetSelectedPiece(null);
         World.Player.UpdatePlacement(true, 0.02f);
         for (int i = 0; i < 5; i++) { Time.Advance(1f); }
@@ -84,18 +88,26 @@ public class MannequinTests
     [Fact]
     public void AMannequinPlacedNewKeepsThePickedColourAndHiddenBaseInItsZdo()
     {
-        Piece piece = World.Select("SolteDor_MannequinFemale_Pose_Forge");
+        World.Select("SolteDor_MannequinFemale_Pose_Forge");
         MannequinColor.H = 0.3f; MannequinColor.S = 0.6f; MannequinColor.V = 0.5f;
         MannequinColor.ShowBase = false;
         World.Aim(new Vector3(0f, 0f, 2300f));
         World.Player.UpdatePlacement(true, 0.02f);
         ArmorStand[] before = Resources.FindObjectsOfTypeAll<ArmorStand>();
-        Assert.True(World.Player.TryPlacePiece(piece));
+        Assert.True(World.Hit());
         MannequinColor.ShowBase = true;
-        ZDO zdo = Resources.FindObjectsOfTypeAll<ArmorStand>().Except(before).Single().GetComponent<ZNetView>().GetZDO();
+        World.Player.SetSelectedPiece(null);
+        GameObject placed = Resources.FindObjectsOfTypeAll<ArmorStand>().Except(before).Single().gameObject;
+        ZDO zdo = placed.GetComponent<ZNetView>().GetZDO();
         Assert.Equal(MannequinColor.ToVector(MannequinColor.Current), zdo.GetVec3("SolteDor_woodColor".GetStableHashCode(), Vector3.zero));
         Assert.True(zdo.GetBool("SolteDor_noBase".GetStableHashCode()));
-        World.Player.SetSelectedPiece(null);
+
+        Object.Destroy(placed);
+        GameObject loaded = ZNetScene.instance.Load(zdo);
+        Time.Advance(0.1f);
+        Assert.True(Layer(loaded).sharedMaterial);
+        Assert.Equal("SolteDor wood " + ColorUtility.ToHtmlStringRGB(MannequinColor.Current), Layer(loaded).sharedMaterial.GetTexture("_MainTex").name);
+        Assert.False(loaded.transform.Find("Blocks & Switches/block base").GetComponent<Renderer>().enabled);
     }
 
     [Fact]
@@ -123,9 +135,9 @@ public class MannequinTests
     [Fact]
     public void TheMannequinsHeaderOpensIntoItsEntriesAndTakesTheMannequinsOutOfOtherTags()
     {
-        var menu = new GameObject("build", typeof(RectTransform)).AddComponent<BuildUi>();
+        BuildUi menu = Hud.instance.m_buildUi;
         menu.m_pieceTable = Resources.FindObjectsOfTypeAll<PieceTable>().Single(t => t.name == "Hammer");
-        menu.UpdateTagButtons(true);
+        menu.gameObject.SetActive(true);
         Assert.Equal(new[] { 0, 1000 }, menu.m_pieceList.m_availableTags);
         Assert.Equal("<b>+ Mannequins</b>", menu.m_pieceList.GetTagDisplayName(1));
         Assert.Equal("emote_Wave", PrefabManager.Instance.GetPrefab("SolteDor_MannequinMale_Emote_Wave").GetComponent<Piece>().m_icon.name);
@@ -144,20 +156,14 @@ public class MannequinTests
         menu.OnSelectTag(0);
         Time.Advance(0.02f);
         Assert.Equal(new[] { 0, 1000 }, menu.m_pieceList.m_availableTags);
-        Object.Destroy(menu.gameObject);
+        menu.gameObject.SetActive(false);
     }
 
     [Fact]
     public void TheColourCardShowsBesideTheBuildMenuAndItsSlidersChangeAndSaveThePick()
     {
-        var canvas = new GameObject("hud", typeof(RectTransform), typeof(Canvas));
-        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
-        var menu = new GameObject("build", typeof(RectTransform)).AddComponent<BuildUi>();
-        menu.transform.SetParent(canvas.transform, false);
-        Hud hud = canvas.AddComponent<Hud>();
-        hud.m_buildUi = menu;
-        hud.m_pieceDescription = new GameObject("description", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-        hud.m_pieceDescription.transform.SetParent(menu.transform, false);
+        BuildUi menu = Hud.instance.m_buildUi;
+        menu.gameObject.SetActive(true);
         World.Select("SolteDor_MannequinFemale_Pose_Wave");
         Time.Advance(0.02f);
         Transform card = menu.transform.Find("SolteDor_MannequinColor");
@@ -173,16 +179,16 @@ public class MannequinTests
         World.Player.SetSelectedPiece(null);
         Time.Advance(0.02f);
         Assert.False(card.gameObject.activeSelf);
-        Object.Destroy(canvas);
+        menu.gameObject.SetActive(false);
 
-        var away = new GameObject("other player");
-        away.SetActive(false);
-        Player other = away.AddComponent<Player>();
+        Player other = new GameObject("new player").AddComponent<Player>();
         other.m_customData["SolteDor.MannequinWood"] = "h=0.5;s=;v=2;base=0";
-        MannequinColor.EnsureLoaded(other);
+        Time.Advance(0.02f);
         Color.RGBToHSV(WoodTint.NaturalColor, out _, out float s, out _);
         Assert.Equal((0.5f, s, 1f, false), (MannequinColor.H, MannequinColor.S, MannequinColor.V, MannequinColor.ShowBase));
-        MannequinColor.EnsureLoaded(World.Player);
+        Object.Destroy(other.gameObject);
+        Player.m_localPlayer = World.Player;
+        Time.Advance(0.02f);
         Assert.Equal(0.25f, MannequinColor.H);
     }
 }

@@ -44,7 +44,7 @@ public class ScaffoldTests
         Assert.Equal(3, top.GetComponent<ZNetView>().GetZDO().GetInt("SolteDor_scaffoldStep".GetStableHashCode()));
         Transform leg = top.transform.Find("frame/long_leg_0");
         Assert.True(leg.gameObject.activeSelf);
-        Assert.Equal(4f, leg.GetComponent<BoxCollider>().size.y, 1);
+        Assert.Equal(4f, leg.GetComponent<BoxCollider>().size.y, 3);
 
         middle.GetComponent<WearNTear>().Remove();
         bottom.GetComponent<WearNTear>().Remove();

@@ -45,7 +45,7 @@ public class SwagTests
         ZInput.s_scroll = 0f;
         Assert.Equal("Sag 6%  10.0 m", World.Player.m_message);
         Assert.Equal(zoom, GameCamera.instance.m_distance);
-        Assert.True(World.Player.TryPlacePiece(piece));
+        Assert.True(World.Hit());
 
         Swag swag = Resources.FindObjectsOfTypeAll<Swag>().Single(s => s.Placed && Vector3.Distance(s.transform.position, a) < 0.01f);
         Assert.Equal(0.06f, swag.Sag, 4);
@@ -55,7 +55,7 @@ public class SwagTests
         Assert.All(swag.GetComponentsInChildren<BoxCollider>(), c => Assert.Equal("piece_nonsolid", LayerMask.LayerToName(c.gameObject.layer)));
         Assert.False(SwagPlacing.Choosing);
 
-        GameObject loaded = ZNetScene.instance.Load(World.Player.GetSelectedPiece().gameObject, swag.GetComponent<ZNetView>().GetZDO(), swag.transform.position, swag.transform.rotation);
+        GameObject loaded = ZNetScene.instance.Load(swag.GetComponent<ZNetView>().GetZDO());
         Swag again = loaded.GetComponent<Swag>();
         Assert.Equal((swag.End, swag.Sag), (again.End, again.Sag));
         Assert.Equal(swag.GetComponentsInChildren<BoxCollider>().Length, again.GetComponentsInChildren<BoxCollider>().Length);
@@ -74,14 +74,14 @@ public class SwagTests
         Assert.Equal(Player.PlacementStatus.Invalid, World.Player.m_placementStatus);
         Assert.True(SwagPlacing.Choosing);
         World.Aim(a + new Vector3(0.3f, 0f, 0f));
-        Assert.False(World.Player.TryPlacePiece(World.Player.GetSelectedPiece()));
+        Assert.False(World.Hit());
         Assert.Equal("Too short", World.Player.m_message);
 
         SwagPieces.Longest.Value = true;
         try
         {
             World.Aim(a + new Vector3(0f, 0f, 56f));
-            Assert.True(World.Player.TryPlacePiece(World.Player.GetSelectedPiece()));
+            Assert.True(World.Hit());
         }
         finally { SwagPieces.Longest.Value = false; }
     }
@@ -190,7 +190,7 @@ public class SwagTests
         ZInput.s_scroll = -100f;
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = 0f;
-        Assert.True(World.Player.TryPlacePiece(piece));
+        Assert.True(World.Hit());
         Swag bridge = Resources.FindObjectsOfTypeAll<Swag>().Single(s => s.Placed && s.m_kind == SwagPieces.Bridge);
         Assert.Equal(SwagPieces.BridgeSagMax, bridge.Sag);
         BoxCollider[] boxes = bridge.GetComponentsInChildren<BoxCollider>();

@@ -149,7 +149,8 @@ public class WaystoneTests
         ZoneSystem.instance.m_globalKeys.Remove(GlobalKeys.NoPortals);
         Assert.Equal("$msg_blocked", World.Player.m_message);
 
-        World.Player.m_inventory.Add(new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_teleportable = false } });
+        var bound = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_teleportable = false } };
+        World.Player.m_inventory.Add(bound);
         Waystones.CarryAll.Value = false;
         Press(here, 0.1f);
         Waystones.CarryAll.Value = true;
@@ -158,7 +159,7 @@ public class WaystoneTests
         Press(here, 0.5f);
         Window.GetComponentsInChildren<Button>().Single(b => b.name == "Stabil E 190 m").Press();
         Time.Advance(0.02f);
-        World.Player.m_inventory.Clear();
+        World.Player.m_inventory.Remove(bound);
         Assert.Equal(far.transform.position + new Vector3(1.4f, 0.5f, 0f), World.Player.transform.position);
     }
 

@@ -47,11 +47,23 @@ static class World
         cam.forward = point - cam.position;
     }
 
+    /// <summary>Chooses the piece from the hammer's menu, and gives the player what it costs.</summary>
     public static Piece Select(string prefab)
     {
         Piece piece = PrefabManager.Instance.GetPrefab(prefab).GetComponent<Piece>();
         Player.SetSelectedPiece(piece);
+        Player.m_inventory.AddRange(piece.m_resources.Select(r => new ItemDrop.ItemData { m_shared = r.m_resItem.m_itemData.m_shared, m_stack = r.m_amount }));
         return piece;
+    }
+
+    /// <summary>One hit of the hammer, as the player clicks; true when it built something.</summary>
+    public static bool Hit()
+    {
+        int before = Resources.FindObjectsOfTypeAll<ZNetView>().Count(v => v.IsValid());
+        ZInput.s_down.Add("Attack");
+        Player.UpdatePlacement(true, 0.02f);
+        ZInput.s_down.Remove("Attack");
+        return Resources.FindObjectsOfTypeAll<ZNetView>().Count(v => v.IsValid()) > before;
     }
 
     /// <summary>Chooses the piece and hits once at a, which only sets the first end.</summary>
@@ -60,7 +72,7 @@ static class World
         Piece piece = Select(prefab);
         Player.transform.position = a;
         Aim(a);
-        Assert.False(Player.TryPlacePiece(piece));
+        Assert.False(Hit());
         return piece;
     }
 
@@ -71,6 +83,6 @@ static class World
         T[] before = Resources.FindObjectsOfTypeAll<T>();
         Aim(b);
         Player.UpdatePlacement(true, 0.02f);
-        return Player.TryPlacePiece(piece) ? Resources.FindObjectsOfTypeAll<T>().Except(before).Single() : null;
+        return Hit() ? Resources.FindObjectsOfTypeAll<T>().Except(before).Single() : null;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's screen overlay and build menu: the hud holding the build menu and the
 // piece description, the piece table of a tool, the menu's tag rows (pieces listed by usage) and
-// their buttons. The host opens the menu by activating it and picks a tag through OnSelectTag.
+// their buttons. The host opens the hud's menu by activating it, which refreshes its tag buttons,
+// and picks a tag through OnSelectTag.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -12,7 +13,17 @@ public class Hud : MonoBehaviour
     public BuildUi m_buildUi;
     public TMP_Text m_pieceDescription;
 
-    void Awake() => instance = this;
+    /// <summary>The hud makes its build menu, closed, with the piece description in it.</summary>
+    void Awake()
+    {
+        instance = this;
+        var menu = new GameObject("BuildHud", typeof(RectTransform));
+        menu.SetActive(false);
+        menu.transform.SetParent(transform, false);
+        m_buildUi = menu.AddComponent<BuildUi>();
+        m_pieceDescription = new GameObject("PieceDescription", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        m_pieceDescription.transform.SetParent(menu.transform, false);
+    }
 
     public static bool IsPieceSelectionVisible() => instance && instance.m_buildUi && instance.m_buildUi.gameObject.activeInHierarchy;
 
@@ -87,6 +98,9 @@ public class BuildUi : MonoBehaviour
     readonly Dictionary<int, BuildUiTagButton> buttons = new();
 
     public void OnSelectTag(int tagId) => m_currentTagId = tagId;
+
+    /// <summary>Opening the menu lists its tag rows again.</summary>
+    void OnEnable() => UpdateTagButtons(true);
 
     /// <summary>The menu's frame; choosing is done through OnSelectTag.</summary>
     public void Update() { }

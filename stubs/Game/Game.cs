@@ -125,7 +125,8 @@ public partial class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     /// <summary>Zones of 64 m around the player's zone that are loaded.</summary>
     public int m_activeArea = 2;
-    readonly Dictionary<string, GameObject> prefabs = new();
+    /// <summary>The game's prefabs by name, and those that mods register.</summary>
+    internal readonly Dictionary<string, GameObject> prefabs = new();
     readonly List<Material> materials = new();
 
     void Awake()
@@ -264,11 +265,11 @@ public partial class ZNetScene : MonoBehaviour
         return mesh;
     }
 
-    /// <summary>Creates the object of a saved ZDO from its prefab, as when its area loads again.</summary>
-    public GameObject Load(GameObject prefab, ZDO zdo, Vector3 position, Quaternion rotation)
+    /// <summary>Creates the object of a saved ZDO from the prefab its hash names, as when its area loads again.</summary>
+    public GameObject Load(ZDO zdo)
     {
         ZNetView.m_initZDO = zdo;
-        return Instantiate(prefab, position, rotation);
+        return Instantiate(GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), zdo.GetRotation());
     }
 
     public GameObject GetPrefab(string name) => prefabs.TryGetValue(name, out GameObject go) ? go : null;
@@ -328,6 +329,8 @@ public class ItemDrop : MonoBehaviour
             public Material m_armorMaterial;
             public bool m_teleportable = true;
         }
+
+        public int m_stack = 1;
     }
 }
 
@@ -517,13 +520,12 @@ public class Player : Humanoid
     public List<ItemDrop.ItemData> m_inventory = new();
     public Rigidbody m_body;
     public float m_maxAirAltitude;
-    public bool m_dead, m_attached;
+    public bool m_dead, m_attached, m_inCutscene;
     public Vector3 m_lookDir = Vector3.forward;
 
     public bool IsDead() => m_dead;
     public bool IsAttached() => m_attached;
-    /// <summary>There are no cutscenes here.</summary>
-    public bool InCutscene() => false;
+    public bool InCutscene() => m_inCutscene;
     /// <summary>Teleporting here is done at once, so it is never under way.</summary>
     public bool IsTeleporting() => false;
     /// <summary>Whether portals let the player through with what is carried, or with anything when allowed.</summary>
@@ -559,8 +561,9 @@ public class Player : Humanoid
 
     public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
 
-    /// <summary>This stand-in keeps no inventory: every cost counts as met.</summary>
-    public bool HaveRequirements(Piece piece, RequirementMode mode) => true;
+    /// <summary>Whether the player carries what the piece costs; every piece is known here, so only CanBuild asks.</summary>
+    public bool HaveRequirements(Piece piece, RequirementMode mode) => mode != RequirementMode.CanBuild
+        || piece.m_resources.All(r => m_inventory.Where(i => i.m_shared.m_name == r.m_resItem.m_itemData.m_shared.m_name).Sum(i => i.m_stack) >= r.m_amount);
 
     /// <summary>What the camera's ray meets first: the point, and the piece and ground it belongs to.</summary>
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
@@ -608,7 +611,7 @@ public class Player : Humanoid
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
-    /// <summary>One frame of build mode: the ghost follows the aim.</summary>
+    /// <summary>One frame of build mode: the ghost follows the aim, and a hit builds the piece when the player has what it costs.</summary>
     public void UpdatePlacement(bool takeInput, float dt)
     {
         if (!InPlaceMode()) { return; }
@@ -616,6 +619,9 @@ public class Player : Humanoid
         if (scroll != 0f && CanRotatePiece(selected)) { m_placeRotation += Math.Sign(scroll); }
         else if (scroll != 0f && GameCamera.instance) { GameCamera.instance.m_distance = Mathf.Clamp(GameCamera.instance.m_distance - scroll, 1f, 6f); }
         UpdatePlacementGhost(false);
+        if (!takeInput || !ZInput.GetButtonDown("Attack") || !m_placementGhost) { return; }
+        if (HaveRequirements(selected, RequirementMode.CanBuild)) { TryPlacePiece(selected); }
+        else { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); }
     }
 
     /// <summary>Whether the wheel turns the piece; where it may not, the wheel zooms the camera.</summary>

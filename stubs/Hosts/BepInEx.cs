@@ -1,6 +1,7 @@
 // Stand-in for BepInEx, the plug-in loader: the plug-in attributes, the base plug-in class, its
-// configuration file and its logger. The host (the example or a test) creates the plug-in, sets its
-// Config, Logger and Info as the loader would, then calls Awake.
+// configuration file and its logger. The host (the example or a test) adds the plug-in to an inactive
+// object, sets its Config, Logger and Info as the loader would, then activates the object, which runs
+// Awake.
 using System;
 using System.Collections;
 using System.Collections.Generic;

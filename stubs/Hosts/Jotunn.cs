@@ -121,7 +121,14 @@ namespace Jotunn.Managers
         public static PrefabManager Instance { get; } = new();
         internal readonly Dictionary<string, GameObject> prefabs = new();
 
-        public void AddPrefab(Jotunn.Entities.CustomPrefab prefab) => prefabs[prefab.Prefab.name] = prefab.Prefab;
+        public void AddPrefab(Jotunn.Entities.CustomPrefab prefab) => Register(prefab.Prefab);
+
+        /// <summary>Known by name here and to the game's scene, which creates saved objects from it.</summary>
+        internal void Register(GameObject prefab)
+        {
+            prefabs[prefab.name] = prefab;
+            if (ZNetScene.instance) { ZNetScene.instance.prefabs[prefab.name] = prefab; }
+        }
 
         /// <summary>A prefab added through Jötunn, else the game's own of that name.</summary>
         public GameObject GetPrefab(string name) =>
@@ -155,12 +162,12 @@ namespace Jotunn.Managers
         public static PieceManager Instance { get; } = new();
         readonly Dictionary<string, List<Jotunn.Entities.CustomPiece>> tables = new();
 
-        /// <summary>Puts the piece in its table's menu and makes its prefab known by name.</summary>
+        /// <summary>Puts the piece in its table's menu and makes its prefab known by name, to the game's scene too.</summary>
         public void AddPiece(Jotunn.Entities.CustomPiece piece)
         {
             if (!tables.TryGetValue(piece.Config.PieceTable, out var table)) { tables[piece.Config.PieceTable] = table = new(); }
             table.Add(piece);
-            PrefabManager.Instance.prefabs[piece.PiecePrefab.name] = piece.PiecePrefab;
+            PrefabManager.Instance.Register(piece.PiecePrefab);
         }
 
         public static event Action OnPiecesRegistered;

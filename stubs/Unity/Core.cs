@@ -1,7 +1,7 @@
 // Stand-in for Unity's engine core (UnityEngine): objects, game objects, the transform hierarchy and
-// components. Plain data only; no engine runs behind it. The host calls a component's messages
-// (Awake, Update) by name through SendMessage, and runs due invokes through Time.Advance, as the
-// engine does.
+// components. Plain data only; no engine runs behind it. Activating an object runs Awake and
+// OnEnable, deactivating it OnDisable; the host's Time.Advance runs due invokes, then a frame of
+// Start, Update and LateUpdate, as the engine does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -119,8 +119,12 @@ namespace UnityEngine
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
+            MonoBehaviour[] tree = GetComponentsInChildren<MonoBehaviour>(true);
+            bool[] running = Array.ConvertAll(tree, m => m.Running), woken = Array.ConvertAll(tree, m => m.awake);
             active = value;
             if (value) { MonoBehaviour.Wake(this); }
+            // Behaviours already awake hear that they start or stop running, as in the engine.
+            for (int i = 0; i < tree.Length; i++) { if (woken[i] && running[i] != tree[i].Running) { tree[i].Call(running[i] ? "OnDisable" : "OnEnable"); } }
         }
         public bool CompareTag(string t) => tag == t;
 
@@ -258,7 +262,8 @@ namespace UnityEngine
         internal override Object Copy(Transform parent)
         {
             var c = (Component)Activator.CreateInstance(GetType(), true);
-            foreach (FieldInfo f in Serialized(GetType())) { f.SetValue(c, f.GetValue(this)); }
+            // Arrays are copied too, so each copy owns its own (a renderer's materials among them).
+            foreach (FieldInfo f in Serialized(GetType())) { object v = f.GetValue(this); f.SetValue(c, v is Array a ? a.Clone() : v); }
             return c;
         }
 

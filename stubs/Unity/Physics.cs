@@ -180,56 +180,55 @@ namespace UnityEngine
             return false;
         }
 
-        /// <summary>Separating-axis test of two oriented boxes, each given by its corners.</summary>
-        static bool BoxesTouch(Vector3[] a, Vector3[] b, Vector3[] axesA, Vector3[] axesB)
-        {
-            var axes = new List<Vector3>(axesA);
-            axes.AddRange(axesB);
-            foreach (Vector3 x in axesA) { foreach (Vector3 y in axesB) { Vector3 c = Vector3.Cross(x, y); if (c.sqrMagnitude > 1e-8f) { axes.Add(c.normalized); } } }
-            foreach (Vector3 axis in axes)
-            {
-                float amin = float.MaxValue, amax = float.MinValue, bmin = float.MaxValue, bmax = float.MinValue;
-                foreach (Vector3 p in a) { float d = Vector3.Dot(p, axis); amin = MathF.Min(amin, d); amax = MathF.Max(amax, d); }
-                foreach (Vector3 p in b) { float d = Vector3.Dot(p, axis); bmin = MathF.Min(bmin, d); bmax = MathF.Max(bmax, d); }
-                if (amax < bmin || bmax < amin) { return false; }
-            }
-            return true;
-        }
-
-        static bool BoxTouches(Collider c, Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        /// <summary>
+        /// Separating-axis test of an oriented box moved along dir, up to max, against the
+        /// collider's box: the distance at which the two first touch, or -1 when they never do.
+        /// </summary>
+        static float Sweep(Collider c, Vector3 center, Vector3 halfExtents, Quaternion orientation, Vector3 dir, float max)
         {
             var mine = new List<Vector3>();
             foreach (Vector3 p in Corners(new Bounds(Vector3.zero, halfExtents * 2))) { mine.Add(center + orientation * p); }
             var theirs = new List<Vector3>();
             foreach (Vector3 p in Corners(c.LocalBox)) { theirs.Add(c.transform.TransformPoint(p)); }
             Quaternion r = c.transform.rotation;
-            return BoxesTouch(mine.ToArray(), theirs.ToArray(),
-                new[] { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward },
-                new[] { r * Vector3.right, r * Vector3.up, r * Vector3.forward });
+            Vector3[] axesA = { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward }, axesB = { r * Vector3.right, r * Vector3.up, r * Vector3.forward };
+            var axes = new List<Vector3>(axesA);
+            axes.AddRange(axesB);
+            foreach (Vector3 x in axesA) { foreach (Vector3 y in axesB) { Vector3 n = Vector3.Cross(x, y); if (n.sqrMagnitude > 1e-8f) { axes.Add(n.normalized); } } }
+            float enter = 0f, exit = max;
+            foreach (Vector3 axis in axes)
+            {
+                float amin = float.MaxValue, amax = float.MinValue, bmin = float.MaxValue, bmax = float.MinValue;
+                foreach (Vector3 p in mine) { float d = Vector3.Dot(p, axis); amin = MathF.Min(amin, d); amax = MathF.Max(amax, d); }
+                foreach (Vector3 p in theirs) { float d = Vector3.Dot(p, axis); bmin = MathF.Min(bmin, d); bmax = MathF.Max(bmax, d); }
+                // On this axis the box overlaps while amin + v t <= bmax and amax + v t >= bmin.
+                float v = Vector3.Dot(dir, axis);
+                if (MathF.Abs(v) < 1e-9f) { if (amax < bmin || bmax < amin) { return -1f; } continue; }
+                float t0 = (bmin - amax) / v, t1 = (bmax - amin) / v;
+                enter = MathF.Max(enter, MathF.Min(t0, t1));
+                exit = MathF.Min(exit, MathF.Max(t0, t1));
+                if (enter > exit) { return -1f; }
+            }
+            return enter;
         }
+
+        static bool BoxTouches(Collider c, Vector3 center, Vector3 halfExtents, Quaternion orientation) =>
+            Sweep(c, center, halfExtents, orientation, Vector3.zero, 0f) >= 0f;
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Collider.all.FindAll(c => c.Live(layerMask, q) && BoxTouches(c, center, halfExtents, orientation)).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
 
-        /// <summary>Moves the box along the direction in 2 cm steps; each collider is hit where it is first touched.</summary>
+        /// <summary>Moves the box along the direction; each collider is hit where it is first touched.</summary>
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
             foreach (Collider c in Collider.all.ToArray())
             {
-                if (!c.Live(layerMask, q)) { continue; }
-                for (float d = 0; d <= maxDistance; d += 0.02f)
-                {
-                    Vector3 at = center + dir * d;
-                    if (BoxTouches(c, at, halfExtents, orientation))
-                    {
-                        hits.Add(new RaycastHit { point = c.ClosestPoint(at), distance = d, collider = c, normal = -1 * dir });
-                        break;
-                    }
-                }
+                float d = c.Live(layerMask, q) ? Sweep(c, center, halfExtents, orientation, dir, maxDistance) : -1f;
+                if (d >= 0f) { hits.Add(new RaycastHit { point = c.ClosestPoint(center + dir * d), distance = d, collider = c, normal = -1 * dir }); }
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return Fill(hits, results);
