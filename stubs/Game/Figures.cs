@@ -34,7 +34,6 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer m_bodyModel;
     public PlayerModel[] m_models = [];
     public bool m_isPlayer, m_isArmorStand;
-    [SerializeField] List<Collider> m_clothColliders = new();
     int m_currentChestItemHash, m_currentLegItemHash;
 
     public class PlayerModel

@@ -370,7 +370,7 @@ public class Piece : MonoBehaviour
 /// <summary>A piece's health, its wear from lack of support and its removal.</summary>
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood }
+    public enum MaterialType { Wood, Stone, Iron }
 
     static readonly int HealthKey = "health".GetStableHashCode();
     public bool m_noSupportWear = true, m_noRoofWear = true, m_supports = true, m_autoCreateFragments = true;
@@ -446,7 +446,7 @@ public static class ZInput
 
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center }
+    public enum MessageType { Center }
 }
 
 /// <summary>The texts by key; Localize replaces each $key that has one.</summary>
@@ -507,7 +507,7 @@ public class Humanoid : MonoBehaviour
 public class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, NoRayHits }
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild }
 
     public static Player m_localPlayer;
     public GameObject m_placementGhost, m_placementMarkerInstance;

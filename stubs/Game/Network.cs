@@ -175,7 +175,6 @@ public class TextInput
 
 public class RandomEvent
 {
-    public string m_name = "";
 }
 
 /// <summary>Raids and boss events; the host starts one by setting it.</summary>

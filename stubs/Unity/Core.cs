@@ -9,9 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
     public class Object
     {
         internal static readonly List<WeakReference<Object>> live = new();
@@ -20,7 +17,6 @@ namespace UnityEngine
         public Object() { live.Add(new WeakReference<Object>(this)); }
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
 
         static readonly List<Object> doomed = new();
 
@@ -29,7 +25,6 @@ namespace UnityEngine
         {
             if (o is not null && !o.destroyed && !doomed.Contains(o)) { doomed.Add(o); }
         }
-        public static void Destroy(Object o, float delay) => Destroy(o);
         public static void DestroyImmediate(Object o)
         {
             if (o is null || o.destroyed) { return; }
@@ -47,7 +42,6 @@ namespace UnityEngine
                 DestroyImmediate(o);
             }
         }
-        public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void OnDestroyed() { }
 
@@ -144,18 +138,12 @@ namespace UnityEngine
             foreach (Component c in components) { if (c is T t && c) { return t; } }
             return null;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) { if (type.IsInstanceOfType(c) && c) { return c; } }
-            return null;
-        }
         public T[] GetComponents<T>() where T : class
         {
             var found = new List<T>();
             foreach (Component c in components) { if (c is T t && c) { found.Add(t); } }
             return found.ToArray();
         }
-        public T GetComponentInChildren<T>() where T : class => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : class
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
@@ -179,15 +167,6 @@ namespace UnityEngine
         {
             for (Transform t = transform; t != null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) { return c; } }
             return null;
-        }
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>();
-            return go;
         }
 
         internal override void OnDestroyed()
@@ -277,13 +256,11 @@ namespace UnityEngine
                 }
             }
         }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         internal virtual void OnAdded() { }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -318,9 +295,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => m_parent; set => SetParent(value); }
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parent) { if (t == other) { return true; } } return false; }
-        public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
         internal virtual void OnParentChanged() { }
@@ -346,13 +320,9 @@ namespace UnityEngine
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -464,9 +434,7 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             Time.Schedule(this, methodName, time, repeatRate);
         public void Invoke(string methodName, float time) => Time.Schedule(this, methodName, time, -1);
-        public void CancelInvoke() => Time.Cancel(this, null);
         public void CancelInvoke(string methodName) => Time.Cancel(this, methodName);
-        public bool IsInvoking(string methodName) => Time.Has(this, methodName);
     }
 
     /// <summary>The clock; the host moves it on, which runs the invokes that fall due.</summary>
@@ -512,11 +480,9 @@ namespace UnityEngine
             calls.Add(new Call { target = target, method = method, due = time + delay, repeat = repeat });
         internal static void Cancel(MonoBehaviour target, string method) =>
             calls.RemoveAll(c => c.target == target && (method == null || c.method == method));
-        internal static bool Has(MonoBehaviour target, string method) =>
-            calls.Exists(c => c.target == target && c.method == method);
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     /// <summary>An animation player's parameters; it has no clips to play here.</summary>
     public class Animator : Behaviour
@@ -567,15 +533,11 @@ namespace UnityEngine
     {
         static readonly System.Random random = new();
         public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
-        public static float value => (float)random.NextDouble();
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 
     /// <summary>Layers by name; the game's layer names are given their numbers in order.</summary>
@@ -585,7 +547,6 @@ namespace UnityEngine
             "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid",
             "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker",
             "viewblock", "character_net", "character_noenv", "vehicle", "smoke" };
-        public int value;
         public static int NameToLayer(string name) => names.IndexOf(name);
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
@@ -594,7 +555,5 @@ namespace UnityEngine
             foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) { mask |= 1 << l; } }
             return mask;
         }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 }

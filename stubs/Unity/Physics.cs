@@ -13,13 +13,11 @@ namespace UnityEngine
         internal static readonly List<Collider> all = new();
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal override void OnAdded() => all.Add(this);
         internal override void OnDestroyed() => all.Remove(this);
 
         /// <summary>The box in the collider's own space.</summary>
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
-        public Bounds bounds => Physics.WorldBounds(transform, LocalBox);
         internal bool Live(int mask, QueryTriggerInteraction q) =>
             this && enabled && gameObject.activeInHierarchy && (mask & (1 << gameObject.layer)) != 0 && !(isTrigger && q == QueryTriggerInteraction.Ignore);
 
@@ -38,21 +36,6 @@ namespace UnityEngine
         internal override Bounds LocalBox => new Bounds(center, size);
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox => new Bounds(center, Vector3.one * radius * 2);
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2;
-        internal override Bounds LocalBox => new Bounds(center, new Vector3(radius * 2, height, radius * 2));
-    }
-
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
@@ -67,7 +50,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public float mass { get; set; } = 1;
     }
 
     public struct RaycastHit
@@ -76,23 +58,11 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-
         public static void SyncTransforms() { }
-
-        /// <summary>The world axis-aligned box around a local box under a transform.</summary>
-        public static Bounds WorldBounds(Transform t, Bounds local)
-        {
-            var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
-            foreach (Vector3 c in Corners(local)) { b.Encapsulate(t.TransformPoint(c)); }
-            return b;
-        }
 
         static IEnumerable<Vector3> Corners(Bounds b)
         {
@@ -135,10 +105,6 @@ namespace UnityEngine
             hit = hits.Length > 0 ? hits[0] : default;
             return hits.Length > 0;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) =>
-            Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask);
 
         /// <summary>Every hit along the ray, nearest first.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -152,8 +118,6 @@ namespace UnityEngine
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
 
         static int Fill<T>(IList<T> found, T[] results)
         {
@@ -233,12 +197,5 @@ namespace UnityEngine
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return Fill(hits, results);
         }
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 }

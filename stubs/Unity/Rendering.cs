@@ -9,21 +9,21 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum LineTextureMode { Stretch, Tile }
+    public enum LineAlignment { View }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -111,8 +111,6 @@ namespace UnityEngine
             normals = n;
         }
         public void RecalculateTangents() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class Shader : Object
@@ -147,7 +145,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
@@ -155,26 +152,13 @@ namespace UnityEngine
         T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
 
         public void SetColor(string name, Color c) => values[Shader.PropertyToID(name)] = c;
-        public void SetColor(int id, Color c) => values[id] = c;
         public Color GetColor(string name) => Get<Color>(Shader.PropertyToID(name));
-        public Color GetColor(int id) => Get<Color>(id);
         public void SetTexture(string name, Texture t) => values[Shader.PropertyToID(name)] = t;
         public void SetTexture(int id, Texture t) => values[id] = t;
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id);
         public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
-        public void SetFloat(int id, float f) => values[id] = f;
-        public float GetFloat(string name) => Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public void SetInt(string name, int i) => values[Shader.PropertyToID(name)] = i;
-        public void SetInteger(string name, int i) => values[Shader.PropertyToID(name)] = i;
-        public int GetInt(string name) => Get<int>(Shader.PropertyToID(name));
-        public int GetInt(int id) => Get<int>(id);
         public void SetTextureScale(string name, Vector2 s) => values[Shader.PropertyToID(name + "_ST")] = s;
-        public Vector2 GetTextureScale(string name) => Get<Vector2>(Shader.PropertyToID(name + "_ST"));
-        public void EnableKeyword(string k) => values[Shader.PropertyToID("keyword " + k)] = true;
-        public void DisableKeyword(string k) => values.Remove(Shader.PropertyToID("keyword " + k));
-        public bool IsKeywordEnabled(string k) => values.ContainsKey(Shader.PropertyToID("keyword " + k));
     }
 
     /// <summary>Per-renderer overrides of material properties.</summary>
@@ -182,14 +166,6 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> values = new();
         public void SetColor(string name, Color c) => values[Shader.PropertyToID(name)] = c;
-        public void SetColor(int id, Color c) => values[id] = c;
-        public void SetTexture(string name, Texture t) => values[Shader.PropertyToID(name)] = t;
-        public void SetTexture(int id, Texture t) => values[id] = t;
-        public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
-        public void SetFloat(int id, float f) => values[id] = f;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is Color c ? c : default;
-        public void Clear() => values.Clear();
-        public bool isEmpty => values.Count == 0;
     }
 
     public class Texture : Object
@@ -215,17 +191,13 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => true;
         public static Texture2D whiteTexture { get; } = Filled(Color.white);
-        public static Texture2D blackTexture { get; } = Filled(Color.black);
         static Texture2D Filled(Color c)
         {
             var t = new Texture2D(4, 4);
             t.SetPixels(Array.ConvertAll(new Color[16], _ => c));
             return t;
         }
-
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
@@ -358,7 +330,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             new Sprite { texture = texture, rect = rect, name = texture.name };
     }
@@ -388,15 +359,6 @@ namespace UnityEngine
         }
         public MaterialPropertyBlock PropertyBlock { get; private set; }
         public void SetPropertyBlock(MaterialPropertyBlock block) => PropertyBlock = block;
-        public void GetPropertyBlock(MaterialPropertyBlock block) { }
-        public virtual Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
-                return mesh == null ? new Bounds(transform.position, Vector3.zero) : Physics.WorldBounds(transform, mesh.bounds);
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -409,7 +371,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     /// <summary>A line through points, kept as data.</summary>
@@ -422,11 +383,8 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public bool loop { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPositions(Vector3[] p) { Array.Copy(p, points, Math.Min(p.Length, points.Length)); }
-        public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
     }
 
     public struct LOD
@@ -441,12 +399,11 @@ namespace UnityEngine
         LOD[] lods = [];
         public void SetLODs(LOD[] l) => lods = l;
         public LOD[] GetLODs() => lods;
-        public int lodCount => lods.Length;
         public void RecalculateBounds() { }
     }
 
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemSimulationSpace { Local, World }
 
     /// <summary>Particles as plain data: they stand where they were put and nothing emits more.</summary>
     public class ParticleSystem : Component

@@ -67,8 +67,8 @@ namespace UnityEngine
         internal void CopyTo(RectTransform t) { t.min = min; t.max = max; t.pivotAt = pivotAt; t.offset = offset; t.size = size; }
     }
 
-    public enum KeyCode { None, Escape, Return, Space, Tab }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum KeyCode { None, Escape }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
 
     public class Font : Object { }
 
@@ -129,7 +129,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
         public Sprite sprite;
         public Type type;
         public float pixelsPerUnitMultiplier = 1f;
@@ -199,7 +199,7 @@ namespace UnityEngine.UI
     {
         public struct Resources
         {
-            public Sprite standard, background, inputField, knob, checkmark, dropdown, mask;
+            public Sprite standard, background, knob;
         }
 
         static GameObject Element(string name, Transform parent, params System.Type[] types)
@@ -247,9 +247,9 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right }
+    public enum TextAlignmentOptions { TopLeft, Left, Center, Right }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public class TMP_Text : Graphic
     {
