@@ -102,11 +102,16 @@ public class MannequinTests
         Assert.Equal(MannequinColor.ToVector(MannequinColor.Current), zdo.GetVec3("SolteDor_woodColor".GetStableHashCode(), Vector3.zero));
         Assert.True(zdo.GetBool("SolteDor_noBase".GetStableHashCode()));
 
+        void DrawnInThePick(GameObject stand)
+        {
+            Time.Advance(0.1f);
+            Assert.True(Layer(stand).sharedMaterial);
+            Assert.Equal("SolteDor wood " + ColorUtility.ToHtmlStringRGB(MannequinColor.Current), Layer(stand).sharedMaterial.GetTexture("_MainTex").name);
+        }
+        DrawnInThePick(placed);
         Object.Destroy(placed);
         GameObject loaded = ZNetScene.instance.Load(zdo);
-        Time.Advance(0.1f);
-        Assert.True(Layer(loaded).sharedMaterial);
-        Assert.Equal("SolteDor wood " + ColorUtility.ToHtmlStringRGB(MannequinColor.Current), Layer(loaded).sharedMaterial.GetTexture("_MainTex").name);
+        DrawnInThePick(loaded);
         Assert.False(loaded.transform.Find("Blocks & Switches/block base").GetComponent<Renderer>().enabled);
     }
 
