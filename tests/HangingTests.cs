@@ -40,7 +40,7 @@ public class HangingTests
     {
         Vector3 a = new(0f, 3f, 1100f), b = new(0f, 3f, 1108f);
         Swag rope = Rope(a, b);
-        Piece lantern = World.Select("SolteDor_HangLantern");
+        World.Select("SolteDor_HangLantern");
         World.Aim(new Vector3(0f, 0f, 1104f));
         Assert.False(World.Hit());
         Assert.Equal("Aim at a rope or chain", World.Player.m_message);
@@ -67,7 +67,7 @@ public class HangingTests
     {
         Vector3 a = new(0f, 3f, 1200f), b = new(6f, 3f, 1200f);
         Swag rope = Rope(a, b);
-        Piece bunting = World.Select("SolteDor_HangBunting");
+        World.Select("SolteDor_HangBunting");
         World.Aim(rope.transform.TransformPoint(Swag.Points(Vector3.zero, rope.End, Vector3.down, rope.Sag, 3)[1]) + Vector3.down * 0.05f);
         World.Player.UpdatePlacementGhost(false);
         ZInput.s_scroll = 1f;

@@ -34,7 +34,7 @@ public class SwagTests
         Vector3 a = new(100f, 3f, 0f), b = new(108f, 4f, 6f);
         World.Post(a);
         World.Post(b);
-        Piece piece = World.FirstEnd("SolteDor_SwagRope", a);
+        World.FirstEnd("SolteDor_SwagRope", a);
         Assert.Equal("First end set. Wheel: sag. Click the second end.", World.Player.m_message);
         World.Aim(b);
         float zoom = GameCamera.instance.m_distance;
@@ -185,7 +185,7 @@ public class SwagTests
         Vector3 a = new(700f, 3f, 0f), b = new(700f, 3f, 10f);
         World.Post(a);
         GameObject far = World.Post(b);
-        Piece piece = World.FirstEnd("SolteDor_RopeBridge", a);
+        World.FirstEnd("SolteDor_RopeBridge", a);
         World.Aim(b);
         ZInput.s_scroll = -100f;
         World.Player.UpdatePlacement(true, 0.02f);

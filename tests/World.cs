@@ -21,7 +21,10 @@ static class World
         box.size = new Vector3(5000f, 1f, 5000f);
         box.center = new Vector3(0f, -0.5f, 0f);
         new GameObject("camera").AddComponent<GameCamera>();
-        return new GameObject("player").AddComponent<Player>();
+        Player player = new GameObject("player").AddComponent<Player>();
+        // The hud's first frame with the player, as when it spawns.
+        Time.Advance(0.02f);
+        return player;
     }
 
     /// <summary>A piece as the game places it: a copy of its prefab, turned about y.</summary>
@@ -67,19 +70,18 @@ static class World
     }
 
     /// <summary>Chooses the piece and hits once at a, which only sets the first end.</summary>
-    public static Piece FirstEnd(string prefab, Vector3 a)
+    public static void FirstEnd(string prefab, Vector3 a)
     {
-        Piece piece = Select(prefab);
+        Select(prefab);
         Player.transform.position = a;
         Aim(a);
         Assert.False(Hit());
-        return piece;
     }
 
     /// <summary>Hits once at a and once at b; the piece built, or null when the second hit is refused.</summary>
     public static T Place<T>(string prefab, Vector3 a, Vector3 b) where T : Object
     {
-        Piece piece = FirstEnd(prefab, a);
+        FirstEnd(prefab, a);
         T[] before = Resources.FindObjectsOfTypeAll<T>();
         Aim(b);
         Player.UpdatePlacement(true, 0.02f);
