@@ -41,7 +41,7 @@ public class HangingTests
         Vector3 a = new(0f, 3f, 1100f), b = new(0f, 3f, 1108f);
         Swag rope = Rope(a, b);
         World.Select("SolteDor_HangLantern");
-        World.Aim(new Vector3(0f, 0f, 1104f));
+        World.Aim(new Vector3(3f, 0f, 1104f));
         Assert.False(World.Hit());
         Assert.Equal("Aim at a rope or chain", World.Player.m_message);
         Assert.Equal(Player.PlacementStatus.Invalid, World.Player.m_placementStatus);

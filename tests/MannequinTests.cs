@@ -140,6 +140,7 @@ public class MannequinTests
     [Fact]
     public void TheMannequinsHeaderOpensIntoItsEntriesAndTakesTheMannequinsOutOfOtherTags()
     {
+        _ = World.Player;
         BuildUi menu = Hud.instance.m_buildUi;
         menu.m_pieceTable = Resources.FindObjectsOfTypeAll<PieceTable>().Single(t => t.name == "Hammer");
         menu.gameObject.SetActive(true);
@@ -167,6 +168,7 @@ public class MannequinTests
     [Fact]
     public void TheColourCardShowsBesideTheBuildMenuAndItsSlidersChangeAndSaveThePick()
     {
+        _ = World.Player;
         BuildUi menu = Hud.instance.m_buildUi;
         menu.gameObject.SetActive(true);
         World.Select("SolteDor_MannequinFemale_Pose_Wave");

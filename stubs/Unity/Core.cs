@@ -91,6 +91,8 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
+        /// <summary>Every game object lives until it is destroyed, as in the engine, however little else holds it.</summary>
+        static readonly HashSet<GameObject> scene = new();
         internal readonly List<Component> components = new();
         bool active = true;
 
@@ -100,6 +102,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
+            scene.Add(this);
             Transform t = Array.IndexOf(types, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
             t.gameObject = this;
             components.Add(t);
@@ -174,6 +177,7 @@ namespace UnityEngine
             foreach (Component c in components.ToArray()) { DestroyImmediate(c); }
             foreach (Transform child in transform.children.ToArray()) { DestroyImmediate(child.gameObject); }
             transform.SetParent(null);
+            scene.Remove(this);
         }
 
         /// <summary>
