@@ -443,7 +443,6 @@ public static class ZInput
     public static float GetMouseScrollWheel() => s_scroll;
 }
 
-
 public static class MessageHud
 {
     public enum MessageType { Center }

@@ -196,11 +196,10 @@ namespace UnityEngine
                     if (f.DeclaringType.Namespace == "UnityEngine") { continue; }
                     object value = f.GetValue(c);
                     if (value is Object o && copies.TryGetValue(o, out Object mapped)) { f.SetValue(c, mapped); }
-                    else if (value is Array source && typeof(Object).IsAssignableFrom(source.GetType().GetElementType()))
+                    else if (value is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
                     {
-                        var array = (IList)source.Clone();
-                        for (int i = 0; i < array.Count; i++) { if (array[i] is Object e && copies.TryGetValue(e, out Object m)) { array[i] = m; } }
-                        f.SetValue(c, array);
+                        // Component.Copy gave the copy an array of its own, so its references are remapped in place.
+                        for (int i = 0; i < array.Length; i++) { if (array.GetValue(i) is Object e && copies.TryGetValue(e, out Object m)) { array.SetValue(m, i); } }
                     }
                 }
             }
