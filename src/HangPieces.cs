@@ -387,7 +387,7 @@ internal static class HangPieces {
     float first = (range - (flags - 1) * Spacing) / 2;
     Look(look, out bool cloth, out bool runes, out int colour);
     int columns = SheetColumns, rows = cloth ? ClothOrder.Length : Palette.Length;
-    float dx = 1f / columns, dy = 1f / rows, nudge = .5f / (columns * FlagCell);
+    float dx = 1f / columns, dy = 1f / rows, nudge = .5f / (columns * FlagCell), nudgeV = .5f / (rows * FlagCell);
     var verts = new List<Vector3>();
     var norms = new List<Vector3>();
     var uvs = new List<Vector2>();
@@ -400,12 +400,12 @@ internal static class HangPieces {
       Vector3 normal = Vector3.Cross(right - left, Vector3.down).normalized;
       int pick = (cloth ? f % ClothOrder.Length : colour >= 0 ? colour : f % Palette.Length)
         * columns + (runes ? f % Futhark.Length : Futhark.Length);
-      // Sheet puts cell 0 in the top row, so v counts down from 1. The half-texel nudge, .5 / (25
-      // * 64) = .0003125, keeps bilinear filtering from pulling in the neighbouring cell. Example:
-      // a cloth look with runes draws flag 13 from cell 2 * 25 + 13 = 63, so u starts at 13/25 and
-      // v runs from 1 - 2/11 down to 1 - 3/11.
+      // Sheet puts cell 0 in the top row, so v counts down from 1. The half-texel nudges, .5 / (25
+      // * 64) = .0003125 across and .5 / (rows * 64) down, keep bilinear filtering from pulling in
+      // the neighbouring cell. Example: a cloth look with runes draws flag 13 from cell 2 * 25 +
+      // 13 = 63, so u starts at 13/25 and v runs from 1 - 2/11 down to 1 - 3/11.
       float u0 = (pick % columns) * dx + nudge, u1 = (pick % columns + 1) * dx - nudge,
-        v0 = 1 - (pick / columns) * dy - nudge, v1 = 1 - (pick / columns + 1) * dy + nudge;
+        v0 = 1 - (pick / columns) * dy - nudgeV, v1 = 1 - (pick / columns + 1) * dy + nudgeV;
       int b = verts.Count;
       verts.Add(left); verts.Add(mid); verts.Add(right); verts.Add(tip);
       for (int i = 0; i < 4; i++) norms.Add(normal);

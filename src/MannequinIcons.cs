@@ -93,11 +93,19 @@ namespace SolteDor
 					Height = RenderSize,
 					UseCache = false
 				});
+				// The whitened copy served only this render.
+				if (front != null)
+				{
+					Object.Destroy(front);
+				}
 				if (rendered == null || rendered.texture == null)
 				{
 					return false;
 				}
 				Texture2D icon = Stylize(rendered.texture);
+				// The render is read, so it and its texture go.
+				Object.Destroy(rendered.texture);
+				Object.Destroy(rendered);
 				Sprite sprite = Sprite.Create(icon, new Rect(0f, 0f, icon.width, icon.height), new Vector2(0.5f, 0.5f));
 				sprite.name = name + "_icon";
 				prefab.GetComponent<Piece>().m_icon = sprite;

@@ -149,7 +149,17 @@ namespace SolteDor
 
         private static void Build(Hud hud)
         {
-            if (s_panel != null) UnityEngine.Object.Destroy(s_panel);
+            if (s_panel != null)
+            {
+                // The strips' textures and sprites are made in code, so they go with the old card.
+                foreach (var image in s_panel.GetComponentsInChildren<Image>(true))
+                {
+                    if (image.name != "SolteDor_Strip") continue;
+                    UnityEngine.Object.Destroy(image.sprite.texture);
+                    UnityEngine.Object.Destroy(image.sprite);
+                }
+                UnityEngine.Object.Destroy(s_panel);
+            }
             s_panel = null;
             s_owner = hud;
             var ui = hud.m_buildUi != null ? hud.m_buildUi.transform as RectTransform : null;

@@ -166,7 +166,9 @@ public static class MannequinPieces
                 UnityEngine.Object.DestroyImmediate(leftover);
             }
         }
-        foreach (Transform cloned in layer.transform)
+        // The children are listed first, since destroying one while walking the transform skips
+        // the next.
+        foreach (Transform cloned in layer.transform.Cast<Transform>().ToArray())
         {
             UnityEngine.Object.DestroyImmediate(cloned.gameObject);
         }

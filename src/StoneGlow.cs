@@ -72,6 +72,9 @@ namespace SolteDor
 
         private void Update() { if (m_material != null) Apply(); }
 
+        // The stone's own material copy goes with the stone.
+        private void OnDestroy() { if (m_material != null) Destroy(m_material); }
+
         private void Apply()
         {
             // The hue moves through one full turn every 12 seconds, starting from this stone's

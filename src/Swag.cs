@@ -165,7 +165,13 @@ namespace SolteDor
         {
             m_end = end;
             m_sag = sag;
-            if (m_visual != null) Destroy(m_visual);
+            if (m_visual != null)
+            {
+                // Every mesh under the visual is made in code, and destroying an object leaves its
+                // meshes, so they go with it.
+                foreach (var filter in m_visual.GetComponentsInChildren<MeshFilter>(true)) Destroy(filter.sharedMesh);
+                Destroy(m_visual);
+            }
             m_visual = new GameObject("swag");
             m_visual.transform.SetParent(transform, false);
             // A preview keeps the new object's default layer. A placed piece takes the piece's own

@@ -771,6 +771,10 @@ internal sealed class RainbowFx : MonoBehaviour
     /// </summary>
     private ParticleSystem.Particle[] m_buffer = new ParticleSystem.Particle[256];
     private ParticleSystem[] m_systems;
+    /// <summary>
+    /// The renderers' own material copies, which go with the burst.
+    /// </summary>
+    private readonly List<Material> m_copies = new List<Material>();
     private Light[] m_lights;
     private float m_start;
 
@@ -795,6 +799,7 @@ internal sealed class RainbowFx : MonoBehaviour
             {
                 continue;
             }
+            m_copies.Add(r.material);
             foreach (string prop in new[] { "_TintColor", "_Color", "_EmissionColor" })
             {
                 if (!r.material.HasProperty(prop))
@@ -809,6 +814,14 @@ internal sealed class RainbowFx : MonoBehaviour
             }
         }
         m_lights = GetComponentsInChildren<Light>(true);
+    }
+
+    private void OnDestroy()
+    {
+        foreach (Material copy in m_copies)
+        {
+            Destroy(copy);
+        }
     }
 
     private void LateUpdate()

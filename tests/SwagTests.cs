@@ -40,10 +40,13 @@ public class SwagTests
         float zoom = GameCamera.instance.m_distance;
         ZInput.s_scroll = 100f;
         World.Player.UpdatePlacement(true, 0.02f);
+        Mesh aimed = World.Player.m_placementGhost.GetComponentInChildren<MeshFilter>(true).sharedMesh;
         ZInput.s_scroll = -0.35f;
         World.Player.UpdatePlacement(true, 0.02f);
         ZInput.s_scroll = 0f;
         Assert.Equal("Sag 6%  10.0 m", World.Player.m_message);
+        Time.Advance(0.02f);
+        Assert.True(aimed == null, "a rebuilt preview destroys its old meshes");
         Assert.Equal(zoom, GameCamera.instance.m_distance);
         Assert.True(World.Hit());
 
