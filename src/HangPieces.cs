@@ -14,10 +14,10 @@ internal static class HangPieces {
   #region Kinds
 
   /// <summary>
-  /// These kind numbers are stored in Hanging.m_kind, and the lantern switch below matches cases 0,
-  /// 5 and 6 to them.
+  /// These kind numbers are stored in Hanging.m_kind, and the lantern switch below matches the
+  /// three lantern kinds to them.
   /// </summary>
-  internal const int Lantern = 0, Fish = 1, Herbs = 2, Bunting = 3, Fey = 4,
+  internal const int Lantern = 0, Fish = 1, Herbs = 2, Bunting = 3, Rope = 4,
       LanternHooded = 5, LanternDeepNorth = 6, Brazier = 9;
 
   private const float Chain = 0.16f; // the chain between the nail and the lantern
@@ -85,7 +85,7 @@ internal static class HangPieces {
     // Headless, no sheets are made. s_plain and s_cloth stay null, BuntingMaterials returns null
     // and the bunting gets no icon.
     if (!GUIManager.IsHeadless()) Flags();
-    AddSpot("SolteDor_HangLantern", "piece_soltedor_hang_lantern", 0, "forge",
+    AddSpot("SolteDor_HangLantern", "piece_soltedor_hang_lantern", Lantern, "forge",
       new[] { new RequirementConfig("Bronze", 1, 0), new RequirementConfig("Resin", 2, 0) });
     AddCopied("SolteDor_HangLanternHooded", "piece_soltedor_hang_lantern_hooded",
       LanternHooded, "piece_hoodedlantern");
@@ -247,14 +247,14 @@ internal static class HangPieces {
       Color c = banner.Pixels[y * banner.Width + x];
       // Each channel is rounded to eight levels and packed into nine bits, giving 0 to 511.
       // Example: pure red (1, 0, 0) gives 7 * 64 = 448.
-      int style = Mathf.RoundToInt(c.r * 7) * 64 + Mathf.RoundToInt(c.g * 7) * 8 +
+      int key = Mathf.RoundToInt(c.r * 7) * 64 + Mathf.RoundToInt(c.g * 7) * 8 +
         Mathf.RoundToInt(c.b * 7);
-      counts[style] = counts.TryGetValue(style, out int n) ? n + 1 : 1;
+      counts[key] = counts.TryGetValue(key, out int n) ? n + 1 : 1;
     }
     int most = counts.OrderByDescending(p => p.Value).First().Key;
     // This unpacks the most common key, so 448 gives 7/7, 0, 0.
     main = new Color(most / 64 / 7f, most / 8 % 8 / 7f, most % 8 / 7f);
-    var nib = new float[w * h];
+    var brightness = new float[w * h];
     var on = new bool[w * h];
     float sum = 0;
     kept = 0;
@@ -262,11 +262,11 @@ internal static class HangPieces {
       Color c = banner.Pixels[(bottom + y) * banner.Width + left + x];
       float distance = Mathf.Abs(c.r - main.r) + Mathf.Abs(c.g - main.g) + Mathf.Abs(c.b - main.b);
       int i = y * w + x;
-      nib[i] = .299f * c.r + .587f * c.g + .114f * c.b;
+      brightness[i] = .299f * c.r + .587f * c.g + .114f * c.b;
       // A cloth pixel is opaque and within .45 of the main colour, summing the three channel
       // differences. Everything else counts as a charge.
       on[i] = c.a > .5f && distance < .45f;
-      if (on[i]) { sum += nib[i]; kept++; }
+      if (on[i]) { sum += brightness[i]; kept++; }
     }
     // With no cloth pixel the mean is 1. No pixel is then on, and the whole weave comes out flat
     // at 1.
@@ -282,7 +282,7 @@ internal static class HangPieces {
       }
       // Brightness is taken relative to the cloth's mean and held to 0.7 to 1.3, so the weave
       // shades the colour without losing it.
-      float v = on[i] && mean > 0 ? Mathf.Clamp(nib[i] / mean, .7f, 1.3f) : 1;
+      float v = on[i] && mean > 0 ? Mathf.Clamp(brightness[i] / mean, .7f, 1.3f) : 1;
       px[y * w + x] = new Color(v, v, v, 1);
     }
     return new Picture { Width = w, Height = h, Pixels = px };
@@ -469,7 +469,7 @@ internal static class HangPieces {
       wear.m_fragmentRoots = null;
       wear.m_autoCreateFragments = false;
       // Wood is used for the herb and cloth kinds, iron for the rest.
-      wear.m_materialType = kind == Herbs || kind == Bunting || kind == Fish || kind == Fey
+      wear.m_materialType = kind == Herbs || kind == Bunting || kind == Fish || kind == Rope
         ? WearNTear.MaterialType.Wood
         : WearNTear.MaterialType.Iron;
     }
@@ -539,10 +539,10 @@ internal static class HangPieces {
     var piece = new GameObject("lantern");
     piece.transform.SetParent(visual.transform, false);
     // This is the lantern's scale; the Deep North lantern keeps its own size.
-    float em = .85f;
+    float scale = .85f;
     Light vanillaLight = null;
     switch (kind) {
-      case 0: { // the game's lantern body in the dvergr lantern's material, with that lantern's light and flare
+      case Lantern: { // the game's lantern body in the dvergr lantern's material, with that lantern's light and flare
         GameObject source = PrefabManager.Instance.GetPrefab("Lantern");
         MeshFilter body = source ? source.transform.Find("default")?.GetComponent<MeshFilter>() : null;
         Material cage = PrefabManager.Cache.GetPrefab<Material>("DvergrTownLantern_mat");
@@ -555,7 +555,7 @@ internal static class HangPieces {
         vanillaLight = lamp ? lamp.GetComponent<Light>() : null;
         break;
       }
-      case 5: { // the game's hooded lantern without its colliders and point light; its spot
+      case LanternHooded: { // the game's hooded lantern without its colliders and point light; its spot
         // light tilted and kept.
         GameObject source = Copy("piece_hoodedlantern", "default", piece.transform);
         if (source) {
@@ -572,9 +572,9 @@ internal static class HangPieces {
         }
         break;
       }
-      case 6: { // Deep North's lantern: the game's Lantern_DN model without its sound, its
+      case LanternDeepNorth: { // Deep North's lantern: the game's Lantern_DN model without its sound, its
         // light and flare switched on.
-        em = 1;
+        scale = 1;
         GameObject source = Copy("Lantern_DN", "attach_back/default", piece.transform);
         if (source) {
           Transform idle = source.transform.Find("SFX");
@@ -589,15 +589,15 @@ internal static class HangPieces {
     }
     foreach (MeshRenderer r in piece.GetComponentsInChildren<MeshRenderer>(true))
       renderers.Add(r);
-    // top is measured at scale 1, before the scale below, hence top * em. Example: top .3 and em
+    // top is measured at scale 1, before the scale below, hence top * scale. Example: top .3 and scale
     // .85 put the body at -.16 - .255 = -.415, its top meeting the chain's end.
     float top = TopOf(piece.transform);
-    piece.transform.localScale = Vector3.one * em;
-    piece.transform.localPosition = new Vector3(0, -Chain - top * em, 0);
-    float depth = -Chain - top * em;
+    piece.transform.localScale = Vector3.one * scale;
+    piece.transform.localPosition = new Vector3(0, -Chain - top * scale, 0);
+    float depth = -Chain - top * scale;
     int lightCount = piece.GetComponentsInChildren<Light>(true).Length;
     if (vanillaLight) EnsureLightLod(vanillaLight);
-    Plugin.Debug("Lantern kind " + kind + ": top " + top.ToString("0.000") + ", scale " + em +
+    Plugin.Debug("Lantern kind " + kind + ": top " + top.ToString("0.000") + ", scale " + scale +
       ", lights " + lightCount + (vanillaLight
         ? ", light " + vanillaLight.type + " range " + vanillaLight.range + " intensity " +
           vanillaLight.intensity + " shadows " + vanillaLight.shadows + ", components " +
@@ -700,8 +700,7 @@ internal static class HangPieces {
   static MeshRenderer PlantRenderer(string prefab) {
     GameObject o = PrefabManager.Instance.GetPrefab(prefab);
     return o
-      ? System.Linq.Enumerable.FirstOrDefault(o.GetComponentsInChildren<MeshRenderer>(true),
-          r => r.GetComponent<MeshFilter>())
+      ? o.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r.GetComponent<MeshFilter>())
       : null;
   }
 
@@ -729,8 +728,7 @@ internal static class HangPieces {
     try {
       var curve = Swag.Points(new Vector3(0, 0, -.55f), new Vector3(0, 0, .55f),
         Vector3.down, FlagHalf, 24);
-      int flags;
-      ((MeshRenderer)MeshPart(canvas, "flags", BuntingMesh(curve, 0, out flags), null,
+      ((MeshRenderer)MeshPart(canvas, "flags", BuntingMesh(curve, 0, out _), null,
         Vector3.zero, Quaternion.identity, Vector3.one)).sharedMaterials = s_plain;
       if (SwagPieces.Rope) MeshPart(canvas, "rope", Swag.Tube(Swag.Resample(curve, .02f), 8, false, .028f),
         SwagPieces.Rope, Vector3.zero, Quaternion.identity, Vector3.one);
@@ -762,8 +760,7 @@ internal static class HangPieces {
       CraftingStation = string.IsNullOrEmpty(station) ? "forge" : station, Requirements = cost
     };
     var piece = new CustomPiece("SolteDor_HangBrazier", "piece_brazierceiling01", config);
-    CustomPiece hang = piece;
-    GameObject prefab = hang.PiecePrefab;
+    GameObject prefab = piece.PiecePrefab;
     if (!prefab) return;
     // top is the copy's highest mesh point, and lowering every child by it puts that point at the
     // prefab's origin. Example: top 1.2 moves every child 1.2 m down.
@@ -785,7 +782,7 @@ internal static class HangPieces {
     Sprite icon = GUIManager.IsHeadless() ? null
       : PieceIcons.FromRenderers("SolteDor_HangBrazier", prefab, Quaternion.Euler(10, 30, 0));
     if (icon) placement.m_icon = icon;
-    PieceManager.Instance.AddPiece(hang);
+    PieceManager.Instance.AddPiece(piece);
     Plugin.Debug("Hanging piece SolteDor_HangBrazier (piece_brazierceiling01 copy, chains' top " +
       top.ToString("0.000") + " m above the bowl, " + CostText(cost) + " at " + station +
       ", components " + string.Join(", ", prefab.GetComponents<Component>().Select(x => x.GetType().Name)) +

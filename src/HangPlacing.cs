@@ -139,7 +139,7 @@ namespace SolteDor
             if (__instance != Player.m_localPlayer || !takeInput) return;
             Hanging hang = GhostHanging(__instance);
             // Rope has no scroll use. Bunting picks a look and other pieces turn.
-            if (hang == null || Hud.IsPieceSelectionVisible() || (hang.IsString && hang.m_kind != 3)) return;
+            if (hang == null || Hud.IsPieceSelectionVisible() || (hang.IsString && hang.m_kind != HangPieces.Bunting)) return;
             // Scrolling is dropped while not aimed, so none of it carries over to the next rope.
             if (s_target == null) { s_wheel = 0f; return; }
 
@@ -149,7 +149,7 @@ namespace SolteDor
             if (Mathf.Abs(s_wheel) < __instance.m_scrollAmountThreshold) return;
             int step = s_wheel > 0f ? 1 : -1;
             s_wheel = 0f;
-            if (hang.m_kind != 3)
+            if (hang.m_kind != HangPieces.Bunting)
             {
                 // A hanging piece turns 22.5 degrees per notch, carrying on from its last turn.
                 s_turn = ((s_turn + step) % 16 + 16) % 16;
@@ -188,7 +188,7 @@ namespace SolteDor
                 Hanging.s_pendingEnd = s_end;
                 Hanging.s_pendingSag = s_sag;
                 // Rope always takes look 0.
-                Hanging.s_pendingStyle = hang.m_kind == 3 ? s_style : 0;
+                Hanging.s_pendingStyle = hang.m_kind == HangPieces.Bunting ? s_style : 0;
             }
             Plugin.Debug("Hanging " + piece.name + ": placing on " + s_target.name + " at " + __instance.m_placementGhost.transform.position + " (status " + __instance.m_placementStatus + ")");
             return true;

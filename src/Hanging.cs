@@ -21,7 +21,7 @@ namespace SolteDor
         public int m_kind;
 
         /// <summary>Bunting and rope: both are strings built along the rope.</summary>
-        internal bool IsString => m_kind == 3 || m_kind == 4;
+        internal bool IsString => m_kind == HangPieces.Bunting || m_kind == HangPieces.Rope;
         /// <summary>
         /// The end is stored relative to the piece, and Awake treats Vector3.zero as "no end
         /// stored", so a string is only rebuilt when the end is non-zero.
@@ -136,13 +136,12 @@ namespace SolteDor
             Renderer shown = null;
             // A headless server builds no mesh. A rope (kind 4) builds no mesh here either and
             // gets only colliders.
-            if (!GUIManager.IsHeadless() && m_kind == 3)
+            if (!GUIManager.IsHeadless() && m_kind == HangPieces.Bunting)
             {
                 Material[] materials = HangPieces.BuntingMaterials(style);
                 if (materials != null && materials.Length != 0 && materials[0] != null)
                 {
-                    int flagCount;
-                    Mesh mesh = HangPieces.BuntingMesh(points, style, out flagCount);
+                    Mesh mesh = HangPieces.BuntingMesh(points, style, out int flagCount);
                     MeshRenderer flags = (MeshRenderer)HangPieces.MeshPart(m_visual, "flags", mesh, null, Vector3.zero, Quaternion.identity, Vector3.one);
                     flags.sharedMaterials = materials;
                     shown = flags;
@@ -165,7 +164,7 @@ namespace SolteDor
 
             // Colliders in runs of at least a metre, so a rope or another hanging piece can be aimed at.
             int layer = LayerMask.NameToLayer("piece_nonsolid");
-            float drop = m_kind == 3 ? 0.15f : 0.12f;
+            float drop = m_kind == HangPieces.Bunting ? 0.15f : 0.12f;
             int from = 0;
             for (int i = 1; i < points.Count; i++)
             {
@@ -180,7 +179,7 @@ namespace SolteDor
                 box.transform.SetParent(m_visual.transform, false);
                 box.transform.localPosition = (a + b) / 2f;
                 box.transform.localRotation = Quaternion.LookRotation(b - a);
-                box.AddComponent<BoxCollider>().size = new Vector3(0.12f, m_kind == 3 ? 0.21000001f : 0.12f, Vector3.Distance(a, b));
+                box.AddComponent<BoxCollider>().size = new Vector3(0.12f, m_kind == HangPieces.Bunting ? 0.21000001f : 0.12f, Vector3.Distance(a, b));
                 from = i;
             }
         }

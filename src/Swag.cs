@@ -123,7 +123,7 @@ namespace SolteDor
             // Kind 5, the lintel, is never checked for falling. Every other kind is checked every
             // 3 s, first after a random 3 to 6 s, so pieces that load together do not all query
             // physics on the same frame.
-            if (m_kind != 5)
+            if (m_kind != SwagPieces.Lintel)
             {
                 InvokeRepeating("CheckEnds", UnityEngine.Random.Range(3f, 6f), 3f);
             }
@@ -177,7 +177,7 @@ namespace SolteDor
             // A preview keeps the new object's default layer. A placed piece takes the piece's own
             // layer, so its children render and collide as the piece does.
             if (placed) m_visual.layer = gameObject.layer;
-            if (m_kind == 5)
+            if (m_kind == SwagPieces.Lintel)
             {
                 BuildLintel(end.z, placed);
                 return;
@@ -189,7 +189,7 @@ namespace SolteDor
             // A preview longer than 16 m is drawn only in its cheap far form, since it may be
             // rebuilt on many frames while aiming.
             var simple = !placed && end.magnitude > PreviewFull;
-            if (m_kind == 4)
+            if (m_kind == SwagPieces.Bridge)
             {
                 // Headless builds make no meshes at all. Colliders below are still made for placed
                 // pieces.
@@ -211,7 +211,7 @@ namespace SolteDor
             m_invalid = false;
             if (placed)
             {
-                if (m_kind == 4)
+                if (m_kind == SwagPieces.Bridge)
                 {
                     // The bridge deck colliders follow the same two-per-metre curve as fine.
                     BridgeColliders(m_visual, Points(Vector3.zero, end, down, sag, Mathf.Clamp(Mathf.CeilToInt(end.magnitude * 2f), 8, 130)));
@@ -375,12 +375,12 @@ namespace SolteDor
                 var c1 = Cut(near, s + 1, n);
                 var f0 = Cut(far, s, n);
                 var f1 = Cut(far, s + 1, n);
-                Renderer near3 = TubeObject(section, "rope", TubeRange(near, c0, c1, RopeSides, true, RopeRadius));
-                Renderer far3 = TubeObject(section, "rope_far", TubeRange(far, f0, f1, FarSides, false, RopeRadius));
+                Renderer nearTube = TubeObject(section, "rope", TubeRange(near, c0, c1, RopeSides, true, RopeRadius));
+                Renderer farTube = TubeObject(section, "rope_far", TubeRange(far, f0, f1, FarSides, false, RopeRadius));
                 var lod = section.AddComponent<LODGroup>();
                 // The near mesh shows while the section fills more than 4% of screen height. The
                 // plain tube shows down to 0.4%, and below that neither draws.
-                lod.SetLODs(new[] { new LOD(0.04f, new[] { near3 }), new LOD(0.004f, new[] { far3 }) });
+                lod.SetLODs(new[] { new LOD(0.04f, new[] { nearTube }), new LOD(0.004f, new[] { farTube }) });
                 lod.RecalculateBounds();
             }
         }
@@ -592,7 +592,7 @@ namespace SolteDor
                 lengths.Add(total);
             }
             // Each link is an oval: two half circles joined by straight sides, swept by a thin wire.
-            const float straight = LinkLength - LinkWidth, stride = 0.022f;
+            const float straight = LinkLength - LinkWidth, radius = 0.022f;
             const int barrelSides = 10;
             const int wireSides = 4;
             var j = 0;
@@ -628,8 +628,8 @@ namespace SolteDor
                     // length, signed with the cosine. This makes two half circles of radius 0.022
                     // joined by 0.05 m straights, 0.094 m long overall, while lift spreads the
                     // oval sideways.
-                    var height = Mathf.Cos(wheel) * stride + Mathf.Sign(Mathf.Cos(wheel)) * straight / 2f;
-                    var lift = Mathf.Sin(wheel) * stride;
+                    var height = Mathf.Cos(wheel) * radius + Mathf.Sign(Mathf.Cos(wheel)) * straight / 2f;
+                    var lift = Mathf.Sin(wheel) * radius;
                     var centre = position + tangent * height + across * lift;
                     var outward = (tangent * Mathf.Cos(wheel) + across * Mathf.Sin(wheel)).normalized;
                     for (var w = 0; w < wireSides; w++)
@@ -651,27 +651,27 @@ namespace SolteDor
                     float[] sides = { -1f, 1f };
                     foreach (var side in sides)
                     {
-                        Spike(verts, normals, uv, tris, position + across * side * (stride + 0.0078f), across * side, tangent, round);
+                        Spike(verts, normals, uv, tris, position + across * side * (radius + 0.0078f), across * side, tangent, round);
                     }
                 }
                 // Quads join consecutive centreline points, wrapping both round the oval (i+1 mod
                 // 10) and round the wire (w+1 mod 4), so the loop closes with no seam vertices.
                 for (var i = 0; i < barrelSides; i++)
                 {
-                    var a2 = (i + 1) % barrelSides;
+                    var nextI = (i + 1) % barrelSides;
                     for (var w = 0; w < wireSides; w++)
                     {
-                        var thick = (w + 1) % wireSides;
+                        var nextW = (w + 1) % wireSides;
                         var a = start + i * wireSides + w;
-                        var b = start + a2 * wireSides + w;
-                        var c = start + a2 * wireSides + thick;
-                        var dd = start + i * wireSides + thick;
+                        var b = start + nextI * wireSides + w;
+                        var c = start + nextI * wireSides + nextW;
+                        var d = start + i * wireSides + nextW;
                         tris.Add(a);
                         tris.Add(b);
                         tris.Add(c);
                         tris.Add(a);
                         tris.Add(c);
-                        tris.Add(dd);
+                        tris.Add(d);
                     }
                 }
             }
@@ -782,9 +782,9 @@ namespace SolteDor
                         // ends, so each plank tilts with the local slope of the sag.
                         var direction = (planks[Mathf.Min(i + 1, planks.Count - 1)] - planks[Mathf.Max(i - 1, 0)]).normalized;
                         // Crossing the curve's direction with across gives the deck's upward
-                        // normal, despite the variable's name.
-                        var right = Vector3.Cross(direction, across);
-                        var up = right.normalized;
+                        // normal.
+                        var upward = Vector3.Cross(direction, across);
+                        var up = upward.normalized;
                         // A little yaw and sideways shift per plank, from sine hashes of its index.
                         var yaw = Mathf.Sin(i * 12.9898f) * 3f;
                         // roll is a sideways shift of up to 0.04 m along across, while yaw turns
@@ -812,13 +812,13 @@ namespace SolteDor
                 var combine = new List<CombineInstance>();
                 // The two post pairs stand at the curve's first and last points, 0.78 m to either
                 // side.
-                foreach (var filter in new[] { points[0], points[points.Count - 1] })
+                foreach (var endPoint in new[] { points[0], points[points.Count - 1] })
                 {
                     foreach (float side in new[] { -1f, 1f })
                     {
                         var bottom = -PostBelow;
                         var top = 1.1f;
-                        var at = filter + across * side * 0.78f + Vector3.up * ((bottom + top) / 2f);
+                        var at = endPoint + across * side * 0.78f + Vector3.up * ((bottom + top) / 2f);
                         // The plank mesh is recentred on its bounds centre and scaled so its
                         // bounds become PostWidth square by 1.45 m tall (from -0.35 to 1.1). It is
                         // then turned to face across and moved to the post's middle height, 0.375
@@ -848,10 +848,10 @@ namespace SolteDor
                 for (var i = 0; i < points.Count; i++)
                 {
                     var direction = (points[Mathf.Min(i + 1, points.Count - 1)] - points[Mathf.Max(i - 1, 0)]).normalized;
-                    var right = Vector3.Cross(direction, across).normalized;
+                    var up = Vector3.Cross(direction, across).normalized;
                     // The foot ropes run 0.64 m out and 0.0752 m below the deck along its local
                     // normal.
-                    footPath.Add(points[i] + across * side * FootOut - right * 0.0752f);
+                    footPath.Add(points[i] + across * side * FootOut - up * 0.0752f);
                 }
                 if (simple) TubeObject(parent, "foot_far", Tube(Resample(footPath, FarSpacing), FarSides, false, 0.0364f));
                 else RopeWithPlainFar(parent, footPath);
@@ -880,7 +880,7 @@ namespace SolteDor
         // One flat collider per segment, flush under the deck, and a rail collider either side.
         private static void BridgeColliders(GameObject parent, List<Vector3> points)
         {
-            const float width = 1.4f, thick = 0.05f;
+            const float width = DeckWidth, thick = PlankThick;
             var along = Vector3.ProjectOnPlane(points[points.Count - 1], Vector3.up);
             var across = along.sqrMagnitude > 0.0001f ? Vector3.Cross(Vector3.up, along.normalized) : Vector3.right;
             // The collider layer is the piece's own, taken from the parent's parent, because the
@@ -958,12 +958,12 @@ namespace SolteDor
             // The beam overhangs each end by half its width, so z runs from -0.5 to length + 0.5.
             var z0 = -width;
             var z1 = length + width;
-            var lb = z1 - z0;
+            var beamLength = z1 - z0;
             // The relief repeats a whole number of times round the beam's girth.
-            var girth = 2f * lb + 4f * width;
-            // k converts girth distance to relief repeats. For length 4, lb = 5 and the girth is
-            // 12 m; 12/3.384 rounds to 4, so k = 1/3 and the relief tiles four times round the
-            // beam, meeting itself at the seam.
+            var girth = 2f * beamLength + 4f * width;
+            // k converts girth distance to relief repeats. For length 4, beamLength = 5 and the
+            // girth is 12 m; 12/3.384 rounds to 4, so k = 1/3 and the relief tiles four times round
+            // the beam, meeting itself at the seam.
             var k = Mathf.Max(1, Mathf.RoundToInt(girth / 3.384f)) / girth;
             var vertices = new List<Vector3>();
             var uvs = new List<Vector2>();
@@ -1004,9 +1004,9 @@ namespace SolteDor
                 var edge = Mathf.Min(Mathf.Min(toPlusX, toMinusX), Mathf.Min(toEnd, toStart));
                 float around;
                 if (edge == toPlusX) around = p.z - z0;
-                else if (edge == toEnd) around = lb + (width - p.x);
-                else if (edge == toMinusX) around = lb + 2f * width + (z1 - p.z);
-                else around = 2f * lb + 2f * width + (p.x + width);
+                else if (edge == toEnd) around = beamLength + (width - p.x);
+                else if (edge == toMinusX) around = beamLength + 2f * width + (z1 - p.z);
+                else around = 2f * beamLength + 2f * width + (p.x + width);
                 // A smoothstep fade: full depth on the surface, and none once p lies 0.15 m or
                 // more inside.
                 var fade = Mathf.Clamp01(1f - Mathf.Max(0f, edge) / 0.15f);
@@ -1060,12 +1060,12 @@ namespace SolteDor
             }
 
             Side(new Vector3(width, 0f, z0), new Vector3(width, 0f, z1), 0f);
-            Side(new Vector3(width, 0f, z1), new Vector3(-width, 0f, z1), lb);
-            Side(new Vector3(-width, 0f, z1), new Vector3(-width, 0f, z0), lb + 2f * width);
-            Side(new Vector3(-width, 0f, z0), new Vector3(width, 0f, z0), 2f * lb + 2f * width);
+            Side(new Vector3(width, 0f, z1), new Vector3(-width, 0f, z1), beamLength);
+            Side(new Vector3(-width, 0f, z1), new Vector3(-width, 0f, z0), beamLength + 2f * width);
+            Side(new Vector3(-width, 0f, z0), new Vector3(width, 0f, z0), 2f * beamLength + 2f * width);
             // The top and the underside.
-            Face(new Vector3(-width, section, z0), new Vector3(2f * width, 0f, 0f), new Vector3(0f, 0f, lb), (x, y) => new Vector2((z0 + y) / 3.384f, 0.639344f + 0.36065602f * x / (2f * width)), false);
-            Face(new Vector3(width, 0f, z0), new Vector3(-2f * width, 0f, 0f), new Vector3(0f, 0f, lb), (x, y) => new Vector2((z0 + y) / 3.384f, 1f - 0.36065602f * x / (2f * width)), false);
+            Face(new Vector3(-width, section, z0), new Vector3(2f * width, 0f, 0f), new Vector3(0f, 0f, beamLength), (x, y) => new Vector2((z0 + y) / 3.384f, 0.639344f + 0.36065602f * x / (2f * width)), false);
+            Face(new Vector3(width, 0f, z0), new Vector3(-2f * width, 0f, 0f), new Vector3(0f, 0f, beamLength), (x, y) => new Vector2((z0 + y) / 3.384f, 1f - 0.36065602f * x / (2f * width)), false);
 
             var mesh = new Mesh { name = "valgrind_lintel_" + length.ToString("0.00"), indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.SetVertices(vertices);
@@ -1088,7 +1088,7 @@ namespace SolteDor
                 var box = physics.AddComponent<BoxCollider>();
                 // One box collider spans the whole beam, overhangs included, whatever the relief.
                 box.center = new Vector3(0f, section / 2f, (z0 + z1) / 2f);
-                box.size = new Vector3(2f * width, section, lb);
+                box.size = new Vector3(2f * width, section, beamLength);
             }
         }
 

@@ -49,8 +49,8 @@ internal static class SwagPlacing
     private static float s_length;
     private const float SagStep = 0.02f;
     private const float SagMax = 0.6f;
-    private const int BridgeKind = 4;
-    private const int SpanKind = 5;
+    private const int BridgeKind = SwagPieces.Bridge;
+    private const int SpanKind = SwagPieces.Lintel;
 
     internal static bool Choosing => s_hasFirst;
 
@@ -67,7 +67,7 @@ internal static class SwagPlacing
         s_hasFirst = false;
         s_firstShip = null;
         s_firstOnShip = false;
-        if (tell && (Object)player != (Object)null)
+        if (tell && player != null)
         {
             player.Message(MessageHud.MessageType.Center, "$soltedor_swag_cancel");
         }
@@ -81,7 +81,7 @@ internal static class SwagPlacing
     /// </summary>
     private static Ship ShipUnderAim(Player player)
     {
-        if ((Object)GameCamera.instance == (Object)null)
+        if (GameCamera.instance == null)
         {
             return null;
         }
@@ -95,7 +95,7 @@ internal static class SwagPlacing
 
     private static Swag GhostSwag(Player player)
     {
-        if (!((Object)player != (Object)null && (Object)player.m_placementGhost != (Object)null))
+        if (!(player != null && player.m_placementGhost != null))
         {
             return null;
         }
@@ -110,7 +110,7 @@ internal static class SwagPlacing
         // Holding the alternate place button, or lacking an active marker, leaves the game's
         // position as it is.
         if (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace")
-            || (Object)player.m_placementMarkerInstance == (Object)null
+            || player.m_placementMarkerInstance == null
             || !player.m_placementMarkerInstance.activeSelf)
         {
             return placed;
@@ -153,7 +153,7 @@ internal static class SwagPlacing
     private static Vector3 PillarSnap(Player player, Vector3 placed)
     {
         if (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace")
-            || (Object)GameCamera.instance == (Object)null)
+            || GameCamera.instance == null)
         {
             return placed;
         }
@@ -165,7 +165,7 @@ internal static class SwagPlacing
         // Only a piece whose name starts with the pillar prefix counts; any other hit keeps the
         // game's position.
         Piece pillar = hit.collider.GetComponentInParent<Piece>();
-        if ((Object)pillar == (Object)null || !pillar.name.StartsWith("SolteDor_ValgrindPillar"))
+        if (pillar == null || !pillar.name.StartsWith("SolteDor_ValgrindPillar"))
         {
             return placed;
         }
@@ -198,12 +198,12 @@ internal static class SwagPlacing
     [HarmonyPatch(typeof(Player), nameof(Player.UpdatePlacementGhost)), HarmonyPostfix]
     private static void UpdatePlacementGhost_Postfix(Player __instance)
     {
-        if ((Object)__instance != (Object)Player.m_localPlayer)
+        if (__instance != Player.m_localPlayer)
         {
             return;
         }
         Swag swag = GhostSwag(__instance);
-        if ((Object)swag == (Object)null)
+        if (swag == null)
         {
             return;
         }
@@ -223,21 +223,21 @@ internal static class SwagPlacing
             swag.Preview(new Vector3(0f, -0.3f, 0f), 0f);
             return;
         }
-        if ((Object)s_firstShip != (Object)null)
+        if (s_firstShip != null)
         {
             s_first = s_firstShip.transform.TransformPoint(s_firstLocal);
         }
         // Up comes from the aimed ship, else the first end's ship, else world up, so the piece
         // lies relative to a tilted deck.
         Ship under = ShipUnderAim(__instance) ?? s_firstShip;
-        Vector3 up = (Object)under != (Object)null ? under.transform.up : Vector3.up;
+        Vector3 up = under != null ? under.transform.up : Vector3.up;
         Vector3 raw = ghost.transform.position;
         Vector3 toTarget = Vector3.ProjectOnPlane(raw - s_first, up);
         // Under 1 cm of horizontal offset LookRotation has no direction, so the ship's rotation or
         // identity is used instead.
         Quaternion lay = toTarget.sqrMagnitude > 0.0001f
             ? Quaternion.LookRotation(toTarget, up)
-            : ((Object)under != (Object)null ? under.transform.rotation : Quaternion.identity);
+            : (under != null ? under.transform.rotation : Quaternion.identity);
         ghost.transform.position = s_first;
         ghost.transform.rotation = lay;
         // Example: first end at the origin, aim at (3,4,0), world up: the ghost faces +x, s_end is
@@ -264,7 +264,7 @@ internal static class SwagPlacing
                 __instance.m_placementStatus = Player.PlacementStatus.PrivateZone;
             }
             else if (s_length > SwagPieces.MaxFor(swag.m_kind) || s_length < SwagPieces.MinFor(swag.m_kind)
-                || (Object)ShipUnderAim(__instance) != (Object)s_firstShip)
+                || ShipUnderAim(__instance) != s_firstShip)
             {
                 __instance.m_placementStatus = Player.PlacementStatus.Invalid;
             }
@@ -281,13 +281,13 @@ internal static class SwagPlacing
     [HarmonyPatch(typeof(Player), nameof(Player.UpdatePlacement)), HarmonyPostfix]
     private static void UpdatePlacement_Postfix(Player __instance, bool takeInput)
     {
-        if ((Object)__instance != (Object)Player.m_localPlayer || !s_hasFirst)
+        if (__instance != Player.m_localPlayer || !s_hasFirst)
         {
             return;
         }
         // If the ship is still there the end follows it; if a ship was recorded but is now
         // destroyed, the end is dropped with a message.
-        if ((Object)s_firstShip != (Object)null)
+        if (s_firstShip != null)
         {
             s_first = s_firstShip.transform.TransformPoint(s_firstLocal);
         }
@@ -299,7 +299,7 @@ internal static class SwagPlacing
         Piece selected = __instance.InPlaceMode() ? __instance.GetSelectedPiece() : null;
         // Leaving place mode, picking another piece, opening the piece menu or moving more than 74
         // m from the first end all cancel.
-        if ((Object)selected == (Object)null || selected.name != s_firstPiece || Hud.IsPieceSelectionVisible()
+        if (selected == null || selected.name != s_firstPiece || Hud.IsPieceSelectionVisible()
             || Vector3.Distance(__instance.transform.position, s_first) > 74f)
         {
             Cancel(__instance, true);
@@ -337,7 +337,7 @@ internal static class SwagPlacing
             // Example: sag 0.15 and one notch down gives 0.17, shown as 17%; the cap is 0.3 for a
             // bridge and 0.6 otherwise, the floor 0.
             s_sag = Mathf.Clamp(s_sag + notches * SagStep, 0f,
-                (Object)live != (Object)null && live.m_kind == BridgeKind ? 0.3f : SagMax);
+                live != null && live.m_kind == BridgeKind ? SwagPieces.BridgeSagMax : SagMax);
             __instance.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$soltedor_swag_sag")
                 + " " + Mathf.RoundToInt(s_sag * 100f) + "%  " + s_length.ToString("0.0") + " m");
         }
@@ -346,8 +346,8 @@ internal static class SwagPlacing
     [HarmonyPatch(typeof(Player), nameof(Player.TryPlacePiece)), HarmonyPrefix]
     private static bool TryPlacePiece_Prefix(Player __instance, Piece piece, ref bool __result)
     {
-        if ((Object)__instance != (Object)Player.m_localPlayer || (Object)piece == (Object)null
-            || (Object)piece.GetComponent<Swag>() == (Object)null)
+        if (__instance != Player.m_localPlayer || piece == null
+            || piece.GetComponent<Swag>() == null)
         {
             return true;
         }
@@ -355,7 +355,7 @@ internal static class SwagPlacing
         {
             __instance.UpdatePlacementGhost(true);
             if (__instance.m_placementStatus != Player.PlacementStatus.Valid
-                || (Object)__instance.m_placementGhost == (Object)null)
+                || __instance.m_placementGhost == null)
             {
                 return true; // the game explains what is wrong with the aim point
             }
@@ -364,7 +364,7 @@ internal static class SwagPlacing
             s_hasFirst = true;
             s_first = __instance.m_placementGhost.transform.position;
             s_firstShip = ShipUnderAim(__instance);
-            s_firstOnShip = (Object)s_firstShip != (Object)null;
+            s_firstOnShip = s_firstShip != null;
             s_firstLocal = s_firstOnShip ? s_firstShip.transform.InverseTransformPoint(s_first) : Vector3.zero;
             s_firstPiece = piece.name;
             s_wheel = 0f;
@@ -372,7 +372,7 @@ internal static class SwagPlacing
             Swag first = piece.GetComponent<Swag>();
             if (first.m_kind == BridgeKind)
             {
-                s_sag = Mathf.Min(s_sag, 0.3f);
+                s_sag = Mathf.Min(s_sag, SwagPieces.BridgeSagMax);
             }
             __instance.Message(MessageHud.MessageType.Center,
                 first.m_kind == SpanKind ? "$soltedor_span_first" : "$soltedor_swag_first");
@@ -399,7 +399,7 @@ internal static class SwagPlacing
             __result = false;
             return false;
         }
-        if ((Object)ShipUnderAim(__instance) != (Object)s_firstShip)
+        if (ShipUnderAim(__instance) != s_firstShip)
         {
             __instance.Message(MessageHud.MessageType.Center, "$soltedor_swag_oneship");
             __result = false;
@@ -415,8 +415,8 @@ internal static class SwagPlacing
     [HarmonyPatch(typeof(Player), nameof(Player.TryPlacePiece)), HarmonyPostfix]
     private static void TryPlacePiece_Postfix(Player __instance, Piece piece, bool __result)
     {
-        if ((Object)__instance != (Object)Player.m_localPlayer || (Object)piece == (Object)null
-            || (Object)piece.GetComponent<Swag>() == (Object)null)
+        if (__instance != Player.m_localPlayer || piece == null
+            || piece.GetComponent<Swag>() == null)
         {
             return;
         }

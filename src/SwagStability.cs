@@ -17,7 +17,7 @@ internal static class SwagWear
     [HarmonyPriority(Priority.First)]
     private static bool Prefix(WearNTear __instance, HitData hitData, ref bool __result)
     {
-        if (hitData != null || (Object)__instance == (Object)null || !Steady.On(__instance))
+        if (hitData != null || __instance == null || !Steady.On(__instance))
         {
             return true;
         }
@@ -34,7 +34,7 @@ internal static class SupportOff
     private static void Prefix(WearNTear __instance)
     {
         // The flag is cleared on the instance itself, so later calls find it false.
-        if ((Object)__instance != (Object)null && __instance.m_noSupportWear && Steady.On(__instance))
+        if (__instance != null && __instance.m_noSupportWear && Steady.On(__instance))
         {
             __instance.m_noSupportWear = false;
         }
@@ -49,20 +49,20 @@ public sealed class Steady : MonoBehaviour
 
     internal static bool On(WearNTear wear)
     {
-        if ((Object)wear.GetComponent<Steady>() != (Object)null)
+        if (wear.GetComponent<Steady>() != null)
         {
             return true;
         }
-        if ((Object)wear.GetComponent<ShipSteady>() == (Object)null)
+        if (wear.GetComponent<ShipSteady>() == null)
         {
             return false;
         }
-        if ((Object)wear.GetComponentInParent<Ship>() != (Object)null)
+        if (wear.GetComponentInParent<Ship>() != null)
         {
             return true;
         }
         ZNetView view = wear.GetComponent<ZNetView>();
-        return (Object)view != (Object)null && view.IsValid()
+        return view != null && view.IsValid()
             && !string.IsNullOrEmpty(view.GetZDO().GetString(ShipParentKey, ""));
     }
 }

@@ -43,10 +43,10 @@ namespace SolteDor
                 Swag sw = __instance.m_placementGhost.GetComponent<Swag>();
                 // ReferenceEquals compares the plain reference and avoids Unity's overloaded null
                 // comparison.
-                if (!ReferenceEquals(sw, null) && sw.m_kind != 5) { __result = true; return; }
+                if (!ReferenceEquals(sw, null) && sw.m_kind != SwagPieces.Lintel) { __result = true; return; }
             }
             Hanging h = __instance.m_placementGhost.GetComponent<Hanging>();
-            if (h != null && HangPlacing.Locked && (!h.IsString || h.m_kind == 3)) __result = true;
+            if (h != null && HangPlacing.Locked && (!h.IsString || h.m_kind == HangPieces.Bunting)) __result = true;
         }
     }
 }
