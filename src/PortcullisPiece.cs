@@ -67,7 +67,7 @@ internal static class PortcullisPiece
     /// The numbers relate by plain arithmetic: HighRest equals LeafHeight, LowTravel equals
     /// RaisedBottom, and HighTravel is RaisedBottom minus HighRest (3.95 − 2.02 = 1.93).
     /// </summary>
-    internal const float HighRest = 2.02f;
+    internal const float HighRest = LeafHeight;
     internal const float RaisedBottom = 3.9499998f;
 
     /// <summary>
@@ -76,8 +76,8 @@ internal static class PortcullisPiece
     /// </summary>
     internal const float LowTop = 2.014f;
 
-    internal const float LowTravel = 3.9499998f;
-    internal const float HighTravel = 1.9299998f;
+    internal const float LowTravel = RaisedBottom;
+    internal const float HighTravel = RaisedBottom - HighRest;
 
     /// <summary>
     /// Lever height and its offset from the pillar's centre; the back lever uses −LeverZ.

@@ -198,10 +198,9 @@ namespace SolteDor
             // moves. At open 1 the travel is 3.95 and the high leaf rises 1.93 to 3.95, level with
             // the low leaf. Each leaf keeps its own fixed z offset.
             var travel = m_open * 3.95f;
-            var highRest = 2.02f;
-            var highTravel = Mathf.Max(0f, travel - 2.02f);
+            var highTravel = Mathf.Max(0f, travel - PortcullisPiece.HighRest);
             m_low.localPosition = new Vector3(0f, travel, 0.255f);
-            if (m_high) m_high.localPosition = new Vector3(0f, highRest + highTravel, 0.395f);
+            if (m_high) m_high.localPosition = new Vector3(0f, PortcullisPiece.HighRest + highTravel, PortcullisPiece.HighZ);
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
@@ -223,10 +222,9 @@ namespace SolteDor
 
         public string GetHoverText()
         {
-            var up = m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) != 0;
             return Localization.instance.Localize(
                 "$piece_soltedor_valgrind\n[<color=yellow><b>$KEY_Use</b></color>] " +
-                (up ? "$soltedor_valgrind_lower" : "$soltedor_valgrind_raise"));
+                (Up ? "$soltedor_valgrind_lower" : "$soltedor_valgrind_raise"));
         }
 
         public string GetHoverName() => "$piece_soltedor_valgrind";
@@ -289,7 +287,7 @@ namespace SolteDor
             var open = gate ? gate.Open : 0f;
             // The handle follows the gate's animated m_open: -35° when down, 35° when up, 0°
             // halfway.
-            var angle = Mathf.Lerp(-35f, 35f, open);
+            var angle = Mathf.Lerp(PortcullisPiece.LeverUp, PortcullisPiece.LeverDown, open);
             m_handle.localRotation = Turn(false, angle);
             if (m_back != null) m_back.localRotation = Turn(true, angle);
         }

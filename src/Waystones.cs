@@ -49,8 +49,8 @@ internal static class Waystones
     /// </summary>
     internal const string HubName = "SolteDor_BifrostStone";
     internal const string StoneName = "SolteDor_Bautasteinn";
-    internal static readonly int HubHash = "SolteDor_BifrostStone".GetStableHashCode();
-    internal static readonly int StoneHash = "SolteDor_Bautasteinn".GetStableHashCode();
+    internal static readonly int HubHash = HubName.GetStableHashCode();
+    internal static readonly int StoneHash = StoneName.GetStableHashCode();
     /// <summary>
     /// ZDO key for a stone's name, read by the server's list and by the hover text.
     /// </summary>
