@@ -727,7 +727,7 @@ internal static class HangPieces {
     var canvas = new GameObject(name + "_icon");
     try {
       var curve = Swag.Points(new Vector3(0, 0, -.55f), new Vector3(0, 0, .55f),
-        Vector3.down, FlagHalf, 24);
+        Vector3.down, .12f, 24);
       ((MeshRenderer)MeshPart(canvas, "flags", BuntingMesh(curve, 0, out _), null,
         Vector3.zero, Quaternion.identity, Vector3.one)).sharedMaterials = s_plain;
       if (SwagPieces.Rope) MeshPart(canvas, "rope", Swag.Tube(Swag.Resample(curve, .02f), 8, false, .028f),

@@ -250,7 +250,7 @@ internal static class PortcullisPiece
 
         // The body's only collider spans y 4.0 to 4.2 and z 0.175 to 0.475. That covers both leaf
         // planes (0.19 to 0.46) across the top of the section.
-        Collider(body, new Vector3(0f, 4.1f, 0.32500002f), new Vector3(GateWidth, SlitBack, 0.3f));
+        Collider(body, new Vector3(0f, 4.1f, 0.32500002f), new Vector3(GateWidth, 0.2f, 0.3f));
         Material? leafMaterial = new PieceLook("valgrind_leaf_low", LowTone, -1f, "ironchest").Material;
         // The low leaf is matched by name inside Leaf, which puts it at y 0 with height LowTop.
         Leaf(prefab, "gate_low", LowZ, low, leafMaterial);

@@ -536,38 +536,37 @@ namespace SolteDor
                 Physics.SyncTransforms();
             }
             int step = Step(new Dictionary<ScaffoldMark, int>());
-            bool long_ = step % 3 == 0;
+            bool longStep = step % 3 == 0;
             bool[] on = new bool[m_posts.Length];
             bool[] has = new bool[m_posts.Length];
             float[] below = new float[m_posts.Length];
-            string l = "";
+            string legs = "";
             for (int i = 0; i < m_posts.Length; i++)
             {
-                string wear;
-                on[i] = StandsOnSomething(i, out wear);
+                on[i] = StandsOnSomething(i, out string footing);
                 has[i] = on[i];
                 // Long legs are tried only for posts with no short footing, and only on every
                 // third step.
-                if (!on[i] && long_ && LongLeg(i, out below[i], out string hit))
+                if (!on[i] && longStep && LongLeg(i, out below[i], out string hit))
                 {
                     has[i] = true;
-                    l += " " + i + " long " + below[i].ToString("0.00") + " m to " + hit;
+                    legs += " " + i + " long " + below[i].ToString("0.00") + " m to " + hit;
                 }
                 else
                 {
-                    l += " " + i + (on[i] ? " on " + wear : " over nothing");
+                    legs += " " + i + (on[i] ? " on " + footing : " over nothing");
                 }
             }
-            // Index 0 is +x ("deck side"), 1 is -z ("back"), 2 is +z ("front"), matching the names
-            // at 527.
+            // Index 0 is +x ("deck side"), 1 is -z ("back"), 2 is +z ("front"), matching sideNames
+            // below.
             bool[] side = { FrameBeside(2f, 0f, 0f), FrameBeside(0f, -2f, 0f), FrameBeside(0f, 2f, 0f) };
             bool[] above = { FrameBeside(2f, 0f, 2f), FrameBeside(0f, -2f, 2f), FrameBeside(0f, 2f, 2f) };
-            bool[] below2 = { FrameBeside(2f, 0f, -2f), FrameBeside(0f, -2f, -2f), FrameBeside(0f, 2f, -2f) };
+            bool[] beneath = { FrameBeside(2f, 0f, -2f), FrameBeside(0f, -2f, -2f), FrameBeside(0f, 2f, -2f) };
             // A rail shows only with no frame beside it or a level below on that side, and with
             // footing under both of its end posts.
-            Show(m_railSide, !side[0] && !below2[0] && has[0] && has[1]);
-            Show(m_railBack, !side[1] && !below2[1] && has[1] && has[2]);
-            Show(m_railFront, !side[2] && !below2[2] && has[3] && has[0]);
+            Show(m_railSide, !side[0] && !beneath[0] && has[0] && has[1]);
+            Show(m_railBack, !side[1] && !beneath[1] && has[1] && has[2]);
+            Show(m_railFront, !side[2] && !beneath[2] && has[3] && has[0]);
             bool guard = top && !above[0] && !above[1] && !above[2];
             bool onA = guard && !side[0];
             bool onC = guard && !side[1];
@@ -601,24 +600,24 @@ namespace SolteDor
                     removed += " guard post " + i;
                 }
             }
-            string[] all = { "deck side", "back", "front" };
+            string[] sideNames = { "deck side", "back", "front" };
             string extra = "";
             for (int i = 0; i < 3; i++)
             {
                 if (side[i])
                 {
-                    extra += ", frame at the " + all[i];
+                    extra += ", frame at the " + sideNames[i];
                 }
                 if (above[i])
                 {
-                    extra += ", frame a level up at the " + all[i];
+                    extra += ", frame a level up at the " + sideNames[i];
                 }
-                if (below2[i])
+                if (beneath[i])
                 {
-                    extra += ", frame a level down at the " + all[i];
+                    extra += ", frame a level down at the " + sideNames[i];
                 }
             }
-            Plugin.Debug("Scaffold at " + transform.position + " (middle " + Middle + ", turned " + transform.eulerAngles.y.ToString("0.0") + "): " + (top ? "top" : "frame on top") + (guard ? ", guard rail" : "") + extra + ", step " + step + (removed.Length > 0 ? ", hidden:" + removed : "") + "; legs:" + l);
+            Plugin.Debug("Scaffold at " + transform.position + " (middle " + Middle + ", turned " + transform.eulerAngles.y.ToString("0.0") + "): " + (top ? "top" : "frame on top") + (guard ? ", guard rail" : "") + extra + ", step " + step + (removed.Length > 0 ? ", hidden:" + removed : "") + "; legs:" + legs);
             m_hasLong = haveLong;
             if (haveLong)
             {

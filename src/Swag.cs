@@ -117,8 +117,8 @@ namespace SolteDor
             // OnPlaced builds the shape instead.
             if (end != Vector3.zero)
             {
-                // A sag missing from the ZDO reads back as PostAbove (0.15).
-                Build(end, zdo.GetFloat(SagKey, PostAbove), true);
+                // A sag missing from the ZDO reads back as 0.15.
+                Build(end, zdo.GetFloat(SagKey, 0.15f), true);
             }
             // Kind 5, the lintel, is never checked for falling. Every other kind is checked every
             // 3 s, first after a random 3 to 6 s, so pieces that load together do not all query

@@ -15,7 +15,7 @@ internal static class SwagIcons
 {
     internal static Sprite Rope()
     {
-        if (Jotunn.Managers.GUIManager.IsHeadless() || !(bool)SwagPieces.Rope)
+        if (Jotunn.Managers.GUIManager.IsHeadless() || !SwagPieces.Rope)
         {
             return null;
         }
@@ -31,13 +31,13 @@ internal static class SwagIcons
             points.Add(new Vector3(Mathf.Cos(a) * 0.14f, t * 3.5f * 0.05f, Mathf.Sin(a) * 0.14f));
         }
         Vector3 last = points[points.Count - 1];
-        Vector3 out2 = (last - points[points.Count - 2]).normalized;
+        Vector3 along = (last - points[points.Count - 2]).normalized;
         for (int h = 1; h <= 12; h++)
         {
             float t = h / 12f;
             // The tail runs along the last segment for 0.16 m while dropping by last.y times t
             // squared, so the twelfth point reaches height 0, the coil's base.
-            points.Add(last + out2 * (0.16f * t) + Vector3.down * (last.y * t * t));
+            points.Add(last + along * (0.16f * t) + Vector3.down * (last.y * t * t));
         }
         Mesh mesh = Swag.Tube(Swag.Resample(points, 0.02f), 12, true, 0.028f);
         return Draw("SolteDor_SwagRope", mesh, SwagPieces.Rope, Quaternion.Euler(50f, 0f, 0f));
@@ -45,7 +45,7 @@ internal static class SwagIcons
 
     internal static Sprite Chain(int kind)
     {
-        if (Jotunn.Managers.GUIManager.IsHeadless() || !(bool)SwagPieces.LinkMetal[kind])
+        if (Jotunn.Managers.GUIManager.IsHeadless() || !SwagPieces.LinkMetal[kind])
         {
             return null;
         }

@@ -105,7 +105,7 @@ namespace SolteDor
                     // colour a little inside, and gold in the middle. For x=0, y=0, v is 0.125 -
                     // 0.042 = 0.083, which is below 0.12, so the pixel is shade. For x=1, y=0, s
                     // is 0.333, so the pixel is gold.
-                    var c = s < 0.12f || s > 0.9f ? shade : s < SwagPieces.BridgeSagMax || s > 0.75f ? dip : gold;
+                    var c = s < 0.12f || s > 0.9f ? shade : s < 0.3f || s > 0.75f ? dip : gold;
                     // Scatters lighter flecks over some gold pixels. For x=5, y=0, s is 0.333
                     // (gold) and 35 % 5 = 0, so the pixel is lightened 25% toward white.
                     if (c == gold && (x * 7 + y * 3) % 5 == 0) c = Color.Lerp(gold, Color.white, 0.25f); 

@@ -54,13 +54,13 @@ namespace SolteDor
                 Waystones.Entry entry = network[i];
                 // An entry within 0.5 units of the given position counts as the stone the player
                 // is at.
-                bool here0 = Vector3.Distance(entry.Position, here) < 0.5f;
-                string label = Waystones.DisplayName(entry, from) + (here0 ? "  " + Localization.instance.Localize("$soltedor_way_here") : "");
+                bool isHere = Vector3.Distance(entry.Position, here) < 0.5f;
+                string label = Waystones.DisplayName(entry, from) + (isHere ? "  " + Localization.instance.Localize("$soltedor_way_here") : "");
                 GameObject btnGo = GUIManager.Instance.CreateButton(
                     label, s_window.transform,
                     new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -64f - i * 44f - 22f), 380f, 38f);
                 Button button = btnGo.GetComponent<Button>();
-                button.interactable = !here0; // the stone the player stands at cannot be chosen
+                button.interactable = !isHere; // the stone the player stands at cannot be chosen
                 Waystones.Entry target = entry;
                 button.onClick.AddListener(() => { Close(); if (Player.m_localPlayer != null) Travel.Go(Player.m_localPlayer, target); });
             }
