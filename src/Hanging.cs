@@ -124,6 +124,9 @@ namespace SolteDor
             m_style = style;
             if (m_visual != null)
             {
+                // The flags' mesh is made in code, and destroying an object leaves its meshes, so
+                // it goes with it.
+                foreach (MeshFilter filter in m_visual.GetComponentsInChildren<MeshFilter>(true)) Destroy(filter.sharedMesh);
                 Destroy(m_visual);
             }
             // The new renderers carry no red block, so the flag must go back to false or
